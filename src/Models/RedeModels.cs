@@ -1,3 +1,6 @@
+using System.Windows;
+using System.Windows.Media;
+
 namespace BelvaTia.Models;
 
 /// <summary>Um dispositivo da rede local.</summary>
@@ -123,4 +126,28 @@ public class RedeAdaptadorLinha
     public string StatusCor { get; set; } = "";
     public string StatusFundo { get; set; } = "";
     public double Opacidade { get; set; } = 1;
+}
+
+/// <summary>Um salto do rastreamento de rota.</summary>
+public class RotaLinha
+{
+    public int Numero { get; set; }
+    public string Ip { get; set; } = "";
+    public string Nome { get; set; } = "";
+    public string Papel { get; set; } = "";
+    public string PapelCor { get; set; } = "#8B929B";
+    public string PapelFundo { get; set; } = "#1A1F25";
+    public string MsTexto { get; set; } = "";
+    public string MsCor { get; set; } = "#8B929B";
+    public double Barra { get; set; }
+    public string NoCor { get; set; } = "#3A414B";
+    public Color NoCorSombra { get; set; } = Colors.Transparent;
+    public string PerdaTexto { get; set; } = "";
+    public string PerdaCor { get; set; } = "#8B929B";
+    public string GargaloTexto { get; set; } = "";
+    public Visibility GargaloVis { get; set; } = Visibility.Collapsed;
+    /// <summary>Traço até o próximo salto; o último usa Hidden.</summary>
+    public Visibility LinhaVis { get; set; } = Visibility.Visible;
+    public string Borda { get; set; } = "#252C35";
+    public string Fundo { get; set; } = "Transparent";
 }

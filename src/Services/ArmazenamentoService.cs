@@ -337,7 +337,7 @@ namespace BelvaTia.Services
             try { File.WriteAllText(arquivo, $"{pct}|{fase}", Encoding.UTF8); } catch { }
         }
 
-        public static (int pct, string fase)? LerProgresso(string arquivo)
+        public static (int Porcento, string Fase)? LerProgresso(string arquivo)
         {
             try
             {

@@ -58,7 +58,8 @@ public static class ContaService
         return s;
     }
 
-    static async Task<JObject> ChamarAsync(string metodo, string caminho, object? corpo = null, string? token = null)
+    /// <summary>Chamada ao servidor da conta com o tratamento de erro comum (também usada pela loja em OtimizacaoService).</summary>
+    internal static async Task<JObject> ChamarAsync(string metodo, string caminho, object? corpo = null, string? token = null)
     {
         // Servidor() throws before any request is built when no URL is configured.
         using var req = new HttpRequestMessage(new HttpMethod(metodo), Servidor() + caminho);

@@ -694,6 +694,52 @@ namespace BelvaTia.Services
             public override string ToString() => $"{Processo}  →  {Ip}:{Porta}";
         }
 
+        /// <summary>
+        /// Conexões TCP estabelecidas (IPv4) de programas fora da lista do sistema a endereços
+        /// públicos: candidatas a servidor de jogo.
+        /// </summary>
+        public static List<ConexaoJogo> ConexoesAtivas()
+        {
+            const int AfInet = 2, TcpTableOwnerPidAll = 5, Estabelecida = 5;
+            var lista = new List<ConexaoJogo>();
+            var nomes = new Dictionary<int, string>();
+            int tam = 0;
+            GetExtendedTcpTable(0, ref tam, true, AfInet, TcpTableOwnerPidAll, 0);
+            for (int tentativa = 0; tentativa < 3 && tam > 0; tentativa++)
+            {
+                var buf = Marshal.AllocHGlobal(tam);
+                try
+                {
+                    uint erro = GetExtendedTcpTable(buf, ref tam, true, AfInet, TcpTableOwnerPidAll, 0);
+                    if (erro == 122) continue;   // a tabela cresceu entre as chamadas: tenta com o novo tamanho
+                    if (erro != 0) break;
+                    int n = Marshal.ReadInt32(buf), tamLinha = Marshal.SizeOf<MIB_TCPROW_OWNER_PID>();
+                    for (int i = 0; i < n; i++)
+                    {
+                        var r = Marshal.PtrToStructure<MIB_TCPROW_OWNER_PID>(buf + 4 + i * tamLinha);
+                        if (r.state != Estabelecida) continue;
+                        var ip = new IPAddress(r.remoteAddr).ToString();
+                        if (IpPrivado(ip) || IpCgnat(ip) || IPAddress.IsLoopback(IPAddress.Parse(ip))) continue;
+                        int pid = (int)r.owningPid;
+                        if (!nomes.TryGetValue(pid, out var nome))
+                        {
+                            try { using var p = System.Diagnostics.Process.GetProcessById(pid); nome = p.ProcessName; }
+                            catch { nome = ""; }
+                            nomes[pid] = nome;
+                        }
+                        if (nome == "" || IgnorarProcessos.Contains(nome)) continue;
+                        // a porta vem em ordem de rede nos 16 bits de baixo
+                        int porta = (int)(((r.remotePort & 0xFF) << 8) | ((r.remotePort >> 8) & 0xFF));
+                        if (!lista.Any(c => c.Pid == pid && c.Ip == ip && c.Porta == porta))
+                            lista.Add(new ConexaoJogo { Pid = pid, Processo = nome, Ip = ip, Porta = porta });
+                    }
+                    break;
+                }
+                finally { Marshal.FreeHGlobal(buf); }
+            }
+            return lista;
+        }
+
         [DllImport("dnsapi.dll", EntryPoint = "DnsFlushResolverCache")]
         private static extern uint DnsFlushResolverCacheNativo();
 

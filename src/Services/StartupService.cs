@@ -62,20 +62,21 @@ public static class StartupService
             using var approvedKey = hive.OpenSubKey(approvedPath, true);
             if (approvedKey == null) return;
 
+            // Folder items are keyed by file name with extension, as ReadStartupFolder looks them up.
+            var nomeValor = item.Local == "StartupFolder" ? Path.GetFileName(item.Caminho) : item.Nome;
             if (enabled)
             {
                 // The readers take only a first byte of 0x02 as enabled and any other first byte
                 // as disabled. The remaining 11 bytes are left zero.
                 var binary = new byte[12];
                 binary[0] = 0x02;
-                // The value is written under item.Nome as the name.
-                approvedKey.SetValue(item.Nome, binary, RegistryValueKind.Binary);
+                approvedKey.SetValue(nomeValor, binary, RegistryValueKind.Binary);
             }
             else
             {
                 var binary = new byte[12];
                 binary[0] = 0x03;
-                approvedKey.SetValue(item.Nome, binary, RegistryValueKind.Binary);
+                approvedKey.SetValue(nomeValor, binary, RegistryValueKind.Binary);
             }
 
             // This is reached only after the write succeeds, so an exception leaves Habilitado as

@@ -209,7 +209,7 @@ namespace BelvaTia.Views
                 txtDrvPlaca.ToolTip = placa;
                 // The "Microsoft " prefix is dropped to shorten the name.
                 txtDrvSo.Text = hw.SoNome.Length > 0 ? hw.SoNome.Replace("Microsoft ", "") + " · build " + hw.SoBuild : "";
-                btnDrvSuportePlaca.Content = "SUPORTE " + DriversService.SitePlacaMae().Nome.ToUpperInvariant() + " ↗";
+                btnDrvSuportePlaca.Content = "SUPORTE " + DriversService.SitePlacaMae().Fabricante.ToUpperInvariant() + " ↗";
             }
             catch { }
         }

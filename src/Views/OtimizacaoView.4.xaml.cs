@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using BelvaTia.Models;
 using BelvaTia.Services;
-using static BelvaTia.Services.OtimizacaoTuningService;
 
 namespace BelvaTia.Views;
 
@@ -286,7 +285,7 @@ public partial class OtimizacaoView : UserControl
     /// Duplicates by Id are dropped, keeping the first in system, GPU, network, games order.
     /// </summary>
     List<AjusteDef> DefsPendentesUmClique() =>
-        vt(_turboLinhas).Concat(vt(_gpuLinhas)).Concat(vt(_redeLinhas)).Concat(_jogosPendentes)
+        AjustesAplicaveis(_turboLinhas).Concat(AjustesAplicaveis(_gpuLinhas)).Concat(AjustesAplicaveis(_redeLinhas)).Concat(_jogosPendentes)
             .GroupBy(d => d.Id).Select(g => g.First()).ToList();
 
     bool NvidiaPendenteUmClique() =>

@@ -377,20 +377,20 @@ namespace BelvaTia.Views
                 txtGpuLive.Text = "AO VIVO";
                 borderGpuLive.Background = Cor("#2F9E44");
 
-                txtGpuUso.Text = Med(s.Uso, "0", "%");
-                // A missing usage value shows as 0 on the bar, while the text shows Med's output.
+                txtGpuUso.Text = FormatarValor(s.Uso, "0", "%");
+                // A missing usage value shows as 0 on the bar, while the text shows FormatarValor's output.
                 pbGpuUso.Value = s.Uso ?? 0;
-                txtGpuTemp.Text = Med(s.Temp, "0", " °C");
+                txtGpuTemp.Text = FormatarValor(s.Temp, "0", " °C");
                 // The thresholds are 85 °C or more for Danger and 78 °C or more for Warning. A
                 // missing temperature counts as 0, so it stays at the primary color.
                 txtGpuTemp.Foreground = (s.Temp ?? 0) >= 85 ? R("DangerBrush") : (s.Temp ?? 0) >= 78 ? R("WarningBrush") : R("TextPrimaryBrush");
-                txtGpuFan.Text = "ventoinha " + Med(s.Fan, "0", "%");
-                txtGpuClock.Text = Med(s.Clock, "0", " MHz");
-                txtGpuClockMax.Text = "máx " + Med(s.ClockMax, "0", " MHz");
-                txtGpuMem.Text = Med(s.Mem, "0", " MHz");
-                txtGpuMemMax.Text = "máx " + Med(s.MemMax, "0", " MHz");
-                txtGpuEnergia.Text = Med(s.Energia, "0", " W");
-                txtGpuEnergiaMax.Text = "limite " + Med(s.EnergiaMax, "0", " W");
+                txtGpuFan.Text = "ventoinha " + FormatarValor(s.Fan, "0", "%");
+                txtGpuClock.Text = FormatarValor(s.Clock, "0", " MHz");
+                txtGpuClockMax.Text = "máx " + FormatarValor(s.ClockMax, "0", " MHz");
+                txtGpuMem.Text = FormatarValor(s.Mem, "0", " MHz");
+                txtGpuMemMax.Text = "máx " + FormatarValor(s.MemMax, "0", " MHz");
+                txtGpuEnergia.Text = FormatarValor(s.Energia, "0", " W");
+                txtGpuEnergiaMax.Text = "limite " + FormatarValor(s.EnergiaMax, "0", " W");
                 // The value is divided by 1024 for display: 6144 becomes "6.0 GB". ToString uses
                 // the current culture, so a pt-BR system shows "6,0".
                 txtGpuVram.Text = s.VramUsada.HasValue ? (s.VramUsada.Value / 1024.0).ToString("0.0") + " GB" : "--";

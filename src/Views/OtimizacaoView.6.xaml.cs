@@ -153,7 +153,7 @@ namespace BelvaTia.Views
             try
             {
                 var wins = await StatusAsync(OtimizacaoService.CatalogoGpuWindows());
-                _gpuLinhas = wins.Select(s => LinhaDe(s.Def, s.Status, s.Extra)).ToList();
+                _gpuLinhas = wins.Select(s => LinhaDe(s.Def, s.Status, s.Detalhe)).ToList();
                 icTweaksGpu.ItemsSource = _gpuLinhas;
                 _gpuTweaksOk = true;
                 _erroGpu = null;
