@@ -319,7 +319,7 @@ public static class Cs2Service
 
     // ---------------- Arquivos do jogo e da Steam ----------------
 
-    static readonly Regex RxVideo = new("^(\\s*\"([^\"]+)\"\\s+\")([^\"]*)(\".*)$", RegexOptions.Multiline);
+    static readonly Regex RxVideo = new("^([ \\t]*\"([^\"]+)\"[ \\t]+\")([^\"]*)(\".*)$", RegexOptions.Multiline);
 
     static Dictionary<string, string> LerVideo(string texto)
         => RxVideo.Matches(texto).GroupBy(m => m.Groups[2].Value).ToDictionary(x => x.Key, x => x.First().Groups[3].Value);

@@ -308,7 +308,7 @@ public static partial class OtimizacaoService
 
             foreach (var f in fila)
             {
-                var item = backup[f.Def.Id];
+                if (!backup.TryGetValue(f.Def.Id, out var item)) continue;
                 if (f.R.Ok) item.Quando = DateTime.UtcNow;
                 // Ajuste novo que falhou sem gravar nada não fica no backup (não há o que desfazer).
                 else if (f.Novo && NadaMudou(item)) backup.Remove(f.Def.Id);
@@ -434,8 +434,8 @@ public static partial class OtimizacaoService
                 Recomendado = true,
                 Impacto = "MÉDIO",
                 Titulo = "Prioridade alta para jogos no agendador multimídia",
-                Descricao = "Sobe a prioridade de CPU, GPU e disco da tarefa \"Games\" do agendador " +
-                            "multimídia (MMCSS), usada pelos jogos que se registram nela.",
+                Descricao = "Sobe a prioridade de CPU e de disco da tarefa \"Games\" do agendador " +
+                            "multimídia (MMCSS), usada pelos jogos que se registram nela; a de GPU fica no máximo.",
                 Valores =
                 {
                     V(Multimidia + @"\Tasks\Games", "GPU Priority", 8),
@@ -499,9 +499,8 @@ public static partial class OtimizacaoService
             Recomendado = true,
             Impacto = "BAIXO",
             Titulo = "Otimizações para jogos em janela",
-            Descricao = "Jogos DirectX 10/11 em janela ou sem borda passam a usar o modo de apresentação " +
-                        "moderno (flip), com menos latência e suporte a taxa de atualização variável. " +
-                        "Vale na próxima vez que o jogo abrir.",
+            Descricao = "No Windows 11, jogos DirectX 10/11 em janela ou sem borda passam a usar o modo de " +
+                        "apresentação moderno (flip), com menos latência. Vale na próxima vez que o jogo abrir.",
             Valores = { V(@"HKCU:\Software\Microsoft\DirectX\UserGpuPreferences", "DirectXUserGlobalSettings",
                           "SwapEffectUpgradeEnable=1;", null, "String") },
         },
@@ -548,7 +547,7 @@ public static partial class OtimizacaoService
         bool Protegido(ProcessosService.Grupo g) => g.Categoria == "Windows" ||
             PrefixosProtegidos.Any(x => g.Nome.StartsWith(x, StringComparison.OrdinalIgnoreCase));
 
-        var an = new BpAnalise { Total = grupos.Count, Protegidos = grupos.Count(Protegido) };
+        var an = new BpAnalise { Total = grupos.Sum(g => g.Instancias), Protegidos = grupos.Where(Protegido).Sum(g => g.Instancias) };
         an.Itens = grupos
             .Where(g => g.Categoria == "Segundo plano" && !Protegido(g) && g.MemMB >= MinimoMB)
             .OrderByDescending(g => g.MemMB)

@@ -144,9 +144,9 @@ public static class ProcessosService
 
             bool doWindows = Conhecidos.TryGetValue(g.Nome, out var c)
                 || (g.Caminho != "" && PastaWindows != "" && g.Caminho.StartsWith(PastaWindows, StringComparison.OrdinalIgnoreCase));
-            // Sem caminho legível e sem janela: processo de outra conta (sistema/serviço).
-            g.Categoria = doWindows ? "Windows" : janela ? "App" : g.Caminho == "" ? "Windows" : "Segundo plano";
-            g.Seguranca = c.Essencial ? "Essencial" : g.Categoria == "Windows" ? "Cuidado" : "Seguro";
+            g.Categoria = doWindows ? "Windows" : janela ? "App" : "Segundo plano";
+            // Sem caminho legível: processo de outra conta (sistema/serviço), não dá para dizer que é seguro.
+            g.Seguranca = c.Essencial ? "Essencial" : doWindows || g.Caminho == "" ? "Cuidado" : "Seguro";
             g.Titulo = c.Titulo ?? (descArquivo != "" ? descArquivo : g.Nome);
             g.Descricao = c.Descricao ?? g.Categoria switch
             {

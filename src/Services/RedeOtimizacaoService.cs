@@ -718,8 +718,9 @@ namespace BelvaTia.Services
                     {
                         var r = Marshal.PtrToStructure<MIB_TCPROW_OWNER_PID>(buf + 4 + i * tamLinha);
                         if (r.state != Estabelecida) continue;
-                        var ip = new IPAddress(r.remoteAddr).ToString();
-                        if (IpPrivado(ip) || IpCgnat(ip) || IPAddress.IsLoopback(IPAddress.Parse(ip))) continue;
+                        var remoto = new IPAddress(r.remoteAddr);
+                        var ip = remoto.ToString();
+                        if (IpPrivado(ip) || IpCgnat(ip) || IPAddress.IsLoopback(remoto)) continue;
                         int pid = (int)r.owningPid;
                         if (!nomes.TryGetValue(pid, out var nome))
                         {

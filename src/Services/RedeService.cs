@@ -321,7 +321,7 @@ public static class RedeService
                     Marshal.Copy(linha + 8, macB, 0, macB.Length);
                     uint ip = U(new IPAddress((uint)Marshal.ReadInt32(linha, 16)));
                     if ((ip & mascara) != rede || ip == (rede | ~mascara) || macB.Length < 6
-                        || macB.All(x => x == 0xFF) || macB[0] == 0x01) continue;
+                        || (macB[0] & 0x01) != 0 || macB.All(x => x == 0)) continue;   // broadcast/multicast ou vazio
                     r[ip] = (FormatarMac(macB), tipo == 3);
                 }
                 break;

@@ -109,6 +109,8 @@ public class Cs2ServiceTests
         var plano = Cs2Service.Plano(d, true);
         var bk = new Cs2Service.Backup();
 
+        Assert.Equal(2, Cs2Service.AplicarLaunch(d, plano, false, bk));
+        // A segunda aplicação (agora com o cfg) não troca a linha original guardada.
         Assert.Equal(2, Cs2Service.AplicarLaunch(d, plano, true, bk));
 
         Assert.Contains("\t\t\t\t\t\t\"LaunchOptions\"\t\t\"+connect \\\"x\\\" -novid -nojoy +exec symebex_cs2\"\n", File.ReadAllText(comLinha));
