@@ -61,7 +61,7 @@ public class ZServiceTests
 
     /// <summary>Processo de segundo plano com memória (entra nos candidatos a fechar).</summary>
     private static Process Pesado() => Process.Start(new ProcessStartInfo("python3",
-        "-c \"import time; x = bytearray(80_000_000); time.sleep(60)\"") { UseShellExecute = false })!;
+        "-c \"import time; x = b'1' * 80_000_000; time.sleep(60)\"") { UseShellExecute = false })!;
 
     [Fact]
     public async Task Plano_de_jogos_sem_licenca_bloqueia_as_etapas_PRO()
