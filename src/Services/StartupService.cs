@@ -16,7 +16,7 @@ public static class StartupService
     private const string RunKeyHKCU = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
     private const string RunKeyHKLM = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
     private const string ApprovedKeyHKCU = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\Run";
-    private const string ApprovedKeyHKLM = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\Run32";
+    private const string ApprovedKeyHKLM = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\Run";
     private const string ApprovedStartupFolder = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\StartupFolder";
 
     public static List<StartupItem> GetStartupItems()

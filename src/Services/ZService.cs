@@ -243,10 +243,11 @@ public static class ZService
         return sb.ToString();
     });
 
-    public static Task<string> DiagnosticoAsync() => Task.Run(() =>
+    public static async Task<string> DiagnosticoAsync()
     {
-        var r = DiagnosticoService.Executar();
-        // Publicado: Início e Diagnóstico mostram o mesmo resultado.
+        var r = await Task.Run(() => DiagnosticoService.Executar());
+        // Publicado na thread de quem chama (a da UI, como a tela Diagnóstico faz): Início e
+        // Diagnóstico mostram o mesmo resultado.
         DiagnosticoService.Publicar(r);
         var sb = new StringBuilder($"Diagnóstico: {r.StatusGeralTexto}\n{r.ResumoTexto}");
         var problemas = r.Categorias.SelectMany(c => c.Itens).Where(i => i.Status is "Atencao" or "Aviso")
@@ -254,7 +255,7 @@ public static class ZService
         if (problemas.Count > 0)
             sb.Append("\n\n" + string.Join("\n", problemas.Select(i => $"{(i.Status == "Atencao" ? "✗" : "!")}  {i.Label}: {i.Valor}")));
         return sb.ToString();
-    });
+    }
 
     public static Task<string> ProcessosAsync() => Task.Run(() =>
     {

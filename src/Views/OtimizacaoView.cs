@@ -293,7 +293,11 @@ public partial class OtimizacaoView : UserControl
 
     private void IniciarAssinatura(string plano)
     {
-        AbrirUrl("https://www.loja.example/conta.html?comprar=" + Uri.EscapeDataString(plano));
+        _pedido = plano;
+        _pedidoUrl = "https://www.loja.example/conta.html?comprar=" + Uri.EscapeDataString(plano);
+        AbrirUrl(_pedidoUrl);
+        pnlTurboAguardando.Visibility = Visibility.Visible;
+        _pedidoTimer.Start();
         Texto(txtTurboVendaResultado, "Abri a página do plano " + NomesPlano.GetValueOrDefault(plano, plano) + " no seu navegador. Depois de pagar, a chave aparece em Minha Conta — cole no campo acima ou ative por lá.", "TextSecondaryBrush");
     }
 

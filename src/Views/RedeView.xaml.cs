@@ -138,7 +138,8 @@ public partial class RedeView : UserControl
         if (_linhas.Count == 0)
         {
             var ultima = RedeService.UltimaVarredura;
-            if (ultima != null) AtualizarTabela(ultima);
+            // Com linhas na tela, DefinirEscaneando tira o aviso de varredura que o XAML começa mostrando.
+            if (ultima != null) { AtualizarTabela(ultima); DefinirEscaneando(_escaneando); }
         }
 
         // The scan is not awaited, so the adapter list loads alongside it. Within 60 s of the last
