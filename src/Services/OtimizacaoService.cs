@@ -435,7 +435,7 @@ public static partial class OtimizacaoService
                 Impacto = "MÉDIO",
                 Titulo = "Prioridade alta para jogos no agendador multimídia",
                 Descricao = "Sobe a prioridade de CPU e de disco da tarefa \"Games\" do agendador " +
-                            "multimídia (MMCSS), usada pelos jogos que se registram nela; a de GPU fica no máximo.",
+                            "multimídia (MMCSS), usada pelos jogos que se registram nela; a de GPU fica no padrão (8).",
                 Valores =
                 {
                     V(Multimidia + @"\Tasks\Games", "GPU Priority", 8),
@@ -532,7 +532,7 @@ public static partial class OtimizacaoService
 
     /// <summary>
     /// Programas do usuário rodando sem janela que dá para fechar (a categoria "Segundo plano" do
-    /// ProcessosService), com a memória somada. Nunca processos do Windows, drivers e anti-cheat,
+    /// ProcessosService), com a memória somada. Nunca processos do Windows ou de outra conta (serviços), drivers e anti-cheat,
     /// nem este programa (qualquer cópia). Vem marcado para encerrar o que o usuário não mandou
     /// manter; no perfil Jogos, launchers e voz ficam desmarcados.
     /// </summary>
@@ -544,7 +544,7 @@ public static partial class OtimizacaoService
         var grupos = ProcessosService.Snapshot(0)
             .Where(g => !g.Pids.Contains(Environment.ProcessId) && !g.Nome.Equals(eu, StringComparison.OrdinalIgnoreCase))
             .ToList();
-        bool Protegido(ProcessosService.Grupo g) => g.Categoria == "Windows" ||
+        bool Protegido(ProcessosService.Grupo g) => g.Seguranca != "Seguro" ||
             PrefixosProtegidos.Any(x => g.Nome.StartsWith(x, StringComparison.OrdinalIgnoreCase));
 
         var an = new BpAnalise { Total = grupos.Sum(g => g.Instancias), Protegidos = grupos.Where(Protegido).Sum(g => g.Instancias) };

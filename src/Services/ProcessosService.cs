@@ -84,6 +84,10 @@ public static class ProcessosService
         Thread.Sleep(amostraMs);
 
         var procs = Process.GetProcesses();
+        // Lidos numa passada rápida como a primeira: o resto (janelas, módulos) é lento e
+        // esticaria a janela dos últimos processos da lista.
+        var depois = new Dictionary<int, TimeSpan>();
+        foreach (var p in procs) try { depois[p.Id] = p.TotalProcessorTime; } catch { }
         double decorrido = relogio.Elapsed.TotalMilliseconds * Environment.ProcessorCount;
         double ramMB = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1048576.0;
         var grupos = new Dictionary<string, (Grupo G, List<int> Pids, bool Janela)>(StringComparer.OrdinalIgnoreCase);
@@ -103,8 +107,8 @@ public static class ProcessosService
                 try
                 {
                     // Processos que nasceram durante a amostra não têm leitura anterior: contam 0.
-                    if (antes.TryGetValue(p.Id, out var t0) && decorrido > 0)
-                        g.CpuPct += Math.Max(0, (p.TotalProcessorTime - t0).TotalMilliseconds) / decorrido * 100;
+                    if (antes.TryGetValue(p.Id, out var t0) && depois.TryGetValue(p.Id, out var t1) && decorrido > 0)
+                        g.CpuPct += Math.Max(0, (t1 - t0).TotalMilliseconds) / decorrido * 100;
                 }
                 catch { }
                 try { g.MemMB += p.WorkingSet64 / 1048576.0; } catch { }

@@ -80,13 +80,19 @@ public class Cs2ServiceTests
         Assert.Equal("1", bk.Video[arq]["setting.mat_vsync"]);
         Assert.Null(bk.Video[arq]["setting.msaa_samples"]);
 
-        Cs2Service.SalvarBackup(bk);
-        Assert.True(Cs2Service.TemBackup);
-        var lido = Cs2Service.LerBackup();
-        Cs2Service.GravarVideo(arq, lido.Video[arq]);
-        Assert.Equal(original, File.ReadAllText(arq));
-        Cs2Service.SalvarBackup(new Cs2Service.Backup());
-        Assert.False(Cs2Service.TemBackup);
+        // O backup real do usuário (se houver) volta no fim.
+        var real = Cs2Service.TemBackup ? Cs2Service.LerBackup() : new Cs2Service.Backup();
+        try
+        {
+            Cs2Service.SalvarBackup(bk);
+            Assert.True(Cs2Service.TemBackup);
+            var lido = Cs2Service.LerBackup();
+            Cs2Service.GravarVideo(arq, lido.Video[arq]);
+            Assert.Equal(original, File.ReadAllText(arq));
+            Cs2Service.SalvarBackup(new Cs2Service.Backup());
+            Assert.False(Cs2Service.TemBackup);
+        }
+        finally { Cs2Service.SalvarBackup(real); }
     }
 
     [Fact]

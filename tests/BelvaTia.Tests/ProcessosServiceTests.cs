@@ -32,16 +32,17 @@ public class ProcessosServiceTests
     [Fact]
     public void Snapshot_mede_a_cpu_usada_na_janela_da_amostra()
     {
-        using var fim = new CancellationTokenSource();
-        var ocupado = new Thread(() => { while (!fim.IsCancellationRequested) { } });
-        ocupado.Start();
+        // um processo de uma thread sempre ocupada = um núcleo inteiro de todos
+        using var ocupado = Process.Start("sh", new[] { "-c", "exec yes > /dev/null" })!;
         try
         {
-            var eu = ProcessosService.Snapshot(500).Single(g => g.Pids.Contains(Environment.ProcessId));
-            // uma thread ocupada = um núcleo inteiro; mesmo com a máquina carregada passa de 20% dele
-            Assert.InRange(eu.CpuPct, 100.0 / Environment.ProcessorCount * 0.2, 100);
+            // já ocupado antes da amostra: o tempo de antes dela não pode entrar na conta
+            Thread.Sleep(1000);
+            var g = ProcessosService.Snapshot(500).Single(g => g.Pids.Contains(ocupado.Id));
+            // sem a janela da amostra ou sem dividir pelos núcleos daria 100%
+            Assert.InRange(g.CpuPct, 100.0 / Environment.ProcessorCount * 0.2, 100.0 / Environment.ProcessorCount * 1.5);
         }
-        finally { fim.Cancel(); ocupado.Join(); }
+        finally { ocupado.Kill(); }
     }
 
     [Fact]
