@@ -438,7 +438,7 @@ namespace BelvaTia.Services
                 // Only enabled entries count toward the limit; more than 15 gives Aviso.
                 int habilitados = ss.Count(s => s.Habilitado);
                 itens.Add(NovoItem("Itens iniciando com o Windows", $"{habilitados} ligado(s)",
-                    $"Total listado: {ss.Count}. Muitos programas ligados deixam a inicialização mais lenta — veja a aba Sistema, em Inicialização com o Windows.",
+                    $"Total listado: {ss.Count}. Muitos programas ligados deixam a inicialização mais lenta — veja a aba Limpeza, em Inicialização.",
                     habilitados > 15 ? "Aviso" : "OK"));
             }
             catch { itens.Add(NovoItem("Itens de inicialização", "--", "Não foi possível ler os itens de inicialização.", "Info")); }

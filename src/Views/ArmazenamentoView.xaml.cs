@@ -235,10 +235,11 @@ public partial class ArmazenamentoView : UserControl
         elDiscoAnel.Stroke = Cor(l.Cor);
         // ConvertFromString throws on a malformed hex. The glow then keeps its previous color.
         try { fxDiscoAnel.Color = (Color)ColorConverter.ConvertFromString(l.Cor); } catch { }
-        // WPF dash lengths are measured in multiples of StrokeThickness. At 50% the dash is
-        // 18.064. The 1000 gap keeps the pattern from repeating around the ring. The -90° rotation
-        // in the XAML starts the ring at the top.
-        double circ = Math.PI * 11.5;
+        // WPF dash lengths are measured in multiples of StrokeThickness, along the stroke's centre
+        // line: the 46 px ring with a 4 px stroke is (46 − 4) / 4 = 10.5 strokes across. At 50% the dash
+        // is 16.493. The 1000 gap keeps the pattern from repeating around the ring. The -90°
+        // rotation in the XAML starts the ring at the top.
+        double circ = Math.PI * 10.5;
         elDiscoAnel.StrokeDashArray = new DoubleCollection { Math.Round(circ * pct / 100.0, 3), 1000 };
 
         txtDiscoDetTitulo.Text = l.Titulo;
