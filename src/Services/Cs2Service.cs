@@ -54,7 +54,7 @@ public static class Cs2Service
                              && Ajustes.Count == 0 && !Nvidia;
     }
 
-    const string NomeCfg = "symebex_cs2";
+    const string NomeCfg = "belvatia_cs2";
     const string ExecCfg = "+exec " + NomeCfg;
 
     static readonly string ArqBackup = Path.Combine(
@@ -276,7 +276,7 @@ public static class Cs2Service
 
     /// <summary>
     /// A linha nova: tira os comandos que o plano remove, põe os marcados (trocando o valor de um
-    /// que já existia) e mantém o resto do usuário. "+exec symebex_cs2" fica só com comCfg (ou
+    /// que já existia) e mantém o resto do usuário. "+exec belvatia_cs2" fica só com comCfg (ou
     /// com o cfg já em dia).
     /// </summary>
     public static string TransformarLaunch(string atual, IEnumerable<Cs2ItemLinha> itens, bool comCfg)
