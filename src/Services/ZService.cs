@@ -223,7 +223,7 @@ public static class ZService
         var sugestoes = new List<string>();
         try
         {
-            var pendentes = await AjustesPendentesAsync(await OtimizacaoService.ObterAjustesTurboAsync());
+            var pendentes = AjustesPendentes(await OtimizacaoService.ObterAjustesTurboAsync());
             if (pendentes.Count > 0) sugestoes.Add($"{pendentes.Count} ajuste(s) do Turbo ainda não aplicado(s) — peça \"otimize meu PC\".");
         }
         catch { }
@@ -383,8 +383,9 @@ public static class ZService
 
     // ———————————————————————— planos ————————————————————————
 
-    private static async Task<List<AjusteDef>> AjustesPendentesAsync(List<AjusteDef> defs) =>
-        await Task.Run(() => defs.Where(d => d.Recomendado && OtimizacaoService.Status(d).Codigo == "NaoAplicado").ToList());
+    // Lê o registro: só é chamado de dentro dos Task.Run das respostas e dos planos.
+    private static List<AjusteDef> AjustesPendentes(List<AjusteDef> defs) =>
+        defs.Where(d => d.Recomendado && OtimizacaoService.Status(d).Codigo == "NaoAplicado").ToList();
 
     private static Passo NovoPasso(string tipo, string titulo, string detalhe, bool pro, bool ativa) =>
         new() { Tipo = tipo, Titulo = titulo, Detalhe = detalhe, Pro = pro, Bloqueado = pro && !ativa };
@@ -395,9 +396,9 @@ public static class ZService
         var plano = new Plano();
         var passos = plano.Passos;
 
-        async Task AjustesAsync(string titulo, List<AjusteDef> defs)
+        void Ajustes(string titulo, List<AjusteDef> defs)
         {
-            var pend = await AjustesPendentesAsync(defs);
+            var pend = AjustesPendentes(defs);
             if (pend.Count == 0) return;
             var p = NovoPasso("ajustes", $"{titulo} ({pend.Count})", string.Join(", ", pend.Take(4).Select(d => d.Titulo)) + (pend.Count > 4 ? "..." : ""), true, ativa);
             p.Ajustes = pend;
@@ -442,8 +443,8 @@ public static class ZService
         {
             case Intencao.Jogos:
                 plano.Titulo = "PLANO: OTIMIZAR PARA JOGOS";
-                await AjustesAsync("Ajustes do Windows para jogos", await OtimizacaoService.ObterAjustesTurboAsync());
-                await AjustesAsync("Ajustes de GPU do Windows", OtimizacaoService.CatalogoGpuWindows());
+                Ajustes("Ajustes do Windows para jogos", await OtimizacaoService.ObterAjustesTurboAsync());
+                Ajustes("Ajustes de GPU do Windows", OtimizacaoService.CatalogoGpuWindows());
                 Programas("Jogos", "Fechar o que roda em segundo plano", true);
                 Nvidia();
                 if (perfil.Notebook && !perfil.NaTomada) plano.Observacoes.Add("O notebook está na bateria: ligue na tomada para o desempenho máximo.");
@@ -451,7 +452,7 @@ public static class ZService
                 break;
             case Intencao.Lento:
                 plano.Titulo = "PLANO: DEIXAR O PC MAIS RÁPIDO";
-                await AjustesAsync("Ajustes de desempenho do Windows", await OtimizacaoService.ObterAjustesTurboAsync());
+                Ajustes("Ajustes de desempenho do Windows", await OtimizacaoService.ObterAjustesTurboAsync());
                 Limpeza(false);
                 Programas("Escritorio", "Liberar memória", false);
                 try
@@ -477,17 +478,18 @@ public static class ZService
                 if (adp == null) { plano.Observacoes.Add("Nenhum adaptador de rede conectado."); break; }
                 if (adp.Tipo.Contains("Wi", StringComparison.OrdinalIgnoreCase)) plano.Observacoes.Add("Você está no Wi-Fi: para jogar, o cabo de rede é o que mais reduz o ping e as oscilações.");
                 var dns = RedeOtimizacaoService.TestarDns(adp).Where(r => r.Media >= 0).OrderBy(r => r.Media).ToList();
-                var atual = dns.FirstOrDefault(r => r.Id == "atual");
-                var melhor = dns.FirstOrDefault(r => r.Id != "atual");
+                // Atual: a linha do DNS em uso (a do roteador/provedor ou a do provedor conhecido).
+                var atual = dns.FirstOrDefault(r => r.Atual);
+                var melhor = dns.FirstOrDefault(r => !r.Atual);
                 // Só troca quando o ganho é real (pelo menos 5 ms ou o atual não responde).
-                if (melhor != null && melhor.Primario != adp.Dns.FirstOrDefault() && (atual == null || atual.Media - melhor.Media >= 5))
+                if (melhor != null && (atual == null || atual.Media - melhor.Media >= 5))
                 {
                     var p = NovoPasso("dns", $"Trocar o DNS para {melhor.Nome} ({melhor.Media:0} ms)",
                         atual != null ? $"o atual responde em {atual.Media:0} ms; o original fica guardado" : "o original fica guardado", true, ativa);
                     p.DnsPrimario = melhor.Primario; p.DnsSecundario = melhor.Secundario; p.DnsNome = melhor.Nome;
                     passos.Add(p);
                 }
-                await AjustesAsync("Ajustes de rede do Windows", RedeOtimizacaoService.CatalogoRede());
+                Ajustes("Ajustes de rede do Windows", RedeOtimizacaoService.CatalogoRede());
                 break;
             default:
                 plano.Titulo = "PLANO";
