@@ -96,7 +96,7 @@ public static class ZService
         (Intencao.Desfazer, new[] { "desfazer", "desfaz", "desfaca", "reverter", "voltar ao original", "voltar como era" }),
         (Intencao.Restauracao, new[] { "ponto de restauracao", "restauracao", "restaurar o sistema" }),
         (Intencao.Inicializacao, new[] { "inicializacao", "abre com o windows", "abrem com o windows", "inicia com o windows", "iniciam com o windows", "startup" }),
-        // Só vale quando o pedido também nomeia uma tela (ver Entender).
+        // Vale quando o pedido também nomeia uma tela, ou quando nada mais casou (ver Entender).
         (Intencao.Abrir, new[] { "abrir", "abra", "abre", "abrindo", "ir para", "va para", "vai para", "mostrar a tela", "mostra a tela", "tela de", "tela da", "tela do" }),
         (Intencao.Processos, new[] { "consumindo", "pesando", "processos", "processo", "gastando", "travando o pc" }),
         (Intencao.Ping, new[] { "ping", "lag", "latencia", "internet lenta", "jogar online" }),
@@ -126,10 +126,16 @@ public static class ZService
     public static Intencao Entender(string texto)
     {
         var t = Normalizar(texto);
+        var abrir = false;
         foreach (var (intencao, frases) in Regras)
-            // "abrir a limpeza": o pedido de tela vence as palavras do assunto ("limpeza").
-            if (Tem(t, frases) && (intencao != Intencao.Abrir || EncontrarTela(texto) != null)) return intencao;
-        return Intencao.Desconhecida;
+            if (Tem(t, frases))
+            {
+                // "abrir a limpeza": o pedido de tela vence as palavras do assunto ("limpeza").
+                if (intencao != Intencao.Abrir || EncontrarTela(texto) != null) return intencao;
+                abrir = true;
+            }
+        // "abrir" sem tela: o ZBot pergunta qual.
+        return abrir ? Intencao.Abrir : Intencao.Desconhecida;
     }
 
     // Ids que MainWindow.Navegar aceita; os específicos antes dos gerais.
@@ -177,8 +183,8 @@ public static class ZService
             {
                 p.Notebook = true;
                 p.BateriaPct = (int)WmiUtil.Numero(bat[0], "EstimatedChargeRemaining");
-                // BatteryStatus 2 = ligado na tomada.
-                p.NaTomada = WmiUtil.Numero(bat[0], "BatteryStatus") == 2;
+                // BatteryStatus 2 = ligado na tomada, 3 = carregada, 6 a 9 = carregando.
+                p.NaTomada = WmiUtil.Numero(bat[0], "BatteryStatus") is 2 or 3 or (>= 6 and <= 9);
             }
             WmiUtil.Liberar(bat);
         }
@@ -201,22 +207,24 @@ public static class ZService
     public static Task<string> StatusAsync(Perfil p) => Task.Run(() =>
     {
         var r = TelemetriaService.LerRapido();
+        var cpu = TelemetriaService.CpuAgora(400);
         var sb = new StringBuilder("Agora no seu PC:\n");
-        sb.Append($"•  Processador: {r.Cpu}%{(r.CpuMHz > 0 ? $" a {r.CpuMHz / 1000.0:0.0} GHz" : "")}\n");
+        sb.Append($"•  Processador: {cpu}%{(r.CpuMHz > 0 ? $" a {r.CpuMHz / 1000.0:0.0} GHz" : "")}\n");
         sb.Append($"•  Memória: {r.RamPercent}% ({r.RamUsedGB:0.0} de {r.RamTotalGB:0.0} GB)\n");
         sb.Append($"•  Disco do sistema: {r.DiscoPercent}% usado ({r.DiscoLivreGB:0} GB livres)\n");
         sb.Append($"•  {r.Processos} processos · ligado há {r.Uptime}");
-        if (r.Cpu >= 85 || r.RamPercent >= 85) sb.Append("\n\nEstá bem carregado. Peça \"o que está pesando?\" que eu mostro o culpado.");
+        if (cpu >= 85 || r.RamPercent >= 85) sb.Append("\n\nEstá bem carregado. Peça \"o que está pesando?\" que eu mostro o culpado.");
         return sb.ToString();
     });
 
     public static Task<string> RelatorioAsync(Perfil p) => Task.Run(async () =>
     {
         var r = TelemetriaService.LerRapido();
+        var cpu = TelemetriaService.CpuAgora(400);
         var sb = new StringBuilder("RELATÓRIO DO SEU PC\n\n");
         sb.Append("Máquina: " + DescreverPerfil(p) + "\n");
         if (p.Hw.SoNome.Length > 0) sb.Append($"Sistema: {p.Hw.SoNome} {p.Hw.SoVersao}\n");
-        sb.Append($"Uso agora: CPU {r.Cpu}% · RAM {r.RamPercent}% · disco {r.DiscoPercent}% · ligado há {r.Uptime}\n");
+        sb.Append($"Uso agora: CPU {cpu}% · RAM {r.RamPercent}% · disco {r.DiscoPercent}% · ligado há {r.Uptime}\n");
         var temp = TelemetriaService.LerTemperatura();
         if (temp is double tc) sb.Append($"Temperatura do processador: {tc:0} °C\n");
 
@@ -300,10 +308,12 @@ public static class ZService
     public static Task<string> RedeInfoAsync() => Task.Run(async () =>
     {
         var sb = new StringBuilder("Sua conexão:\n");
-        var ativo = RedeService.Adaptadores().FirstOrDefault(a => a.Ativo);
+        // IP e tipo do mesmo adaptador do roteador/DNS abaixo (uma VPN pode vir antes na lista).
+        var adp = RedeOtimizacaoService.AdaptadorAtivo();
+        var adaptadores = RedeService.Adaptadores();
+        var ativo = adaptadores.FirstOrDefault(a => a.Ativo && a.Nome == adp?.Nome) ?? adaptadores.FirstOrDefault(a => a.Ativo);
         if (ativo == null) return "Nenhum adaptador de rede conectado agora.";
         sb.Append($"•  {ativo.Nome} ({ativo.Tipo}, {ativo.Velocidade})\n•  IP local: {ativo.IPv4}\n");
-        var adp = RedeOtimizacaoService.AdaptadorAtivo();
         if (adp != null && adp.Gateway.Length > 0) sb.Append($"•  Roteador: {adp.Gateway}\n");
         if (adp != null) sb.Append($"•  DNS: {(adp.DnsAutomatico ? "automático" : string.Join(" / ", adp.Dns))}\n");
         try { var snap = await TelemetriaService.LerSnapshotAsync(); if (!string.IsNullOrEmpty(snap.IpPublico)) sb.Append($"•  IP público: {snap.IpPublico}\n"); } catch { }
@@ -521,7 +531,8 @@ public static class ZService
                     case "programas":
                         var enc = await Task.Run(() => OtimizacaoService.Encerrar(p.Programas));
                         lock (_fechados) _fechados.AddRange(enc.Parou);
-                        r.Feitos.Add($"{enc.Encerrado} programa(s) fechado(s), ~{OtimizacaoService.FormatMemoria(enc.Liberado)} liberados");
+                        if (enc.Encerrado > 0) r.Feitos.Add($"{enc.Encerrado} programa(s) fechado(s), ~{OtimizacaoService.FormatMemoria(enc.Liberado)} liberados");
+                        else r.Falhas.Add(p.Titulo + ": nenhum programa fechado");
                         if (enc.Falharam.Count > 0) r.Falhas.Add("Não fechou: " + string.Join(", ", enc.Falharam));
                         break;
                     case "nvidia":
@@ -532,7 +543,7 @@ public static class ZService
                     case "dns":
                         var adp = RedeOtimizacaoService.AdaptadorAtivo() ?? throw new InvalidOperationException("Nenhum adaptador de rede conectado.");
                         var erroDns = await RedeOtimizacaoService.UsarDnsAsync(adp, p.DnsPrimario, p.DnsSecundario);
-                        if (erroDns == null) r.Feitos.Add("DNS trocado para " + p.DnsNome);
+                        if (erroDns == null) { r.Feitos.Add("DNS trocado para " + p.DnsNome); r.AlterouAjustes = true; }
                         else r.Falhas.Add("DNS: " + erroDns);
                         break;
                     case "limpeza":
@@ -544,7 +555,8 @@ public static class ZService
                             if (el.Ok) lr.AddRange(el.Dados?.ToObject<List<LimpezaService.LimpezaResultado>>() ?? new());
                             else r.Falhas.Add("Limpeza profunda: " + el.Erro);
                         }
-                        r.Feitos.Add($"{OtimizacaoService.FormatBytes(lr.Sum(x => x.Bytes))} liberados ({lr.Sum(x => x.Arquivos)} arquivo(s))");
+                        if (lr.Sum(x => x.Bytes) > 0) r.Feitos.Add($"{OtimizacaoService.FormatBytes(lr.Sum(x => x.Bytes))} liberados ({lr.Sum(x => x.Arquivos)} arquivo(s))");
+                        else r.Falhas.Add(p.Titulo + ": nada foi liberado");
                         r.Falhas.AddRange(lr.Where(x => !string.IsNullOrEmpty(x.Erro)).Select(x => $"{x.Id}: {x.Erro}"));
                         break;
                 }
@@ -607,7 +619,7 @@ public static class ZService
             try
             {
                 var e = await RedeOtimizacaoService.RestaurarDnsAsync(RedeOtimizacaoService.AdaptadorAtivo());
-                if (e == null) r.Feitos.Add("DNS original de volta");
+                if (e == null) { r.Feitos.Add("DNS original de volta"); r.AlterouAjustes = true; }
                 else r.Falhas.Add("DNS: " + e);
             }
             catch (Exception ex) { r.Falhas.Add("DNS: " + ex.Message); }

@@ -33,6 +33,9 @@ public class ZServiceTests
     [InlineData("sou PRO?", ZService.Intencao.Licenca)]
     [InlineData("bateria", ZService.Intencao.Bateria)]
     [InlineData("abrir a limpeza", ZService.Intencao.Abrir)]
+    // "abrir" sem tela: o ZBot pergunta "Qual tela?"
+    [InlineData("abrir", ZService.Intencao.Abrir)]
+    [InlineData("quero abrir uma tela", ZService.Intencao.Abrir)]
     [InlineData("uma dica", ZService.Intencao.Dica)]
     [InlineData("conta uma piada", ZService.Intencao.Piada)]
     [InlineData("Olá!", ZService.Intencao.Saudacao)]
@@ -110,6 +113,17 @@ public class ZServiceTests
             Assert.Single(linhas);
         }
         finally { try { p.Kill(); } catch { } }
+    }
+
+    [Fact]
+    public async Task ExecutarAsync_etapa_que_nao_mudou_nada_vai_para_as_falhas()
+    {
+        var plano = new ZService.Plano();
+        plano.Passos.Add(new() { Tipo = "programas", Titulo = "fechar", Programas = new() { new BpLinha { Nome = "x", Descricao = "x" } } });
+        plano.Passos.Add(new() { Tipo = "limpeza", Titulo = "limpar" });
+        var r = await ZService.ExecutarAsync(plano, new Progresso(new List<string>()));
+        Assert.Empty(r.Feitos);
+        Assert.Equal(2, r.Falhas.Count);
     }
 
     /// <summary>IProgress síncrono (Progress&lt;T&gt; entrega depois, em outra thread).</summary>
