@@ -54,7 +54,7 @@ public static class Cs2Service
                              && Ajustes.Count == 0 && !Nvidia;
     }
 
-    const string NomeCfg = "belvatia_cs2";
+    const string NomeCfg = "symebex_cs2";
     const string ExecCfg = "+exec " + NomeCfg;
 
     static readonly string ArqBackup = Path.Combine(
@@ -276,7 +276,7 @@ public static class Cs2Service
 
     /// <summary>
     /// A linha nova: tira os comandos que o plano remove, põe os marcados (trocando o valor de um
-    /// que já existia) e mantém o resto do usuário. "+exec belvatia_cs2" fica só com comCfg (ou
+    /// que já existia) e mantém o resto do usuário. "+exec symebex_cs2" fica só com comCfg (ou
     /// com o cfg já em dia).
     /// </summary>
     public static string TransformarLaunch(string atual, IEnumerable<Cs2ItemLinha> itens, bool comCfg)
@@ -368,11 +368,12 @@ public static class Cs2Service
         return gravados > 0 ? pares.Count : 0;
     }
 
-    /// <summary>Conteúdo do cfg (comandos dos itens "cfg" marcados ou já em dia); null sem nenhum.</summary>
+    /// <summary>Conteúdo do cfg (comandos dos itens "cfg" marcados ou já em dia); null quando nenhum
+    /// item marcado falta (o cfg já gravado fica como está e o desfazer ainda o remove).</summary>
     public static string? TextoCfg(IEnumerable<Cs2ItemLinha> itens)
     {
         var cmds = itens.Where(i => i.Tipo == "cfg" && (i.Selecionado || i.JaOk)).Select(i => i.Comando).ToList();
-        return cmds.Count == 0 ? null : "// " + NomeCfg + ".cfg: gravado pelo otimizador do CS2\r\n" + string.Join("\r\n", cmds) + "\r\n";
+        return !itens.Any(i => i.Tipo == "cfg" && i.Selecionado && !i.JaOk) ? null : "// " + NomeCfg + ".cfg: gravado pelo otimizador do CS2\r\n" + string.Join("\r\n", cmds) + "\r\n";
     }
 
     public static string? CaminhoCfg(Diag d) => d.PastaCfg == null ? null : Path.Combine(d.PastaCfg, NomeCfg + ".cfg");

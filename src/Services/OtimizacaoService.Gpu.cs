@@ -199,7 +199,7 @@ public static partial class OtimizacaoService
         var chave = ChaveNv(alvo, exe);
         Dictionary<uint, NvOriginal>? orig;
         lock (_travaNv) LerNvOriginais().TryGetValue(chave, out orig);
-        if (orig == null || orig.Count == 0) return "Nada para restaurar: o BelvaTia não alterou este perfil.";
+        if (orig == null || orig.Count == 0) return "Nada para restaurar: o SymeBex não alterou este perfil.";
         var r = await ElevacaoService.ExecutarAsync("nvidia-restaurar", new
         {
             Alvo = alvo, Exe = exe,

@@ -157,6 +157,9 @@ public static partial class OtimizacaoService
         catch { return false; }
     }
 
+    /// <summary>O valor lido já está no alvo? Um valor ausente conta como o seu Padrao.</summary>
+    internal static bool NoAlvo(AjusteValor v, bool existe, object? valor) => Igual(existe ? valor : v.Padrao, v.Tipo, v.Alvo);
+
     private static DateTime UltimoBoot => DateTime.UtcNow - TimeSpan.FromMilliseconds(Environment.TickCount64);
 
     /// <summary>
@@ -171,7 +174,7 @@ public static partial class OtimizacaoService
             foreach (var v in def.Valores)
             {
                 var (existe, valor, _) = Ler(v.Chave, v.Nome);
-                if (!Igual(existe ? valor : v.Padrao, v.Tipo, v.Alvo)) return ("NaoAplicado", "");
+                if (!NoAlvo(v, existe, valor)) return ("NaoAplicado", "");
             }
             if (def.Reinicio && LerBackup().TryGetValue(def.Id, out var b) && b.Quando > UltimoBoot)
                 return ("Pendente", "Reinicie o PC para valer.");
@@ -226,7 +229,7 @@ public static partial class OtimizacaoService
         catch { return false; }
     }
 
-    private static object Converter(RegOp op, RegistryValueKind tipo) => tipo switch
+    internal static object Converter(RegOp op, RegistryValueKind tipo) => tipo switch
     {
         // Um DWord acima de int.MaxValue (0xFFFFFFFF) vai como os mesmos 32 bits.
         RegistryValueKind.DWord => unchecked((int)Convert.ToInt64(op.Valor)),
@@ -259,7 +262,8 @@ public static partial class OtimizacaoService
 
     /// <summary>
     /// Aplica os ajustes. Os originais vão para o backup antes de qualquer gravação; os de
-    /// usuário são gravados aqui e os de administrador num único pedido elevado (um UAC só).
+    /// administrador vão primeiro, num único pedido elevado (um UAC só, com o ponto de
+    /// restauração antes de tudo), e depois os de usuário são gravados aqui.
     /// </summary>
     public static async Task<List<ResultadoAjuste>> AplicarAsync(List<AjusteDef> defs)
     {
@@ -286,11 +290,6 @@ public static partial class OtimizacaoService
             static List<RegOp> Ops(AjusteDef d) => d.Valores
                 .Select(v => new RegOp { Chave = v.Chave, Nome = v.Nome, Tipo = v.Tipo, Valor = v.Alvo }).ToList();
 
-            foreach (var f in fila.Where(f => f.Def.Escopo != "Admin"))
-            {
-                try { AplicarRegOps(Ops(f.Def)); f.R.Ok = true; }
-                catch (Exception ex) { f.R.Erro = ex.Message; }
-            }
             var admin = fila.Where(f => f.Def.Escopo == "Admin").ToList();
             if (admin.Count > 0)
             {
@@ -304,6 +303,11 @@ public static partial class OtimizacaoService
                     f.R.Ok = resp.Ok;
                     f.R.Erro = resp.Ok ? "" : resp.Erro ?? "Falha ao gravar como administrador.";
                 }
+            }
+            foreach (var f in fila.Where(f => f.Def.Escopo != "Admin"))
+            {
+                try { AplicarRegOps(Ops(f.Def)); f.R.Ok = true; }
+                catch (Exception ex) { f.R.Erro = ex.Message; }
             }
 
             foreach (var f in fila)
@@ -501,10 +505,25 @@ public static partial class OtimizacaoService
             Titulo = "Otimizações para jogos em janela",
             Descricao = "No Windows 11, jogos DirectX 10/11 em janela ou sem borda passam a usar o modo de " +
                         "apresentação moderno (flip), com menos latência. Vale na próxima vez que o jogo abrir.",
-            Valores = { V(@"HKCU:\Software\Microsoft\DirectX\UserGpuPreferences", "DirectXUserGlobalSettings",
-                          "SwapEffectUpgradeEnable=1;", null, "String") },
+            Valores = { V(ChaveDirectX, "DirectXUserGlobalSettings",
+                          ComSwapEffectUpgrade(Convert.ToString(LerValor(ChaveDirectX, "DirectXUserGlobalSettings").Valor)), null, "String") },
         },
     };
+
+    private const string ChaveDirectX = @"HKCU:\Software\Microsoft\DirectX\UserGpuPreferences";
+
+    /// <summary>
+    /// DirectXUserGlobalSettings guarda várias opções "nome=valor;". Liga SwapEffectUpgradeEnable
+    /// (no lugar, se já existe) sem perder as outras: "VRROptimizeEnable=0;" vira
+    /// "VRROptimizeEnable=0;SwapEffectUpgradeEnable=1;".
+    /// </summary>
+    internal static string ComSwapEffectUpgrade(string? atual)
+    {
+        var partes = (atual ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries).ToList();
+        var i = partes.FindIndex(p => p.Trim().StartsWith("SwapEffectUpgradeEnable=", StringComparison.OrdinalIgnoreCase));
+        if (i >= 0) partes[i] = "SwapEffectUpgradeEnable=1"; else partes.Add("SwapEffectUpgradeEnable=1");
+        return string.Join(";", partes) + ";";
+    }
 
     // ===================== programas em segundo plano =====================
 

@@ -39,17 +39,29 @@ public class Cs2ServiceTests
     [Fact]
     public void TransformarLaunch_poe_e_tira_flags_do_plano_e_mantem_as_do_usuario()
     {
-        var d = new Cs2Service.Diag { LaunchAtual = "-novid -threads 4 -w 1280 -h 960 +exec autoexec +exec belvatia_cs2" };
+        var d = new Cs2Service.Diag { LaunchAtual = "-novid -threads 4 -w 1280 -h 960 +exec autoexec +exec symebex_cs2" };
         var plano = Cs2Service.Plano(d, true);
 
-        Assert.Equal("-novid -w 1280 -h 960 +exec autoexec +exec belvatia_cs2 -nojoy",
+        Assert.Equal("-novid -w 1280 -h 960 +exec autoexec +exec symebex_cs2 -nojoy",
             Cs2Service.TransformarLaunch(d.LaunchAtual, plano, true));
         Assert.Equal("-novid -w 1280 -h 960 +exec autoexec -nojoy",
             Cs2Service.TransformarLaunch(d.LaunchAtual, plano, false));
         // Itens desmarcados não mudam nada.
         foreach (var i in plano) i.Selecionado = false;
-        Assert.Equal("-novid -threads 4 -w 1280 -h 960 +exec autoexec +exec belvatia_cs2",
+        Assert.Equal("-novid -threads 4 -w 1280 -h 960 +exec autoexec +exec symebex_cs2",
             Cs2Service.TransformarLaunch(" " + d.LaunchAtual + " ", plano, true));
+    }
+
+    [Fact]
+    public void TextoCfg_so_quando_um_item_marcado_ainda_falta()
+    {
+        var d = new Cs2Service.Diag { LaunchAtual = "-novid", PastaCfg = PastaTemp() };
+        var texto = Cs2Service.TextoCfg(Cs2Service.Plano(d, true));
+        Assert.Contains("fps_max 0\r\n", texto);
+        File.WriteAllText(Path.Combine(d.PastaCfg, "symebex_cs2.cfg"), texto);
+        // Com o cfg já em dia, aplicar de novo não o regrava (o backup seria do próprio cfg).
+        d.LaunchAtual = "-novid +exec symebex_cs2";
+        Assert.Null(Cs2Service.TextoCfg(Cs2Service.Plano(d, true)));
     }
 
     [Fact]
@@ -119,8 +131,8 @@ public class Cs2ServiceTests
         // A segunda aplicação (agora com o cfg) não troca a linha original guardada.
         Assert.Equal(2, Cs2Service.AplicarLaunch(d, plano, true, bk));
 
-        Assert.Contains("\t\t\t\t\t\t\"LaunchOptions\"\t\t\"+connect \\\"x\\\" -novid -nojoy +exec belvatia_cs2\"\n", File.ReadAllText(comLinha));
-        Assert.Contains("\t\t\t\t\t\t\"LastPlayed\"\t\t\"1700000000\"\n\t\t\t\t\t\t\"LaunchOptions\"\t\t\"-novid -nojoy +exec belvatia_cs2\"\n\t\t\t\t\t}",
+        Assert.Contains("\t\t\t\t\t\t\"LaunchOptions\"\t\t\"+connect \\\"x\\\" -novid -nojoy +exec symebex_cs2\"\n", File.ReadAllText(comLinha));
+        Assert.Contains("\t\t\t\t\t\t\"LastPlayed\"\t\t\"1700000000\"\n\t\t\t\t\t\t\"LaunchOptions\"\t\t\"-novid -nojoy +exec symebex_cs2\"\n\t\t\t\t\t}",
             File.ReadAllText(semLinha));
         Assert.Contains("\"LaunchOptions\"\t\t\"-outro\"", File.ReadAllText(semLinha));
         Assert.Equal("-threads 4 +connect \"x\"", bk.Launch[comLinha]);

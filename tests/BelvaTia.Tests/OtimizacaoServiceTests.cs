@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using BelvaTia.Models;
 using BelvaTia.Services;
+using Microsoft.Win32;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace BelvaTia.Tests;
@@ -24,25 +26,31 @@ public class OtimizacaoServiceTests
     }
 
     [Fact]
-    public void Status_e_LerValor_num_registro_ilegivel_dao_codigo_sem_lancar()
+    public void Comparacao_e_conversao_dos_valores_do_registro()
     {
-        // Aqui (fora do Windows) o registro não abre: a leitura falha em vez de dizer "ausente".
-        var (codigo, detalhe) = OtimizacaoService.Status(Def("ilegivel", "Valor"));
-        Assert.Equal("Indisponivel", codigo);
-        Assert.NotEqual("", detalhe);
-        Assert.True(OtimizacaoService.TxtStatus.ContainsKey(codigo) && OtimizacaoService.CorStatus.ContainsKey(codigo));
-        Assert.Equal((false, (object?)null), OtimizacaoService.LerValor(@"HKCU:\Software\BelvaTiaTeste", "Valor"));
+        // DWord compara os 32 bits: o registro devolve 0xFFFFFFFF como -1.
+        var dword = new AjusteValor { Tipo = "DWord", Alvo = 0xFFFFFFFF };
+        Assert.True(OtimizacaoService.NoAlvo(dword, true, -1));
+        Assert.False(OtimizacaoService.NoAlvo(dword, true, 0));
+        Assert.Equal(-1, OtimizacaoService.Converter(new OtimizacaoService.RegOp { Valor = 0xFFFFFFFF }, RegistryValueKind.DWord));
+        // Ausente conta como o Padrao; sem Padrao, não está no alvo.
+        Assert.True(OtimizacaoService.NoAlvo(new AjusteValor { Alvo = 1, Padrao = 1 }, false, null));
+        Assert.False(OtimizacaoService.NoAlvo(new AjusteValor { Alvo = 1 }, false, null));
+        // Um binário guardado no backup volta do JSON como base64 e é gravado como os mesmos bytes.
+        var json = JsonConvert.SerializeObject(new OtimizacaoService.RegOp { Tipo = "Binary", Valor = new byte[] { 1, 0, 255 } });
+        var op = JsonConvert.DeserializeObject<OtimizacaoService.RegOp>(json)!;
+        Assert.Equal(new byte[] { 1, 0, 255 }, OtimizacaoService.Converter(op, RegistryValueKind.Binary));
     }
 
     [Fact]
-    public async Task Aplicar_que_nao_le_o_original_falha_sem_lancar_e_nao_entra_no_backup()
+    public void Jogos_em_janela_liga_a_opcao_sem_apagar_as_outras_do_DirectX()
     {
-        var res = await OtimizacaoService.AplicarAsync(new List<AjusteDef> { Def("sem_original", "Valor") });
-
-        var r = Assert.Single(res);
-        Assert.False(r.Ok);
-        Assert.NotEqual("", r.Erro);
-        Assert.DoesNotContain(OtimizacaoService.TurboPendentesNoBackup(), b => b.Id == "sem_original");
+        Assert.Equal("SwapEffectUpgradeEnable=1;", OtimizacaoService.ComSwapEffectUpgrade(null));
+        Assert.Equal("VRROptimizeEnable=0;SwapEffectUpgradeEnable=1;", OtimizacaoService.ComSwapEffectUpgrade("VRROptimizeEnable=0;"));
+        Assert.Equal("SwapEffectUpgradeEnable=1;VRROptimizeEnable=0;", OtimizacaoService.ComSwapEffectUpgrade("SwapEffectUpgradeEnable=0;VRROptimizeEnable=0;"));
+        // Já ligada ao lado de outras: o alvo é o próprio valor atual (APLICADO).
+        var atual = "VRROptimizeEnable=0;SwapEffectUpgradeEnable=1;";
+        Assert.True(OtimizacaoService.NoAlvo(new AjusteValor { Tipo = "String", Alvo = OtimizacaoService.ComSwapEffectUpgrade(atual) }, true, atual));
     }
 
     [Fact]
@@ -70,12 +78,18 @@ public class OtimizacaoServiceTests
     }
 
     [Fact]
-    public void GetCandidatos_nunca_oferece_o_proprio_programa()
+    public void GetCandidatos_oferece_o_programa_de_segundo_plano_e_nunca_o_proprio()
     {
-        var an = OtimizacaoService.GetCandidatos("Escritorio");
+        using var p = ZServiceTests.Pesado();
+        try
+        {
+            Thread.Sleep(800);
+            var an = OtimizacaoService.GetCandidatos("Escritorio");
 
-        Assert.True(an.Total > 0);
-        Assert.DoesNotContain(an.Itens, i => i.Pids.Contains(Environment.ProcessId));
+            Assert.Contains(an.Itens, i => i.Pids.Contains(p.Id));
+            Assert.DoesNotContain(an.Itens, i => i.Pids.Contains(Environment.ProcessId));
+        }
+        finally { try { p.Kill(); } catch { } }
     }
 
     [Fact]

@@ -63,7 +63,7 @@ public class ZServiceTests
     }
 
     /// <summary>Processo de segundo plano com memória (entra nos candidatos a fechar).</summary>
-    private static Process Pesado() => Process.Start(new ProcessStartInfo("python3",
+    internal static Process Pesado() => Process.Start(new ProcessStartInfo("python3",
         "-c \"import time; x = b'1' * 80_000_000; time.sleep(60)\"") { UseShellExecute = false })!;
 
     [Fact]
