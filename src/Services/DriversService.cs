@@ -337,10 +337,23 @@ public static class DriversService
     }
 
     /// <summary>Cria um ponto de restauração do sistema antes de instalar drivers.</summary>
-    public static bool CriarPontoRestauracao(string descricao) =>
-        // 10 = DEVICE_DRIVER_INSTALL. Any failure returns false, and installation goes on either
-        // way; PontoCriado tells the caller.
-        RestauracaoService.Criar(descricao, 10).Length == 0;
+    public static bool CriarPontoRestauracao(string descricao)
+    {
+        try
+        {
+            using var cls = new ManagementClass(@"\\.\root\default", "SystemRestore", null);
+            using var @params = cls.GetMethodParameters("CreateRestorePoint");
+            @params["Description"] = descricao;
+            @params["RestorePointType"] = 10;   // DEVICE_DRIVER_INSTALL
+            @params["EventType"] = 100;         // BEGIN_SYSTEM_CHANGE
+            using var r = cls.InvokeMethod("CreateRestorePoint", @params, null);
+            // A missing result is read as 1, so only an explicit 0 counts as created. Any
+            // exception also returns false, and installation goes on either way; PontoCriado tells
+            // the caller.
+            return Convert.ToUInt32(r?["ReturnValue"] ?? 1u) == 0;   // 0 = criado
+        }
+        catch { return false; }
+    }
 
     public class ResultadoInstalacao
     {

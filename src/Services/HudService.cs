@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
@@ -96,8 +97,20 @@ public static class HudService
         string nome = $"BelvaTia_hud_{Environment.ProcessId}_{Environment.TickCount64}";
         var pipe = new NamedPipeServerStream(nome, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         _pipe = pipe;
-        Process.Start(new ProcessStartInfo(Environment.ProcessPath!, $"--zt-hud-fps {nome}") { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
+        // A sessão ETW pede administrador: sem ele, a cópia auxiliar é pedida pelo UAC, como no ElevacaoService.
+        bool admin = ElevacaoService.EhAdmin();
         var texto = _texto!;
+        try
+        {
+            Process.Start(new ProcessStartInfo(Environment.ProcessPath!, $"--zt-hud-fps {nome}")
+                { UseShellExecute = !admin, Verb = admin ? "" : "runas", CreateNoWindow = true })?.Dispose();
+        }
+        catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
+        {
+            // 1223 = o usuário recusou o UAC: o HUD fica aberto dizendo por que não mede.
+            texto.Text = "FPS -- (admin negado)";
+            return;
+        }
         _ = Task.Run(async () =>
         {
             try
@@ -132,7 +145,8 @@ public static class HudService
             TraceEventSession sessao;
             try
             {
-                // Nome fixo: uma sessão que sobrou de um ajudante anterior é reaproveitada.
+                // Nome fixo: uma sessão que sobrou de um ajudante anterior é parada e recriada pelo
+                // TraceEvent (não é reaproveitada), então nunca ficam duas.
                 sessao = new TraceEventSession("BelvaTia_HudFps") { StopOnDispose = true };
                 sessao.EnableProvider(Dxgi);
                 sessao.EnableProvider(D3d9);

@@ -239,14 +239,17 @@ public static class LimpezaService
     }
 
     /// <summary>Arquivos de uma raiz. Uma raiz que existe mas não abre lança
-    /// UnauthorizedAccessException aqui; subpastas negadas são puladas.</summary>
+    /// UnauthorizedAccessException aqui; subpastas negadas são puladas. Os arquivos de trabalho
+    /// do próprio programa na pasta temporária (zt_*: pedidos ao processo elevado, progresso do
+    /// disco e dos drivers) ficam fora da medição e da limpeza.</summary>
     private static IEnumerable<FileInfo> ArquivosDe(Alvo a, string raiz)
     {
         if (File.Exists(raiz)) return new[] { new FileInfo(raiz) };
         if (!Directory.Exists(raiz)) return Array.Empty<FileInfo>();
         var pasta = new DirectoryInfo(raiz);
         using (var e = pasta.EnumerateFileSystemInfos().GetEnumerator()) e.MoveNext();
-        return pasta.EnumerateFiles(a.Padrao, a.SubPastas ? Recursivo : Raso);
+        return pasta.EnumerateFiles(a.Padrao, a.SubPastas ? Recursivo : Raso)
+            .Where(f => a.Var != "TEMP" || !f.Name.StartsWith("zt_", StringComparison.OrdinalIgnoreCase));
     }
 
     // ------------------------------------------------------------------ lixeira

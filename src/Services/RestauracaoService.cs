@@ -37,16 +37,15 @@ public static class RestauracaoService
 
     /// <summary>
     /// Lado elevado: cria um ponto de restauração pelo WMI (root\default SystemRestore). "" = criado; senão o erro.
-    /// Tipo 12 = MODIFY_SETTINGS; os drivers usam 10 = DEVICE_DRIVER_INSTALL.
     /// </summary>
-    public static string Criar(string descricao, int tipo = 12)
+    public static string Criar(string descricao)
     {
         try
         {
             using var cls = new ManagementClass(@"\\.\root\default", "SystemRestore", null);
             using var @params = cls.GetMethodParameters("CreateRestorePoint");
             @params["Description"] = descricao;
-            @params["RestorePointType"] = tipo;
+            @params["RestorePointType"] = 12;   // MODIFY_SETTINGS
             @params["EventType"] = 100;         // BEGIN_SYSTEM_CHANGE
             using var r = cls.InvokeMethod("CreateRestorePoint", @params, null);
             // A missing result is read as 1, so only an explicit 0 counts as created.

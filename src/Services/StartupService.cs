@@ -32,61 +32,54 @@ public static class StartupService
 
     public static void SetStartupEnabled(StartupItem item, bool enabled)
     {
-        try
+        string? approvedPath = null;
+        RegistryKey? hive = null;
+
+        // Local must be one of the labels the readers assign. Any other label returns without
+        // writing.
+        if (item.Local == "HKCU\\Run")
         {
-            string? approvedPath = null;
-            RegistryKey? hive = null;
-
-            // Local must be one of the labels the readers assign. Any other label returns without
-            // writing.
-            if (item.Local == "HKCU\\Run")
-            {
-                hive = Registry.CurrentUser;
-                approvedPath = ApprovedKeyHKCU;
-            }
-            else if (item.Local == "HKLM\\Run")
-            {
-                hive = Registry.LocalMachine;
-                approvedPath = ApprovedKeyHKLM;
-            }
-            else if (item.Local == "StartupFolder")
-            {
-                hive = Registry.CurrentUser;
-                approvedPath = ApprovedStartupFolder;
-            }
-
-            if (hive == null || approvedPath == null) return;
-
-            // Opened writable. If the approved key is missing it is not created, so the item stays
-            // unchanged.
-            using var approvedKey = hive.OpenSubKey(approvedPath, true);
-            if (approvedKey == null) return;
-
-            // Folder items are keyed by file name with extension, as ReadStartupFolder looks them up.
-            var nomeValor = item.Local == "StartupFolder" ? Path.GetFileName(item.Caminho) : item.Nome;
-            if (enabled)
-            {
-                // The readers take only a first byte of 0x02 as enabled and any other first byte
-                // as disabled. The remaining 11 bytes are left zero.
-                var binary = new byte[12];
-                binary[0] = 0x02;
-                approvedKey.SetValue(nomeValor, binary, RegistryValueKind.Binary);
-            }
-            else
-            {
-                var binary = new byte[12];
-                binary[0] = 0x03;
-                approvedKey.SetValue(nomeValor, binary, RegistryValueKind.Binary);
-            }
-
-            // This is reached only after the write succeeds, so an exception leaves Habilitado as
-            // it was.
-            item.Habilitado = enabled;
+            hive = Registry.CurrentUser;
+            approvedPath = ApprovedKeyHKCU;
         }
-        catch
+        else if (item.Local == "HKLM\\Run")
         {
-            // Ignora erros de permissao
+            hive = Registry.LocalMachine;
+            approvedPath = ApprovedKeyHKLM;
         }
+        else if (item.Local == "StartupFolder")
+        {
+            hive = Registry.CurrentUser;
+            approvedPath = ApprovedStartupFolder;
+        }
+
+        if (hive == null || approvedPath == null) return;
+
+        // Opened writable. If the approved key is missing it is not created, so the item stays
+        // unchanged.
+        using var approvedKey = hive.OpenSubKey(approvedPath, true);
+        if (approvedKey == null) return;
+
+        // Folder items are keyed by file name with extension, as ReadStartupFolder looks them up.
+        var nomeValor = item.Local == "StartupFolder" ? Path.GetFileName(item.Caminho) : item.Nome;
+        if (enabled)
+        {
+            // The readers take only a first byte of 0x02 as enabled and any other first byte
+            // as disabled. The remaining 11 bytes are left zero.
+            var binary = new byte[12];
+            binary[0] = 0x02;
+            approvedKey.SetValue(nomeValor, binary, RegistryValueKind.Binary);
+        }
+        else
+        {
+            var binary = new byte[12];
+            binary[0] = 0x03;
+            approvedKey.SetValue(nomeValor, binary, RegistryValueKind.Binary);
+        }
+
+        // This is reached only after the write succeeds, so an exception leaves Habilitado as
+        // it was.
+        item.Habilitado = enabled;
     }
 
     private static void ReadRegistryRunKey(RegistryKey hive, string runPath, string approvedPath, string localLabel, List<StartupItem> items)

@@ -51,6 +51,8 @@ public sealed class LimpezaServiceTests : IDisposable
         Arquivo(_temp, "a.tmp", 100);
         Arquivo(Path.Combine(_temp, "sub"), ".oculto", 50);
         Arquivo(Path.Combine(_local, "D3DSCache"), "x.bin", 30);
+        // O pedido ao processo elevado espera na mesma pasta enquanto o UAC está aberto.
+        var pedido = Arquivo(_temp, "zt_elev_1.json", 40);
         var fora = Arquivo(Path.Combine(_raiz, "fora"), "fica.txt", 7);
         Directory.CreateSymbolicLink(Path.Combine(_temp, "atalho"), Path.GetDirectoryName(fora)!);
 
@@ -68,6 +70,7 @@ public sealed class LimpezaServiceTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(_temp, "sub")));
         Assert.True(Directory.Exists(_temp));
         Assert.True(File.Exists(fora));
+        Assert.True(File.Exists(pedido));
     }
 
     [Fact]
