@@ -274,8 +274,11 @@ namespace BelvaTia
             // Only the top of the history is compared. An older match returns false.
             if (_historico.Count > 0 && _historico[^1] == chave)
             {
+                // VoltarAsync pops the entry only when it really goes back (not inside the 300 ms
+                // window, nor during another back navigation).
+                int antes = _historico.Count;
                 await VoltarAsync();
-                return true;
+                return _historico.Count < antes;
             }
             return false;
         }
@@ -658,11 +661,12 @@ namespace BelvaTia
         /// mais ar nas laterais (margem escala com a largura, limitada).</summary>
         private void ContentMain_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            double w = e.NewSize.Width + 56;
-            // Worked numbers: content 1000 gives w = 1056 and m = 12. Content 1300 gives w = 1356
-            // and m = 20. Content 1944 gives w = 2000 and m = 28 + 200 × 0.02 = 32. From w = 3400
-            // on, m stays at 60. At w = 1800 both branches give 28, so the margin doesn't jump
-            // there.
+            // w is the content's slot: the content plus its current side margins. A new margin
+            // doesn't change it, so the margin can't push w back across a threshold.
+            double w = e.NewSize.Width + contentMain.Margin.Left + contentMain.Margin.Right;
+            // Worked numbers: content 1076 with margins 12 gives w = 1100 and m = 20. Content 1944
+            // with margins 28 gives w = 2000 and m = 28 + 200 × 0.02 = 32. From w = 3400 on, m
+            // stays at 60. At w = 1800 both branches give 28, so the margin doesn't jump there.
             double m = w < 1100 ? 12 : w < 1400 ? 20 : w < 1800 ? 28 : Math.Min(60, 28 + (w - 1800) * 0.02);
             contentMain.Margin = new Thickness(m, 14, m, 14);
         }

@@ -361,6 +361,10 @@ public partial class ArmazenamentoView : UserControl
         pnlDiscoProgresso.Visibility = Visibility.Collapsed;
         pnlDiscoBotoes.Visibility = Visibility.Visible;
 
+        // Another disk was selected during the analysis: its result would land in that disk's
+        // detail pane, so it is dropped.
+        if (!otimizar && Selecionado?.Letra != l.Letra) return;
+
         if (!r.Ok)
         {
             Resultado("Não foi possível: " + r.Erro, "DangerBrush");
@@ -459,6 +463,8 @@ public partial class ArmazenamentoView : UserControl
             runProgDiscoTit.Text = " PROGRAMAS EM " + letra;
             txtProgDiscoInfo.Text = "Lendo os programas instalados...";
             _progDisco.Clear();
+            // The panel no longer lists the previous disk, so going back to it reads it again.
+            _progLetra = "";
             txtProgDiscoVazio.Text = "Lendo os programas instalados...";
             pnlProgDiscoVazio.Visibility = Visibility.Visible;
 

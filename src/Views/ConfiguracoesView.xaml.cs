@@ -118,7 +118,10 @@ public partial class ConfiguracoesView : UserControl
         if (_carregando) return;
         var p = PreferenciasService.Atual();
         p.SegundoPlano = chkSegundoPlano.IsChecked == true;
-        PreferenciasService.Salvar(p);
+        var falha = PreferenciasService.Salvar(p);
+        if (falha.Length > 0)
+            System.Windows.MessageBox.Show("Não consegui guardar essa preferência neste PC: " + falha,
+                "BelvaTia", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
     }
 
     void ChkHud_Click(object sender, RoutedEventArgs e)
@@ -158,7 +161,14 @@ public partial class ConfiguracoesView : UserControl
                  : "Inicio";
         var p = PreferenciasService.Atual();
         p.TelaInicial = tela;
-        PreferenciasService.Salvar(p);
+        var falha = PreferenciasService.Salvar(p);
+        if (falha.Length > 0)
+        {
+            // Not saved: the highlight stays on the screen that the next start still opens.
+            System.Windows.MessageBox.Show("Não consegui guardar essa preferência neste PC: " + falha,
+                "BelvaTia", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            return;
+        }
         MarcarTela(tela);
     }
 

@@ -343,6 +343,7 @@ namespace BelvaTia.Views
         {
             if (_verificando || _ocupado) return;
             _verificando = true;
+            var inicio = DateTime.Now;
             btnDrvVerificar.IsEnabled = false;
             btnDrvVerificar.Content = "VERIFICANDO...";
             btnDrvBackup.IsEnabled = false;
@@ -433,7 +434,8 @@ namespace BelvaTia.Views
                 btnDrvVerificar.Content = "VERIFICAR AGORA";
                 btnDrvBackup.IsEnabled = !_ocupado;
                 AtualizarBotaoAuto();
-                if (_verificadoEm != DateTime.MinValue && _disps.Count > 0)
+                // Only a check that finished in this run gets the summary; a failure keeps its message.
+                if (_verificadoEm >= inicio && _disps.Count > 0)
                     txtDrvFase.Text = Resumo();
                 // Rebuilt with _verificando false so the final state reaches the rows and the hub.
                 Montar();

@@ -530,6 +530,10 @@ public partial class LimpezaView : UserControl
         }
 
         // Substitui qualquer linha antiga pelo resultado final (ordem da lista, não da medição).
+        // The user's ticks are carried over to the new rows; AtualizarProEstado below still
+        // unticks deep rows without PRO.
+        var marcadas = new Dictionary<string, bool>();
+        foreach (var l in TodasLinhas) marcadas[l.Id] = l.Selecionado;
         _basicas.Clear();
         _profundas.Clear();
         foreach (var c in cats)
@@ -537,6 +541,7 @@ public partial class LimpezaView : UserControl
             bool profunda = CategoriaProfunda(c);
             AdicionarLinha(c, profunda);
         }
+        foreach (var l in TodasLinhas) if (marcadas.TryGetValue(l.Id, out var m)) l.Selecionado = m;
         // AdicionarLinha scales each bar only against the rows already present, so earlier rows
         // need rescaling once all are in. Example: a 100 MB row added first gets 136, then a 400
         // MB row gets 136; after this pass the 100 MB row gets 34.

@@ -43,6 +43,7 @@ public partial class OtimizacaoView
         if (j == null)
         {
             txtJogoDetStatus.Text = "Procurando o jogo neste PC...";
+            txtJogoDetStatus.ToolTip = null;
             bdJogoNaoInstalado.Visibility = Visibility.Collapsed;
             bdJogoDetRodando.Visibility = Visibility.Collapsed;
             icTweaksJogo.ItemsSource = null;

@@ -229,12 +229,13 @@ public partial class OtimizacaoView
         // divisor at least 1.
         var maxMs = Math.Max(1, saltos.Where(s => s.Media >= 0).Select(s => s.Media).DefaultIfEmpty(1).Max());
         // Último nome de roteador do nosso lado (provedor) — referência para detectar a saída para a internet.
-        var destIdx = saltos.FindIndex(s => s.Destino);
-        // This stays "" when no hop is flagged as the destination, or when no named public
-        // non-CGNAT hop follows it.
+        // The provider starts right after the last hop of our side (private or CGNAT address).
+        var localIdx = saltos.FindLastIndex(s => RedeOtimizacaoService.IpPrivado(s.Ip) || RedeOtimizacaoService.IpCgnat(s.Ip));
+        // This stays "" when no hop is on our side, or when no named public non-CGNAT hop
+        // follows it.
         var dominioProv = "";
-        if (destIdx >= 0)
-            dominioProv = saltos.Skip(destIdx)
+        if (localIdx >= 0)
+            dominioProv = saltos.Skip(localIdx)
                 .Where(s => s.Nome != "" && s.Ip != "" && !RedeOtimizacaoService.IpPrivado(s.Ip) && !RedeOtimizacaoService.IpCgnat(s.Ip))
                 .Select(s => Dominio(s.Nome)).FirstOrDefault() ?? "";
 
@@ -283,10 +284,10 @@ public partial class OtimizacaoView
             else if (RedeOtimizacaoService.IpCgnat(s.Ip)) { papel = "PROVEDOR (CGNAT)"; }
             else
             {
-                // If no provider domain was found, public hops up to destIdx + 1 count as the
+                // If no provider domain was found, public hops up to localIdx + 1 count as the
                 // provider. Otherwise a hop counts as the provider if it has no name or its name
                 // matches the provider domain.
-                var doProvedor = !cruzouParaInternet && (dominioProv == "" ? i <= destIdx + 1
+                var doProvedor = !cruzouParaInternet && (dominioProv == "" ? i <= localIdx + 1
                     : s.Nome == "" || Dominio(s.Nome) == dominioProv);
                 // The flag latches. After the first INTERNET hop, every later public hop is
                 // INTERNET, even if its name matches the provider again.

@@ -521,6 +521,8 @@ namespace BelvaTia.Views
             bool comp = _cs2Competitivo;
 
             var novo = await Task.Run(() => Cs2Service.Plano(d, comp));
+            // The profile changed while this plan was being built: the newer plan replaces it.
+            if (comp != _cs2Competitivo) return;
 
             // desliga os antigos para nao acumular handlers
             foreach (var it in _cs2Itens) it.PropertyChanged -= Cs2Item_Mudou;

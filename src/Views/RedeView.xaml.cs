@@ -611,8 +611,9 @@ public partial class RedeView : UserControl
             linha.AtualizarVisual();
 
             // A new mark can change NaoIdentificado, so the unidentified count is recomputed over
-            // all rows. The online count does not depend on marks.
+            // all rows and the filter is applied again. The online count does not depend on marks.
             AtualizarContadores();
+            AplicarFiltroMantendoSelecao();
             AtualizarDetalhe();
             return true;
         }
@@ -671,8 +672,12 @@ public partial class RedeView : UserControl
 
         try { Clipboard.SetText(linha.MAC); } catch { /* área de transferência ocupada: ignora */ }
         if (url.Length > 0) Abrir(url);
-        SalvarAtual(marca: "desconhecido");
-        Texto("MAC copiado. A página do roteador (" + url + ") foi aberta: cole o MAC no filtro/bloqueio de dispositivos.", "SuccessBrush");
+        // A failed save keeps its own warning on screen.
+        if (!SalvarAtual(marca: "desconhecido")) return;
+        if (url.Length > 0)
+            Texto("MAC copiado. A página do roteador (" + url + ") foi aberta: cole o MAC no filtro/bloqueio de dispositivos.", "SuccessBrush");
+        else
+            Texto("MAC copiado. Não achei o endereço do roteador: abra a página dele no navegador e cole o MAC no filtro/bloqueio de dispositivos.", "WarningBrush");
     }
 
     private void BtnRedeAplicarLimite_Click(object sender, RoutedEventArgs e)

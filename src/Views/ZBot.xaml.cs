@@ -382,6 +382,8 @@ public partial class ZBot : UserControl
         btnZNova.IsEnabled = btnZAtalhos.IsEnabled = tbZ.IsEnabled = btnZEnviar.IsEnabled = false;
         foreach (var c in pnlZChips.Children.OfType<Button>()) c.IsEnabled = false;
         // (o botão ✕ Fechar do widget segue sempre habilitado)
+        // The request is still running: a button on an older card can't start a second flow.
+        _ocupado = true;
     }
 
     private void Ocupado(bool ocupado)
@@ -700,10 +702,10 @@ public partial class ZBot : UserControl
         var bolha = MsgZ(txt + "\n\nQuer que eu crie um ponto de restauração agora?",
             ("🛟  Sim, criar", () => confirmar.TrySetResult(true)),
             ("Não", () => confirmar.TrySetResult(false)));
-        // Order matters here. Ocupado(false) clears the busy flag and re-enables every input, then
-        // AguardandoResposta disables the input controls again. While the question is open, only
-        // the answer buttons and ✕ stay clickable, and _ocupado stays false until the answer
-        // arrives.
+        // Order matters here. Ocupado(false) re-enables every input, then AguardandoResposta
+        // disables the input controls again and sets the busy flag back. While the question is
+        // open, only the answer buttons and ✕ stay clickable, and no other request starts until
+        // the answer arrives.
         Ocupado(false);      // destrava Fechar/Nova conversa
         AguardandoResposta();
         var ok = await confirmar.Task;
@@ -760,7 +762,7 @@ public partial class ZBot : UserControl
 
         var confirmar = new TaskCompletionSource<bool>();
         CartaoPlano(plano, confirmar);
-        // Same order as in RestauracaoAsync: clear the flag first, then lock the input controls.
+        // Same order as in RestauracaoAsync: release the inputs first, then lock them again.
         // The EXECUTAR and CANCELAR buttons and the step checkboxes live in the card, so they stay
         // usable.
         Ocupado(false);           // destrava Fechar/Nova conversa para poder acionar EXECUTAR
