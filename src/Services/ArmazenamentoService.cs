@@ -308,7 +308,8 @@ namespace BelvaTia.Services
             try
             {
                 var saida = new StringBuilder();
-                var code = RodarDefrag($"{l}: /A /V", linha => saida.AppendLine(linha));
+                // The stderr handler and the stdout loop run on different threads.
+                var code = RodarDefrag($"{l}: /A /V", linha => { lock (saida) saida.AppendLine(linha); });
                 var t = saida.ToString();
                 // Lack of rights is reported only when the exit code is non-zero and the text says
                 // so.

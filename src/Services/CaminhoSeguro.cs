@@ -29,8 +29,8 @@ public static class CaminhoSeguro
             Seguro(() => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp")),
         })
         {
-            // tira a barra final de GetTempPath()
-            var norm = (cand ?? "").Trim().TrimEnd('\\');
+            // tira as aspas de uma variável entre aspas e a barra final de GetTempPath()
+            var norm = (cand ?? "").Trim().Trim('"').TrimEnd('\\');
             if (PodeLimpar(norm)) return norm;
         }
         return "";

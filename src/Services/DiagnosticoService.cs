@@ -119,9 +119,10 @@ namespace BelvaTia.Services
             try
             {
                 using var s = new ManagementObjectSearcher(escopo, consulta);
+                using var resultado = s.Get();
                 // Objects are copied into the list inside the try, so an error during enumeration
                 // returns whatever was read before it.
-                foreach (ManagementObject mo in s.Get()) lista.Add(mo);
+                foreach (ManagementObject mo in resultado) lista.Add(mo);
             }
             catch { /* namespace ausente, permissão negada ou WMI corrompido */ }
             return lista;

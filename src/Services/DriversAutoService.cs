@@ -91,8 +91,8 @@ public static class DriversAutoService
         {
             // DriversService writes its own "pct|fase" into this side file. Every 500 ms the timer
             // rescales it into this step's slice. Without a progress file, a temporary name is
-            // used and Progresso drops every write.
-            var sub = (p.ProgressoArquivo ?? Path.GetTempFileName()) + ".wu";
+            // used (no file is created for it) and Progresso drops every write.
+            var sub = (p.ProgressoArquivo ?? Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())) + ".wu";
             using (new System.Threading.Timer(_ =>
             {
                 try
@@ -343,8 +343,12 @@ public static class DriversAutoService
         var psi = new ProcessStartInfo(Path.Combine(sistema, Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32", "pnputil.exe"), args)
         { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         using var p = Process.Start(psi) ?? throw new InvalidOperationException("não foi possível abrir o pnputil.");
-        string saida = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+        // Both pipes are read asynchronously before waiting, so the timeout applies and a full
+        // stderr pipe can't block pnputil.
+        var saidaT = p.StandardOutput.ReadToEndAsync();
+        var erroT = p.StandardError.ReadToEndAsync();
         if (!p.WaitForExit(segundos * 1000)) { try { p.Kill(); } catch { } }
+        string saida = saidaT.Result + erroT.Result;
         // -1 when the process was still running after the timeout.
         return (p.HasExited ? p.ExitCode : -1, saida);
     }
@@ -423,9 +427,10 @@ public static class DriversAutoService
         if (Funcionando(d.Id, 8)) { ApagarBackup(backup); return true; }
         // Nem código de erro nem o nome na lista com erro: o aparelho não voltou
         // com problema.
+        // It may not be back yet: the copy of the driver stays and the final scan is asked for.
         if (!CodigoAtual(d.Id).HasValue && !ExisteComProblema(d.Nome))
         {
-            ApagarBackup(backup);
+            precisaVarrer = true;
             return true;
         }
 

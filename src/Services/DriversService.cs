@@ -660,6 +660,7 @@ public static class DriversService
             psi.ArgumentList.Add("/export-driver");
             psi.ArgumentList.Add("*");
             psi.ArgumentList.Add(pasta);
+            var inicio = DateTime.UtcNow;
             using var p = System.Diagnostics.Process.Start(psi) ?? throw new InvalidOperationException("Não foi possível abrir o pnputil.");
             // Stderr is read asynchronously while stdout is read to the end, so neither pipe can
             // fill and block the child.
@@ -668,9 +669,9 @@ public static class DriversService
             // The wait is at most 1,200,000 ms, which is 20 minutes, after which the process is
             // killed.
             if (!p.WaitForExit(1200000)) { try { p.Kill(); } catch { } }
-            // Success is judged by the subfolders found in the target folder, not by pnputil's
-            // exit code.
-            r.Quantidade = Directory.Exists(pasta) ? Directory.GetDirectories(pasta).Length : 0;
+            // Success is judged by the subfolders that this export wrote in the target folder (a
+            // folder left by an earlier backup doesn't count), not by pnputil's exit code.
+            r.Quantidade = Directory.Exists(pasta) ? Directory.GetDirectories(pasta).Count(d => Directory.GetLastWriteTimeUtc(d) >= inicio) : 0;
             r.Ok = r.Quantidade > 0;
             if (!r.Ok)
             {

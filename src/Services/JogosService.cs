@@ -517,17 +517,22 @@ public static class JogosService
         // The backup sits beside the file with a fixed suffix. It is the only record of the
         // original content, and removal depends on it.
         var backup = arquivo + ".zarkbackup";
+        // Marks a file that did not exist before the first write, so a later write backs up no
+        // content of this method's own.
+        var criado = arquivo + ".zarknovo";
         if (remover)
         {
             // Removal prefers the backup: the original content comes back and the backup is
             // deleted. With no backup, the file was created here, so it is deleted outright.
+            if (File.Exists(criado)) File.Delete(criado);
             if (File.Exists(backup)) { File.Copy(backup, arquivo, true); File.Delete(backup); return "restaurado"; }
             if (File.Exists(arquivo)) { File.Delete(arquivo); return "removido"; }
             return "nada";
         }
-        // The backup is taken only when none exists yet. Writing again many times therefore keeps
-        // the first original, not the previous version written by this method.
-        if (File.Exists(arquivo) && !File.Exists(backup)) File.Copy(arquivo, backup);
+        // The backup is taken only when none exists yet and the file was not created here. Writing
+        // again many times therefore keeps the first original, not a version written by this method.
+        if (!File.Exists(arquivo)) { if (!File.Exists(backup)) File.WriteAllText(criado, ""); }
+        else if (!File.Exists(backup) && !File.Exists(criado)) File.Copy(arquivo, backup);
         // UTF-8 without a byte-order mark, so the first argument in the file doesn't start with
         // BOM bytes. A null text writes an empty file.
         File.WriteAllText(arquivo, texto ?? "", new UTF8Encoding(false));

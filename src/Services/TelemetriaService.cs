@@ -451,8 +451,9 @@ public static class TelemetriaService
                     }
                     catch { }
                 }
-                // Speed is in bits/s: 866,700,000 shows as "867 Mbps", 1,000,000,000 as "1 Gbps".
-                if (melhor > 0) r.LinkVeloc = melhor >= 1e9 ? Math.Round(melhor / 1e9) + " Gbps" : Math.Round(melhor / 1e6) + " Mbps";
+                // Speed is in bits/s: 866,700,000 shows as "867 Mbps", 1,000,000,000 as "1 Gbps" and
+                // 2,500,000,000 as "2,5 Gbps".
+                if (melhor > 0) r.LinkVeloc = melhor >= 1e9 ? Math.Round(melhor / 1e9, 1) + " Gbps" : Math.Round(melhor / 1e6) + " Mbps";
             }
             catch { }
         });
@@ -491,8 +492,9 @@ public static class TelemetriaService
         try
         {
             using var s = new ManagementObjectSearcher(@"root\wmi", "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature");
+            using var zonas = s.Get();
             double dK = 0;                                  // várias zonas: pega a mais quente (maior valor)
-            foreach (ManagementObject o in s.Get())
+            foreach (ManagementObject o in zonas)
             {
                 // A missing property counts as 0 and cannot win the maximum.
                 dK = Math.Max(dK, Convert.ToDouble(o["CurrentTemperature"] ?? 0));

@@ -48,8 +48,9 @@ namespace BelvaTia.Services
         const int OFF_PREDEF     = 4120;
         const int OFF_CURRENT    = 8220;
 
-        // versões da estrutura NVDRS_APPLICATION usadas em DRS_FindApplicationByName e DRS_CreateApplication
-        static readonly int[] APP_VERS = { (1 << 16) | 4104, (2 << 16) | 4104, (3 << 16) | 20492 };
+        // versões da estrutura NVDRS_APPLICATION usadas em DRS_FindApplicationByName e DRS_CreateApplication:
+        // version e isPredefined (8) + 3 nomes de 4096 bytes na V1, 4 na V2, e mais 4 bytes de flags na V3
+        static readonly int[] APP_VERS = { (1 << 16) | 12296, (2 << 16) | 16392, (3 << 16) | 16396 };
 
         // ----- resolução das funções exportadas da NVAPI (nvapi_QueryInterface) -----
         [DllImport("nvapi64.dll", EntryPoint = "nvapi_QueryInterface", CallingConvention = CallingConvention.Cdecl)]

@@ -26,6 +26,8 @@ public sealed class ContaServiceTests : IDisposable
 
     public ContaServiceTests()
     {
+        // Num HOME novo a pasta ainda não existe, e File.Delete lançaria.
+        Directory.CreateDirectory(Pasta);
         foreach (var a in Arquivos.Append(Config))
         {
             var c = a == Config ? a : Path.Combine(Pasta, a);
