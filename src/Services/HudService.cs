@@ -132,13 +132,13 @@ public static class HudService
     }
 
     /// <summary>Corpo da cópia auxiliar: conta os presents do processo em primeiro plano e manda
-    /// "fps|processo" a cada segundo pelo pipe <paramref name="arg"/>, até o pipe fechar (HUD
+    /// "fps|processo" a cada segundo pelo pipe <paramref name="nomePipe"/>, até o pipe fechar (HUD
     /// desligado ou programa principal encerrado).</summary>
-    public static void ExecutarAjudanteFps(string arg)
+    public static void ExecutarAjudanteFps(string nomePipe)
     {
         try
         {
-            using var pipe = new NamedPipeClientStream(".", arg, PipeDirection.Out);
+            using var pipe = new NamedPipeClientStream(".", nomePipe, PipeDirection.Out);
             pipe.Connect(5000);
             using var escritor = new StreamWriter(pipe) { AutoFlush = true };
             var quadros = new ConcurrentDictionary<int, int>();

@@ -70,7 +70,7 @@ namespace BelvaTia.Services
         /// </summary>
         public static List<AjusteDef> CatalogoRede()
         {
-            var ack = new AjusteDef
+            var nagle = new AjusteDef
             {
                 Id = "turbo_rede_nagle",
                 Escopo = "Admin",
@@ -84,14 +84,14 @@ namespace BelvaTia.Services
             foreach (var id in InterfacesComIp())
             {
                 var caminho = $@"HKLM:\SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\{id}";
-                ack.Valores.Add(V(caminho, "TcpAckFrequency", 1));
-                ack.Valores.Add(V(caminho, "TCPNoDelay", 1));
-                ack.Valores.Add(V(caminho, "TcpDelAckTicks", 0));
+                nagle.Valores.Add(V(caminho, "TcpAckFrequency", 1));
+                nagle.Valores.Add(V(caminho, "TCPNoDelay", 1));
+                nagle.Valores.Add(V(caminho, "TcpDelAckTicks", 0));
             }
             var lista = new List<AjusteDef>();
             // The Nagle item holds three values per interface with an address. With no such
             // interface it would have nothing to apply, so it is left out.
-            if (ack.Valores.Count > 0) lista.Add(ack);
+            if (nagle.Valores.Count > 0) lista.Add(nagle);
             lista.Add(new AjusteDef
             {
                 Id = "turbo_rede_limite",
@@ -217,9 +217,8 @@ namespace BelvaTia.Services
                 {
                     using var k = Registry.LocalMachine.OpenSubKey(
                         @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + escolhido.n.Id);
-                    var ativos = Convert.ToString(k?.GetValue("NameServer")) ?? "";
                     // If the registry read fails, DnsAutomatico keeps its default of true.
-                    a.DnsAutomatico = string.IsNullOrWhiteSpace(ativos);
+                    a.DnsAutomatico = string.IsNullOrWhiteSpace(Convert.ToString(k?.GetValue("NameServer")) ?? "");
                 }
                 catch { }
                 return a;
@@ -520,12 +519,12 @@ namespace BelvaTia.Services
             using var p = System.Diagnostics.Process.Start(psi)!;
             // The exit code decides success. On failure the combined netsh output becomes the
             // exception message.
-            var o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            var saida = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
             p.WaitForExit(15000);
             if (p.ExitCode != 0)
-                throw new InvalidOperationException(o.Trim().Length > 0 ? o.Trim()
+                throw new InvalidOperationException(saida.Trim().Length > 0 ? saida.Trim()
                     : "O Windows recusou a alteração de DNS.");
-            return o;
+            return saida;
         }
 
         /// <summary>Lê do registro o DNS e o modo do adaptador pelo nome da interface.</summary>

@@ -163,8 +163,8 @@ public static class RedeService
         return v;
     }
 
-    static uint U(IPAddress a) { var b = a.GetAddressBytes(); return (uint)(b[0] << 24 | b[1] << 16 | b[2] << 8 | b[3]); }
-    static IPAddress A(uint v) => new(new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v });
+    static uint IpParaNumero(IPAddress a) { var b = a.GetAddressBytes(); return (uint)(b[0] << 24 | b[1] << 16 | b[2] << 8 | b[3]); }
+    static IPAddress NumeroParaIp(uint v) => new(new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v });
 
     static async Task<Varredura> VarrerAsync()
     {
@@ -183,15 +183,15 @@ public static class RedeService
         if (escolhido.n == null)
             return new Varredura { Erro = "Nenhuma rede local ativa (cabo ou Wi-Fi) com roteador foi encontrada." };
 
-        uint meu = U(escolhido.uni!.Address), gw = U(escolhido.gw!);
-        uint mascara = U(escolhido.uni.IPv4Mask);
+        uint meu = IpParaNumero(escolhido.uni!.Address), gw = IpParaNumero(escolhido.gw!);
+        uint mascara = IpParaNumero(escolhido.uni.IPv4Mask);
         int prefixo = System.Numerics.BitOperations.PopCount(mascara);
         uint rede = meu & mascara;
         var v = new Varredura
         {
-            Rede = A(rede) + "/" + prefixo,
+            Rede = NumeroParaIp(rede) + "/" + prefixo,
             Interface = escolhido.n.Name,
-            Gateway = A(gw).ToString(),
+            Gateway = NumeroParaIp(gw).ToString(),
         };
 
         // Ping limitado: no máximo a /24 em volta deste PC, 64 de cada vez.
@@ -211,7 +211,7 @@ public static class RedeService
                     try
                     {
                         using var p = new Ping();
-                        var r = await p.SendPingAsync(A(alvo), 800);
+                        var r = await p.SendPingAsync(NumeroParaIp(alvo), 800);
                         if (r.Status == IPStatus.Success) respostas[alvo] = (int)r.RoundtripTime;
                     }
                     catch { }
@@ -238,7 +238,7 @@ public static class RedeService
             bool privado = mac != "--" && (Convert.ToByte(mac[..2], 16) & 0x02) != 0;
             var d = new Dispositivo
             {
-                IP = A(ip).ToString(),
+                IP = NumeroParaIp(ip).ToString(),
                 MAC = mac,
                 EsteComputador = pc,
                 Roteador = roteador,
@@ -319,7 +319,7 @@ public static class RedeService
                     if (indice >= 0 && Marshal.ReadInt32(linha) != indice || tipo is not (3 or 4)) continue;
                     var macB = new byte[Math.Min(8, Marshal.ReadInt32(linha, 4))];
                     Marshal.Copy(linha + 8, macB, 0, macB.Length);
-                    uint ip = U(new IPAddress((uint)Marshal.ReadInt32(linha, 16)));
+                    uint ip = IpParaNumero(new IPAddress((uint)Marshal.ReadInt32(linha, 16)));
                     if ((ip & mascara) != rede || ip == (rede | ~mascara) || macB.Length < 6
                         || (macB[0] & 0x01) != 0 || macB.All(x => x == 0)) continue;   // broadcast/multicast ou vazio
                     r[ip] = (FormatarMac(macB), tipo == 3);

@@ -407,8 +407,8 @@ public static class ServicosService
 
         // Missing or null properties read as "" and 0, so a partial WMI row never aborts the
         // snapshot.
-        string S(ManagementBaseObject o, string campo) { try { return Convert.ToString(o[campo]) ?? ""; } catch { return ""; } }
-        int I(ManagementBaseObject o, string campo) { try { return Convert.ToInt32(o[campo] ?? 0); } catch { return 0; } }
+        string LerTexto(ManagementBaseObject o, string campo) { try { return Convert.ToString(o[campo]) ?? ""; } catch { return ""; } }
+        int LerInt(ManagementBaseObject o, string campo) { try { return Convert.ToInt32(o[campo] ?? 0); } catch { return 0; } }
 
         var brutos = new List<ManagementBaseObject>();
         void Consultar(string campos)
@@ -429,16 +429,16 @@ public static class ServicosService
 
         // Blocks until the memory task finishes. Per-process failures are already swallowed inside
         // the task, so only an error from enumerating processes itself could surface here.
-        var mapaPid = tMem.Result;
+        var memoriaPorPid = tMem.Result;
 
         // quantos serviços rodam em cada processo
-        var compsPorPid = new Dictionary<int, int>();
+        var servicosPorPid = new Dictionary<int, int>();
         foreach (var o in brutos)
         {
-            int p = I(o, "ProcessId");
+            int p = LerInt(o, "ProcessId");
             // Stopped services report ProcessId 0 and are not counted. Compartilhado is therefore
             // 0 for them and at least 1 for running ones.
-            if (p > 0) compsPorPid[p] = (compsPorPid.TryGetValue(p, out var q) ? q : 0) + 1;
+            if (p > 0) servicosPorPid[p] = (servicosPorPid.TryGetValue(p, out var q) ? q : 0) + 1;
         }
 
         // The trailing backslash matters. "C:\WindowsApps\x.exe" starts with "C:\Windows" but not
@@ -448,8 +448,8 @@ public static class ServicosService
         var lista = new List<Servico>();
         foreach (ManagementBaseObject o in brutos)
         {
-                var nome = S(o, "Name");
-                var exe = ServicoExe(S(o, "PathName"));
+                var nome = LerTexto(o, "Name");
+                var exe = ServicoExe(LerTexto(o, "PathName"));
                 bool daMicrosoft = exe != "" && exe.StartsWith(windows, StringComparison.OrdinalIgnoreCase);
                 string empresa = "";
                 // qual o programa (empresa) de cada .exe? — com cache, pois ler versão de arquivo é lento
@@ -477,33 +477,33 @@ public static class ServicosService
                 // "Auto" splits into Atrasado or Automatico by DelayedAutoStart. Boot, System, or
                 // an unread value all become "Sistema". InicioAtual maps those to "" instead,
                 // which stops GuardarInicio from recording them.
-                var inicio = S(o, "StartMode") switch
+                var inicio = LerTexto(o, "StartMode") switch
                 {
                     "Auto" => LerBool(o, "DelayedAutoStart") ? "Atrasado" : "Automatico",
                     "Manual" => "Manual",
                     "Disabled" => "Desativado",
                     _ => "Sistema",
                 };
-                int pid = I(o, "ProcessId");
+                int pid = LerInt(o, "ProcessId");
                 lista.Add(new Servico
                 {
                     Chave = nome.ToLowerInvariant(),
                     Nome = nome,
-                    Exibicao = S(o, "DisplayName") is { Length: > 0 } d ? d : nome,
-                    DescricaoWin = S(o, "Description").Trim(),
+                    Exibicao = LerTexto(o, "DisplayName") is { Length: > 0 } d ? d : nome,
+                    DescricaoWin = LerTexto(o, "Description").Trim(),
                     Resumo = info.Resumo,
                     SeDesativar = info.SeDesativar,
                     Nivel = info.Nivel,
-                    Estado = S(o, "State"),
+                    Estado = LerTexto(o, "State"),
                     Inicio = inicio,
                     Origem = terceiro ? "Terceiro" : "Windows",
                     Empresa = empresa,
                     Executavel = exe,
-                    Comando = S(o, "PathName"),
-                    Conta = S(o, "StartName"),
+                    Comando = LerTexto(o, "PathName"),
+                    Conta = LerTexto(o, "StartName"),
                     Pid = pid,
-                    MemMB = pid > 0 && mapaPid.TryGetValue(pid, out var b) ? Math.Round(b / 1048576.0, 1) : 0,
-                    Compartilhado = pid > 0 && compsPorPid.TryGetValue(pid, out var qtd) ? qtd : 0,
+                    MemMB = pid > 0 && memoriaPorPid.TryGetValue(pid, out var b) ? Math.Round(b / 1048576.0, 1) : 0,
+                    Compartilhado = pid > 0 && servicosPorPid.TryGetValue(pid, out var qtd) ? qtd : 0,
                     PorUsuario = SufixoUsuario.IsMatch(nome),
                 });
                 // Each WMI object is disposed once copied. brutos holds only disposed objects
