@@ -92,7 +92,7 @@ public static class DriversAutoService
             // DriversService writes its own "pct|fase" into this side file. Every 500 ms the timer
             // rescales it into this step's slice. Without a progress file, a temporary name is
             // used (no file is created for it) and Progresso drops every write.
-            var sub = (p.ProgressoArquivo ?? Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())) + ".wu";
+            var progressoWu = (p.ProgressoArquivo ?? Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())) + ".wu";
             using (new System.Threading.Timer(_ =>
             {
                 try
@@ -100,7 +100,7 @@ public static class DriversAutoService
                     // Splits at the first '|' only, so the phase text may contain '|'. Reads that
                     // fail, for example because the file is not written yet, are skipped until the
                     // next tick.
-                    var partes = File.ReadAllText(sub).Split('|', 2);
+                    var partes = File.ReadAllText(progressoWu).Split('|', 2);
                     if (partes.Length == 2 && int.TryParse(partes[0], out int pct))
                         Progresso(p.ProgressoArquivo, PctDaEtapa(pct), partes[1]);
                 }
@@ -109,13 +109,13 @@ public static class DriversAutoService
             {
                 try
                 {
-                    var sr = DriversService.Instalar(p.WuIds, false, sub);
-                    r.WuInstalados.AddRange(sr.Instalados);
-                    r.Falhas.AddRange(sr.Falhas);
-                    if (sr.Reiniciar) r.Reiniciar = true;
+                    var resultadoWu = DriversService.Instalar(p.WuIds, false, progressoWu);
+                    r.WuInstalados.AddRange(resultadoWu.Instalados);
+                    r.Falhas.AddRange(resultadoWu.Falhas);
+                    if (resultadoWu.Reiniciar) r.Reiniciar = true;
                 }
                 catch (Exception ex) { r.Falhas.Add("Windows Update: " + ex.Message); }
-                finally { try { File.Delete(sub); } catch { } }
+                finally { try { File.Delete(progressoWu); } catch { } }
                 // The step counter advances even after a failure, so later steps still map into
                 // their own slices.
                 etapa++;
@@ -307,7 +307,7 @@ public static class DriversAutoService
                 dwUnionChoice = 1,          // WTD_CHOICE_FILE
                 pFile = pInfo,
                 dwStateAction = 0,          // WTD_STATEACTION_IGNORE
-                dwProvFlags = 0x10,         // WTD_CACHE_ONLY_URL_RETRIEVAL
+                dwProvFlags = 0x10,         // WTD_REVOCATION_CHECK_NONE
             };
             // The generic Authenticode policy GUID. Zero is the only result accepted as a valid
             // signature.

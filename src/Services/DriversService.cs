@@ -63,8 +63,8 @@ public static class DriversService
     }
 
     private static List<ManagementBaseObject> Wmi(string consulta) => WmiUtil.Consultar(consulta);
-    private static string S(ManagementBaseObject o, string campo) => WmiUtil.Texto(o, campo);
-    private static string[] A(ManagementBaseObject o, string campo) => WmiUtil.Lista(o, campo);
+    private static string Texto(ManagementBaseObject o, string campo) => WmiUtil.Texto(o, campo);
+    private static string[] Lista(ManagementBaseObject o, string campo) => WmiUtil.Lista(o, campo);
 
     private static DateTime? DataWmi(string v)
     {
@@ -111,7 +111,7 @@ public static class DriversService
         if (tSig.IsCompletedSuccessfully)
             foreach (var d in tSig.Result)
             {
-                var id = S(d, "DeviceID");
+                var id = Texto(d, "DeviceID");
                 if (id.Length > 0) drivers[id] = d;     // o último com o mesmo ID vence
             }
 
@@ -119,7 +119,7 @@ public static class DriversService
         if (tPnp.IsCompletedSuccessfully)
             foreach (var o in tPnp.Result)
             {
-                var id = S(o, "PNPDeviceID");
+                var id = Texto(o, "PNPDeviceID");
                 if (id.Length == 0) continue;
 
                 // A missing or non-numeric error code counts as 0, which means no problem.
@@ -130,28 +130,28 @@ public static class DriversService
                 var d = new Dispositivo
                 {
                     Id = id,
-                    Nome = S(o, "Name"),
-                    Classe = S(o, "PNPClass").ToUpperInvariant(),
-                    Fabricante = S(o, "Manufacturer"),
+                    Nome = Texto(o, "Name"),
+                    Classe = Texto(o, "PNPClass").ToUpperInvariant(),
+                    Fabricante = Texto(o, "Manufacturer"),
                     Problema = codigo,
                 };
-                d.HardwareIds.AddRange(A(o, "HardwareID"));
-                d.CompatibleIds.AddRange(A(o, "CompatibleID"));
+                d.HardwareIds.AddRange(Lista(o, "HardwareID"));
+                d.CompatibleIds.AddRange(Lista(o, "CompatibleID"));
 
                 // Name and class come from the signed-driver row only when the PnP row has none. A
                 // non-empty manufacturer from the driver row always replaces the PnP one. A device
                 // with no matching row keeps TemDriver false and an empty Provedor.
                 if (drivers.TryGetValue(id, out var sig))
                 {
-                    if (d.Nome.Length == 0) d.Nome = S(sig, "DeviceName");
-                    if (d.Classe.Length == 0) d.Classe = S(sig, "DeviceClass").ToUpperInvariant();
-                    var ger = S(sig, "Manufacturer");
-                    if (ger.Length > 0) d.Fabricante = ger;
-                    d.Provedor = S(sig, "DriverProviderName");
-                    d.Versao = S(sig, "DriverVersion");
-                    d.Data = DataWmi(S(sig, "DriverDate"));
-                    d.Inf = S(sig, "InfName");
-                    d.Assinado = S(sig, "IsSigned").Equals("True", StringComparison.OrdinalIgnoreCase);
+                    if (d.Nome.Length == 0) d.Nome = Texto(sig, "DeviceName");
+                    if (d.Classe.Length == 0) d.Classe = Texto(sig, "DeviceClass").ToUpperInvariant();
+                    var fabricante = Texto(sig, "Manufacturer");
+                    if (fabricante.Length > 0) d.Fabricante = fabricante;
+                    d.Provedor = Texto(sig, "DriverProviderName");
+                    d.Versao = Texto(sig, "DriverVersion");
+                    d.Data = DataWmi(Texto(sig, "DriverDate"));
+                    d.Inf = Texto(sig, "InfName");
+                    d.Assinado = Texto(sig, "IsSigned").Equals("True", StringComparison.OrdinalIgnoreCase);
                     d.TemDriver = d.Versao.Length > 0;
                 }
                 if (d.Nome.Length == 0) d.Nome = "Dispositivo desconhecido";
@@ -316,14 +316,13 @@ public static class DriversService
         // Reflection wraps COM errors, so the innermost exception carries the real HRESULT. It is
         // cast to uint so it matches the hex constants and prints as 0x8....
         var codigo = (uint)e.HResult;
-        var msg = codigo switch
+        return codigo switch
         {
             0x80072EE7 or 0x80072EFD or 0x8024401C or 0x8024402C => "Sem conexão com os servidores do Windows Update. Verifique a internet.",
             0x8024002E or 0x80240440 => "O Windows Update está bloqueado por uma política do computador (empresa ou WSUS).",
             0x80070422 => "O serviço Windows Update está desativado. Ative-o na aba Serviços (wuauserv) e tente de novo.",
             _ => $"O Windows Update respondeu com erro 0x{codigo:X8}: {e.Message}",
         };
-        return msg;
     }
 
     // ── Instalação (Windows Update) ──
@@ -367,7 +366,7 @@ public static class DriversService
     /// Baixa e instala os drivers pedidos (UpdateIDs do Windows Update), um por vez, opcionalmente depois de criar
     /// um ponto de restauração.
     /// </summary>
-    public static ResultadoInstalacao Instalar(List<string> ids, bool criarPonto, string? progresso)
+    public static ResultadoInstalacao Instalar(List<string> ids, bool criarPonto, string? arquivoProgresso)
     {
         var res = new ResultadoInstalacao();
         // Only GUIDs are kept, duplicates removed case-insensitively. Because a GUID cannot
@@ -381,11 +380,11 @@ public static class DriversService
 
         if (criarPonto)
         {
-            Progresso(progresso, 2, "Criando ponto de restauração");
+            Progresso(arquivoProgresso, 2, "Criando ponto de restauração");
             res.PontoCriado = CriarPontoRestauracao("BelvaTia - atualização de drivers");
         }
 
-        Progresso(progresso, 6, "Localizando os drivers no Windows Update");
+        Progresso(arquivoProgresso, 6, "Localizando os drivers no Windows Update");
         // The same session must create the searcher, downloader and installer, because the update
         // objects belong to it.
         var busca = NovaBusca(out var sessao);
@@ -446,12 +445,12 @@ public static class DriversService
                 var col = NovoCom("Microsoft.Update.UpdateColl");
                 Call(col, "Add", u);
 
-                Progresso(progresso, baseP, $"Baixando {i + 1} de {total}: {titulo}");
+                Progresso(arquivoProgresso, baseP, $"Baixando {i + 1} de {total}: {titulo}");
                 var downloader = Call(sessao, "CreateUpdateDownloader")!;
                 Put(downloader, "Updates", col);
                 Call(downloader, "Download");
 
-                Progresso(progresso, baseP + faixa / 2, $"Instalando {i + 1} de {total}: {titulo}");
+                Progresso(arquivoProgresso, baseP + faixa / 2, $"Instalando {i + 1} de {total}: {titulo}");
                 var installer = Call(sessao, "CreateUpdateInstaller")!;
                 // Turning off source prompts keeps the install from waiting for a user to supply
                 // media.
@@ -476,7 +475,7 @@ public static class DriversService
             catch (Exception ex) { res.Falhas.Add(titulo + ": " + ErroWu(ex)); }
         }
         if (reboot) res.Reiniciar = true;
-        Progresso(progresso, 100, "Concluído");
+        Progresso(arquivoProgresso, 100, "Concluído");
         return res;
     }
 
@@ -607,7 +606,7 @@ public static class DriversService
         }
         catch { }
 
-        var m = fabricante.ToUpperInvariant();
+        var fabricanteUp = fabricante.ToUpperInvariant();
         // The first key found anywhere in the upper-cased maker name wins. Long names such as
         // MICRO-STAR and HEWLETT sit next to their short forms.
         foreach (var (chave, nome, url) in new[]
@@ -622,7 +621,7 @@ public static class DriversService
             ("ACER", "Acer", "https://www.acer.com/support"),
             ("SAMSUNG", "Samsung", "https://www.samsung.com/br/support/"),
         })
-            if (m.Contains(chave)) return (nome, url);
+            if (fabricanteUp.Contains(chave)) return (nome, url);
 
         // Fabricante que não está na lista (ex.: "Biostar", "ECS", "Jetway"): pesquisa os drivers da placa no Google.
         var q = Uri.EscapeDataString((fabricante + " " + modelo + " drivers download").Trim());

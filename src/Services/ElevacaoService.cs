@@ -194,13 +194,13 @@ public static class ElevacaoService
                     return new Resposta { Ok = true };
 
                 case "jogo-arquivo":
-                    var achou = JogosService.ArquivoComando(
+                    var resultado = JogosService.ArquivoComando(
                         p["Arquivo"]!.ToString(), p["Texto"]?.ToString(), p["Remover"]?.ToObject<bool>() ?? false);
-                    return new Resposta { Ok = true, Dados = achou };
+                    return new Resposta { Ok = true, Dados = resultado };
 
                 case "disco-analise":
-                    var ra2 = ArmazenamentoService.AnalisarFragmentacao(p["Letra"]!.ToString());
-                    return new Resposta { Ok = true, Dados = JToken.FromObject(ra2) };
+                    var fragmentacao = ArmazenamentoService.AnalisarFragmentacao(p["Letra"]!.ToString());
+                    return new Resposta { Ok = true, Dados = JToken.FromObject(fragmentacao) };
 
                 case "disco-otimizar":
                     var ro = ArmazenamentoService.Otimizar(p["Letra"]!.ToString(), p["ProgressoArquivo"]?.ToString());
@@ -214,8 +214,8 @@ public static class ElevacaoService
                     return new Resposta { Ok = true, Dados = JToken.FromObject(ri) };
 
                 case "drivers-auto":
-                    var ra3 = DriversAutoService.Executar(p.ToObject<DriversAutoService.Pedido>() ?? new());
-                    return new Resposta { Ok = true, Dados = JToken.FromObject(ra3) };
+                    var driversAuto = DriversAutoService.Executar(p.ToObject<DriversAutoService.Pedido>() ?? new());
+                    return new Resposta { Ok = true, Dados = JToken.FromObject(driversAuto) };
 
                 case "drivers-backup":
                     var rb = DriversService.Backup(p["Pasta"]!.ToString());

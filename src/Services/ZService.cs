@@ -91,7 +91,7 @@ public static class ZService
 
     // A ordem importa: o mais específico primeiro ("o que abre com o Windows" antes de "abrir",
     // "abrir a limpeza" antes de "limpar", saudação só quando nada mais casou).
-    private static readonly (Intencao Int, string[] Frases)[] Regras =
+    private static readonly (Intencao Intencao, string[] Frases)[] Regras =
     {
         (Intencao.Desfazer, new[] { "desfazer", "desfaz", "desfaca", "reverter", "voltar ao original", "voltar como era" }),
         (Intencao.Restauracao, new[] { "ponto de restauracao", "restauracao", "restaurar o sistema" }),
@@ -317,8 +317,7 @@ public static class ZService
         if (adp != null && adp.Gateway.Length > 0) sb.Append($"•  Roteador: {adp.Gateway}\n");
         if (adp != null) sb.Append($"•  DNS: {(adp.DnsAutomatico ? "automático" : string.Join(" / ", adp.Dns))}\n");
         try { var snap = await TelemetriaService.LerSnapshotAsync(); if (!string.IsNullOrEmpty(snap.IpPublico)) sb.Append($"•  IP público: {snap.IpPublico}\n"); } catch { }
-        var ping = TelemetriaService.LerRapido().Ping;
-        if (ping is int ms && ms >= 0) sb.Append($"•  Ping: {ms} ms");
+        if (TelemetriaService.LerRapido().Ping is int ms && ms >= 0) sb.Append($"•  Ping: {ms} ms");
         return sb.ToString().TrimEnd();
     });
 
@@ -378,8 +377,7 @@ public static class ZService
 
     public static string RestauracaoTexto()
     {
-        var r = RestauracaoService.Ler();
-        return r.Resumo;
+        return RestauracaoService.Ler().Resumo;
     }
 
     /// <summary>null = ponto criado; senão o texto do erro.</summary>

@@ -56,7 +56,7 @@ namespace BelvaTia.Services
         [DllImport("nvapi64.dll", EntryPoint = "nvapi_QueryInterface", CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr QueryInterface(uint id);
 
-        static T F<T>(uint id) where T : class
+        static T Funcao<T>(uint id) where T : class
         {
             IntPtr p = QueryInterface(id);
             // Throws rather than returning null, so callers never invoke a missing export.
@@ -86,7 +86,7 @@ namespace BelvaTia.Services
                 case -1: return "erro genérico do driver (-1)";
                 case -3: return "biblioteca NVAPI não encontrada (-3)";
                 case -6: return "nenhuma GPU NVIDIA encontrada (-6)";
-                case -9: return "versão de estrutura incompatível com este driver (-9)";
+                case NVAPI_INCOMPATIBLE_STRUCT_VERSION: return "versão de estrutura incompatível com este driver (-9)";
                 case -137: return "sem permissão - é preciso administrador (-137)";
                 default: return "código NVAPI " + rc;
             }
@@ -114,9 +114,9 @@ namespace BelvaTia.Services
         // ----- sessões -----
         static IntPtr Abrir()
         {
-            Check(F<DInit>(0x0150E828).Invoke(), "Inicializar a NVAPI");
-            IntPtr s; Check(F<DCreateSession>(0x0694D52E).Invoke(out s), "Abrir sessão do driver");
-            int rc = F<DSession>(0x375DBD6B).Invoke(s);
+            Check(Funcao<DInit>(0x0150E828).Invoke(), "Inicializar a NVAPI");
+            IntPtr s; Check(Funcao<DCreateSession>(0x0694D52E).Invoke(out s), "Abrir sessão do driver");
+            int rc = Funcao<DSession>(0x375DBD6B).Invoke(s);
             // Close the session before throwing, since the caller never receives it and cannot
             // close it itself.
             if (rc != 0) { Fechar(s); Check(rc, "Carregar as configurações do driver"); }
@@ -126,49 +126,49 @@ namespace BelvaTia.Services
         /// Errors are swallowed so that closing in a finally never hides the exception that got
         /// there first.
         /// </summary>
-        static void Fechar(IntPtr s) { try { F<DSession>(0xDAD9CFF8).Invoke(s); } catch { } }
+        static void Fechar(IntPtr s) { try { Funcao<DSession>(0xDAD9CFF8).Invoke(s); } catch { } }
 
-        static IntPtr Base(IntPtr s) { IntPtr p; Check(F<DGetBase>(0xDA8466A0).Invoke(s, out p), "Abrir o perfil global"); return p; }
+        static IntPtr Base(IntPtr s) { IntPtr p; Check(Funcao<DGetBase>(0xDA8466A0).Invoke(s, out p), "Abrir o perfil global"); return p; }
 
         static IntPtr AcharApp(IntPtr s, string exe)
         {
-            IntPtr nb = Marshal.AllocHGlobal(4096), bufApp = Marshal.AllocHGlobal(APP_BUF);
+            IntPtr bufNome = Marshal.AllocHGlobal(4096), bufApp = Marshal.AllocHGlobal(APP_BUF);
             try
             {
-                Zero(nb, 4096); Str(nb, 0, exe);
+                Zero(bufNome, 4096); Str(bufNome, 0, exe);
                 // Versions are tried in order. Only a version mismatch moves on to the next. Any
                 // other code, such as not found, ends the search with IntPtr.Zero.
                 foreach (int v in APP_VERS)
                 {
                     Zero(bufApp, APP_BUF);
                     Marshal.WriteInt32(bufApp, 0, v);                // versão da estrutura (campo version, à frente do nome)
-                    IntPtr p; int rc = F<DFindApp>(0xEEE566B2).Invoke(s, nb, out p, bufApp);
+                    IntPtr p; int rc = Funcao<DFindApp>(0xEEE566B2).Invoke(s, bufNome, out p, bufApp);
                     if (rc == 0) return p;                           // achou
                     if (rc != NVAPI_INCOMPATIBLE_STRUCT_VERSION) break;  // não era versão errada: parar
                 }
                 return IntPtr.Zero;
             }
-            finally { Marshal.FreeHGlobal(nb); Marshal.FreeHGlobal(bufApp); }
+            finally { Marshal.FreeHGlobal(bufNome); Marshal.FreeHGlobal(bufApp); }
         }
 
         static IntPtr CriarPerfil(IntPtr s, string exe)
         {
             string nomePerfil = "BelvaTia - " + exe;
-            IntPtr nb = Marshal.AllocHGlobal(4096), info = Marshal.AllocHGlobal(PROF_SIZE), app = Marshal.AllocHGlobal(APP_BUF);
+            IntPtr bufNome = Marshal.AllocHGlobal(4096), info = Marshal.AllocHGlobal(PROF_SIZE), app = Marshal.AllocHGlobal(APP_BUF);
             try
             {
-                Zero(nb, 4096); Str(nb, 0, nomePerfil);
+                Zero(bufNome, 4096); Str(bufNome, 0, nomePerfil);
                 IntPtr p;
                 // A profile with this name left by an earlier run is reused. A new one is created
                 // only when the lookup fails.
-                if (F<DFindProfile>(0x7E4A9A0B).Invoke(s, nb, out p) != 0)           // ainda não existe perfil próprio => cria
+                if (Funcao<DFindProfile>(0x7E4A9A0B).Invoke(s, bufNome, out p) != 0)           // ainda não existe perfil próprio => cria
                 {
                     Zero(info, PROF_SIZE);
                     Marshal.WriteInt32(info, 0, PROF_VER);
                     Str(info, 4, nomePerfil);
                     // Field right after the 2048-char name, since 4 + 2048 * 2 = 4100.
                     Marshal.WriteInt32(info, OFF_ID, 1);
-                    Check(F<DCreateProfile>(0xCC176068).Invoke(s, info, out p), "Criar o perfil do jogo");
+                    Check(Funcao<DCreateProfile>(0xCC176068).Invoke(s, info, out p), "Criar o perfil do jogo");
                 }
 
                 // If every version is rejected, the last -9 is the code that reaches Check.
@@ -178,13 +178,13 @@ namespace BelvaTia.Services
                     Zero(app, APP_BUF);
                     Marshal.WriteInt32(app, 0, v);
                     Str(app, 8, exe);                                // appName (depois de version e isPredefined)
-                    rc = F<DCreateApp>(0x4347A9DE).Invoke(s, p, app);
+                    rc = Funcao<DCreateApp>(0x4347A9DE).Invoke(s, p, app);
                     if (rc != NVAPI_INCOMPATIBLE_STRUCT_VERSION) break;
                 }
                 Check(rc, "Associar " + exe + " ao perfil");
                 return p;
             }
-            finally { Marshal.FreeHGlobal(nb); Marshal.FreeHGlobal(info); Marshal.FreeHGlobal(app); }
+            finally { Marshal.FreeHGlobal(bufNome); Marshal.FreeHGlobal(info); Marshal.FreeHGlobal(app); }
         }
 
         static string NomePerfil(IntPtr s, IntPtr p, string padrao)
@@ -192,7 +192,7 @@ namespace BelvaTia.Services
             IntPtr info = Marshal.AllocHGlobal(PROF_SIZE);
             // Any failure, including an exception, falls back to padrao. The name is read right
             // after the 4-byte version field.
-            try { Zero(info, PROF_SIZE); Marshal.WriteInt32(info, 0, PROF_VER); if (F<DProfileInfo>(0x61CD6FD6).Invoke(s, p, info) == 0) { string n = Marshal.PtrToStringUni(info + 4); if (!string.IsNullOrEmpty(n)) return n; } } catch { }
+            try { Zero(info, PROF_SIZE); Marshal.WriteInt32(info, 0, PROF_VER); if (Funcao<DProfileInfo>(0x61CD6FD6).Invoke(s, p, info) == 0) { string n = Marshal.PtrToStringUni(info + 4); if (!string.IsNullOrEmpty(n)) return n; } } catch { }
             finally { Marshal.FreeHGlobal(info); }
             return padrao;
         }
@@ -203,19 +203,19 @@ namespace BelvaTia.Services
             try
             {
                 Zero(set, SET_SIZE); Marshal.WriteInt32(set, 0, SET_VER);
-                int rc = F<DGetSetting>(0x73BF8338).Invoke(s, p, id, set);
-                var z = new ZTNvSetting { Id = id };
+                int rc = Funcao<DGetSetting>(0x73BF8338).Invoke(s, p, id, set);
+                var lido = new ZTNvSetting { Id = id };
                 if (rc == 0)
                 {
-                    z.TemValor = true;
-                    z.Local = Marshal.ReadInt32(set, OFF_LOCATION);
-                    z.NoPerfil = z.Local == 0;                                         // 0 = perfil atual
-                    z.Valor = (uint)Marshal.ReadInt32(set, OFF_CURRENT);
-                    z.TemPadrao = Marshal.ReadInt32(set, OFF_PREDEF_VLD) != 0;
-                    z.Padrao = (uint)Marshal.ReadInt32(set, OFF_PREDEF);
+                    lido.TemValor = true;
+                    lido.Local = Marshal.ReadInt32(set, OFF_LOCATION);
+                    lido.NoPerfil = lido.Local == 0;                                         // 0 = perfil atual
+                    lido.Valor = (uint)Marshal.ReadInt32(set, OFF_CURRENT);
+                    lido.TemPadrao = Marshal.ReadInt32(set, OFF_PREDEF_VLD) != 0;
+                    lido.Padrao = (uint)Marshal.ReadInt32(set, OFF_PREDEF);
                 }
                 else if (rc != NVAPI_SETTING_NOT_FOUND) Check(rc, "Ler configuração 0x" + id.ToString("X8"));
-                return z;
+                return lido;
             }
             finally { Marshal.FreeHGlobal(set); }
         }
@@ -230,7 +230,7 @@ namespace BelvaTia.Services
                 // Only the numeric value field is filled. The rest of the buffer stays zero.
                 Marshal.WriteInt32(set, OFF_TYPE, 0);   // todo valor que o SymeBex usa é número
                 Marshal.WriteInt32(set, OFF_CURRENT, (int)valor);
-                Check(F<DSetSetting>(0x577DD202).Invoke(s, p, set), "Gravar configuração 0x" + id.ToString("X8"));
+                Check(Funcao<DSetSetting>(0x577DD202).Invoke(s, p, set), "Gravar configuração 0x" + id.ToString("X8"));
             }
             finally { Marshal.FreeHGlobal(set); }
         }
@@ -238,7 +238,7 @@ namespace BelvaTia.Services
         /// <summary>
         /// Writes stay in the session until this call. Closing without it drops them.
         /// </summary>
-        static void Salvar(IntPtr s) { Check(F<DSession>(0xFCBC7E14).Invoke(s), "Salvar no driver"); }
+        static void Salvar(IntPtr s) { Check(Funcao<DSession>(0xFCBC7E14).Invoke(s), "Salvar no driver"); }
 
         // ----- API pública -----
         public static ZTNvResultado Ler(string alvo, string exe, uint[] ids)
@@ -251,11 +251,11 @@ namespace BelvaTia.Services
                 if (alvo == "global") { p = Base(s); r.PerfilExiste = true; r.Perfil = "Global (todos os jogos)"; }
                 else
                 {
-                    IntPtr a = AcharApp(s, exe);
+                    IntPtr perfilApp = AcharApp(s, exe);
                     // Reads fall back to global values but report PerfilExiste false, so the
                     // caller can tell they did not come from the game.
-                    if (a == IntPtr.Zero) { p = Base(s); r.PerfilExiste = false; r.Perfil = exe + " ainda sem perfil (mostrando os valores globais)"; }
-                    else { p = a; r.PerfilExiste = true; r.Perfil = NomePerfil(s, p, "Perfil de " + exe); }
+                    if (perfilApp == IntPtr.Zero) { p = Base(s); r.PerfilExiste = false; r.Perfil = exe + " ainda sem perfil (mostrando os valores globais)"; }
+                    else { p = perfilApp; r.PerfilExiste = true; r.Perfil = NomePerfil(s, p, "Perfil de " + exe); }
                 }
                 r.Settings = new ZTNvSetting[ids.Length];
                 for (int i = 0; i < ids.Length; i++) r.Settings[i] = LerSetting(s, p, ids[i]);
@@ -274,9 +274,9 @@ namespace BelvaTia.Services
                 if (alvo == "global") { p = Base(s); r.Perfil = "Global (todos os jogos)"; }
                 else
                 {
-                    IntPtr a = AcharApp(s, exe);
+                    IntPtr perfilApp = AcharApp(s, exe);
                     // Applying always ends on a game profile, creating one if the game had none.
-                    p = a == IntPtr.Zero ? CriarPerfil(s, exe) : a;
+                    p = perfilApp == IntPtr.Zero ? CriarPerfil(s, exe) : perfilApp;
                     r.Perfil = NomePerfil(s, p, "Perfil de " + exe);
                 }
                 r.PerfilExiste = true;
@@ -318,7 +318,7 @@ namespace BelvaTia.Services
                         bool apagou = false;
                         // Not found counts as deleted, because the profile is already in the
                         // wanted state.
-                        try { int rc = F<DDeleteSetting>(0xE4A26362).Invoke(s, p, ids[i]); apagou = (rc == 0 || rc == NVAPI_SETTING_NOT_FOUND); } catch { }
+                        try { int rc = Funcao<DDeleteSetting>(0xE4A26362).Invoke(s, p, ids[i]); apagou = (rc == 0 || rc == NVAPI_SETTING_NOT_FOUND); } catch { }
                         if (!apagou) { // não havia antes nem no perfil; só o padrão do app: volta a ele
                             ZTNvSetting cur = LerSetting(s, p, ids[i]);
                             if (cur.TemPadrao) Gravar(s, p, ids[i], cur.Padrao);
