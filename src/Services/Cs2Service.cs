@@ -216,8 +216,7 @@ public static class Cs2Service
 
         // cfg: o limite de FPS, carregado pelo +exec da linha de inicialização.
         int fps = c ? 0 : Math.Max(60, Math.Max(d.TelaHzMax, d.TelaHz)) * 2;
-        var cfgAtual = LerCfg(d);
-        var cfgFps = cfgAtual.TryGetValue("fps_max", out var f) ? f : null;
+        var cfgFps = LerCfg(d).TryGetValue("fps_max", out var f) ? f : null;
         Item(l, "cfg", "CONFIG", "Limite de FPS", c ? "Sem teto: cada quadro a mais é menos atraso." : "Teto no dobro da taxa do monitor: FPS estável e PC mais frio.",
             "", cfgFps == null ? "" : cfgFps == "0" ? "sem limite" : cfgFps + " FPS", fps == 0 ? "sem limite" : fps + " FPS").Comando = "fps_max " + fps;
 
@@ -237,7 +236,7 @@ public static class Cs2Service
             foreach (var def in JogosService.Ajustes(JogosService.Def("cs2"), d.Jogo).Where(x => c || x.Recomendado))
             {
                 bool ok = false;
-                try { ok = OtimizacaoService.Status(def).Item1 != "NaoAplicado"; } catch { }
+                try { ok = OtimizacaoService.Status(def).Codigo != "NaoAplicado"; } catch { }
                 Item(l, "ajuste", "WINDOWS", def.Titulo, def.Descricao, "", ok ? "aplicado" : "não aplicado", "aplicado").Def = def;
             }
 
@@ -443,8 +442,8 @@ public static class Cs2Service
         else
         {
             // Entra antes do "}" do bloco, com o recuo dele mais um tab.
-            int ls = t.LastIndexOf('\n', fim - 1) + 1;
-            var recuo = t[ls..fim].Trim().Length == 0 ? t[ls..fim] : "";
+            int inicioLinha = t.LastIndexOf('\n', fim - 1) + 1;
+            var recuo = t[inicioLinha..fim].Trim().Length == 0 ? t[inicioLinha..fim] : "";
             t = t.Insert(fim, "\t\"LaunchOptions\"\t\t" + valor + "\n" + recuo);
         }
         ArquivoUtil.GravarSeguro(vdf, t);

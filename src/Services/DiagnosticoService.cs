@@ -29,7 +29,7 @@ namespace BelvaTia.Services
             ["Bateria"] = "E83F",
         };
 
-        private static string G(string hex)
+        private static string GlifoDe(string hex)
         {
             // The code must be a hex string; a non-hex string throws FormatException. Each code
             // fits in one UTF-16 char, so the cast keeps it intact.
@@ -73,7 +73,7 @@ namespace BelvaTia.Services
                 Detalhe = detalhe,
                 Status = status,
                 ItemCor = StatusCor(status),
-                StatusGlifo = G(icone),
+                StatusGlifo = GlifoDe(icone),
             };
         }
 
@@ -105,7 +105,7 @@ namespace BelvaTia.Services
                 Status = status,
                 StatusCor = StatusCor(status),
                 StatusTexto = StatusTexto(status),
-                Glifo = G(gCat),
+                Glifo = GlifoDe(gCat),
             };
         }
 
@@ -365,8 +365,7 @@ namespace BelvaTia.Services
             catch { }
 
             // 3) Reinicialização pendente — detecção por chaves de registro.
-            var reinicio = ReinicioPendente();
-            if (reinicio)
+            if (ReinicioPendente())
                 itens.Add(NovoItem("Reinicialização pendente", "Sim",
                     "O Windows aplicou atualizações que só terminam de instalar após reiniciar.", "Aviso"));
             else
@@ -435,11 +434,11 @@ namespace BelvaTia.Services
             //    de itens ligados (Aviso acima de 15).
             try
             {
-                var ss = StartupService.GetStartupItems();
+                var entradas = StartupService.GetStartupItems();
                 // Only enabled entries count toward the limit; more than 15 gives Aviso.
-                int habilitados = ss.Count(s => s.Habilitado);
+                int habilitados = entradas.Count(s => s.Habilitado);
                 itens.Add(NovoItem("Itens iniciando com o Windows", $"{habilitados} ligado(s)",
-                    $"Total listado: {ss.Count}. Muitos programas ligados deixam a inicialização mais lenta — veja a aba Limpeza, em Inicialização.",
+                    $"Total listado: {entradas.Count}. Muitos programas ligados deixam a inicialização mais lenta — veja a aba Limpeza, em Inicialização.",
                     habilitados > 15 ? "Aviso" : "OK"));
             }
             catch { itens.Add(NovoItem("Itens de inicialização", "--", "Não foi possível ler os itens de inicialização.", "Info")); }
@@ -560,18 +559,18 @@ namespace BelvaTia.Services
             // estado compartilhado) — Bateria pode retornar null.
             Func<Categoria?>[] construtores =
             {
-                () => (Categoria?)Armazenamento(),
-                () => (Categoria?)MemoriaCpu(),
-                () => (Categoria?)Seguranca(),
-                () => (Categoria?)Sistema(),
-                () => (Categoria?)Processos(),
-                () => (Categoria?)Rede(),
-                () => (Categoria?)Bateria(),
+                () => Armazenamento(),
+                () => MemoriaCpu(),
+                () => Seguranca(),
+                () => Sistema(),
+                () => Processos(),
+                () => Rede(),
+                () => Bateria(),
             };
             // The inner try turns any exception into a null result, so a failed category still
             // completes successfully and is filtered out the same way as a missing battery.
             var tarefas = construtores
-                .Select(f => Task.Run((Func<Categoria?>)(() => { try { return f(); } catch { return null; } })))
+                .Select(f => Task.Run(() => { try { return f(); } catch { return null; } }))
                 .ToArray();
             // The 45 s limit covers all categories together. A task still running when it expires
             // is left running and is dropped from the result. Reading Result is only non-blocking

@@ -231,16 +231,16 @@ public static class JogosService
     {
         // The first location that yields an existing directory wins: the current user's SteamPath,
         // then the two machine-wide InstallPath keys.
-        foreach (var (hive, _, nome) in new[]
+        foreach (var (chave, nome) in new[]
         {
-            (@"HKEY_CURRENT_USER\Software\Valve\Steam", "", "SteamPath"),
-            (@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Valve\Steam", "", "InstallPath"),
-            (@"HKEY_LOCAL_MACHINE\SOFTWARE\Valve\Steam", "", "InstallPath"),
+            (@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath"),
+            (@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Valve\Steam", "InstallPath"),
+            (@"HKEY_LOCAL_MACHINE\SOFTWARE\Valve\Steam", "InstallPath"),
         })
         {
             try
             {
-                var v = Registry.GetValue(hive, nome, null) as string;
+                var v = Registry.GetValue(chave, nome, null) as string;
                 if (!string.IsNullOrEmpty(v))
                 {
                     // SteamPath can hold forward slashes. Example: "c:/program files (x86)/steam"
@@ -367,7 +367,7 @@ public static class JogosService
 
         // Cada jogo é independente dos outros: varrer todos ao mesmo tempo
         // derruba o tempo de espera para uma única varredura.
-        var resultado = Catalogo.AsParallel().AsOrdered().Select(def =>
+        return Catalogo.AsParallel().AsOrdered().Select(def =>
         {
             // candidatos pela referência ao jogo no desinstalador, com prioridade
             var porDesinstalador = desinstaladores
@@ -402,8 +402,6 @@ public static class JogosService
             // Pasta are null.
             return new JogoInfo { Id = def.Id, Nome = def.Nome, Curto = def.Curto, Exes = exes };
         }).ToList();
-
-        return resultado;
     }
 
     /// <summary>O jogo está em execução agora?</summary>
@@ -495,7 +493,7 @@ public static class JogosService
                 // exe survive. Only the new flag is added. Example: "~ RUNASADMIN" becomes "~
                 // RUNASADMIN DISABLEDXMAXIMIZEDWINDOWEDMODE", and an empty value becomes "~
                 // DISABLEDXMAXIMIZEDWINDOWEDMODE".
-                var atual = Convert.ToString(OtimizacaoService.LerValor(ChaveCompat, e).Item2) ?? "";
+                var atual = Convert.ToString(OtimizacaoService.LerValor(ChaveCompat, e).Valor) ?? "";
                 // Any existing "~" tokens are dropped here and one is put back in front, so
                 // repeated runs never stack extra "~" marks.
                 var partes = atual.Split(' ', StringSplitOptions.RemoveEmptyEntries)
@@ -542,22 +540,22 @@ public static class JogosService
     /// <summary>configs do cs2_video.txt da(s) conta(s) Steam presentes nesta máquina.</summary>
     public static List<string> ArquivosVideoCs2()
     {
-        var achou = new List<string>();
+        var arquivos = new List<string>();
         try
         {
             var steam = PastaSteam();
-            if (steam is null) return achou;
+            if (steam is null) return arquivos;
             var userdata = Path.Combine(steam, "userdata");
-            if (!Directory.Exists(userdata)) return achou;
+            if (!Directory.Exists(userdata)) return arquivos;
             // Each subfolder of userdata is one Steam account. Accounts without the file are
             // skipped, and any I/O error returns what was found so far.
             foreach (var conta in Directory.GetDirectories(userdata))
             {
                 var a = Path.Combine(conta, @"730\local\cfg\cs2_video.txt");
-                if (File.Exists(a)) achou.Add(a);
+                if (File.Exists(a)) arquivos.Add(a);
             }
         }
         catch { }
-        return achou;
+        return arquivos;
     }
 }
