@@ -49,16 +49,16 @@ namespace BelvaTia.Services
 
         private static string SaudeTexto(object v)
         {
-            string Sa;
+            string saude;
             // A missing HealthStatus converts to 0 and so reads as "Healthy", not "Unknown".
             switch (System.Convert.ToInt32(v ?? 0))
             {
-                case 0: Sa = "Healthy"; break;
-                case 1: Sa = "Warning"; break;
-                case 2: Sa = "Unhealthy"; break;
-                default: Sa = "Unknown"; break;
+                case 0: saude = "Healthy"; break;
+                case 1: saude = "Warning"; break;
+                case 2: saude = "Unhealthy"; break;
+                default: saude = "Unknown"; break;
             }
-            return Sa;
+            return saude;
         }
 
         /// <summary>Discos físicos: TIPO REAL (MediaType), modelo e barramento.</summary>
@@ -356,8 +356,8 @@ namespace BelvaTia.Services
         {
             // Calls Listar, which may rebuild the topology. Types other than SSD or HD, such as
             // "USB" or "Disco", give "".
-            var d = Listar().FirstOrDefault(x => x.LetraSo.Equals(l, System.StringComparison.OrdinalIgnoreCase))?.Tipo;
-            switch (d)
+            var tipo = Listar().FirstOrDefault(x => x.LetraSo.Equals(l, System.StringComparison.OrdinalIgnoreCase))?.Tipo;
+            switch (tipo)
             {
                 case "SSD": return "SSD";
                 case "HD": return "HD";
@@ -419,14 +419,13 @@ namespace BelvaTia.Services
                 if (code != 0)
                     return new ResultadoOtimizacao { Ok = false, Operacao = operacaoConhecida, Erro = $"O otimizador do Windows retornou um erro (código {code})." };
                 // The message follows the type known before the run, not defrag's output.
-                var op = operacaoConhecida;
-                var msg = op switch
+                var msg = operacaoConhecida switch
                 {
                     "TRIM" => $"TRIM concluído no disco {l}: (SSD). As células livres foram avisadas ao disco, mantendo a velocidade de gravação. SSD não é desfragmentado.",
                     "Desfragmentação" => $"Desfragmentação concluída no disco {l}: (HD). Os arquivos foram reorganizados para o computador abri-los mais rápido.",
                     _ => $"Otimização concluída no disco {l}:. O Windows aplicou a operação adequada ao tipo do disco.",
                 };
-                return new ResultadoOtimizacao { Ok = true, Operacao = op, Mensagem = msg };
+                return new ResultadoOtimizacao { Ok = true, Operacao = operacaoConhecida, Mensagem = msg };
             }
             catch (System.Exception ex) { return new ResultadoOtimizacao { Ok = false, Operacao = operacaoConhecida, Erro = ex.Message }; }
         }

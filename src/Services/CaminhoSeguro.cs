@@ -40,10 +40,7 @@ public static class CaminhoSeguro
     /// A thrown exception or null becomes "", which PodeLimpar always rejects.
     /// </summary>
     static string Seguro(Func<string> f) { try { return f() ?? ""; } catch { return ""; } }
-    static void AdicionarPasta(Environment.SpecialFolder f, ref Acumulador a) { try { var s = Environment.GetFolderPath(f); if (s.Length > 3) a.lista.Add(s.TrimEnd('\\')); } catch { } }
-
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-    private struct Acumulador { public System.Collections.Generic.List<string> lista; }
+    static void AdicionarPasta(Environment.SpecialFolder f, List<string> pastas) { try { var s = Environment.GetFolderPath(f); if (s.Length > 3) pastas.Add(s.TrimEnd('\\')); } catch { } }
 
     /// <summary>True só se o caminho não é vazio, UNC, unidade curta, raiz de volume
     /// nem pasta de sistema/perfil.</summary>
@@ -75,26 +72,26 @@ public static class CaminhoSeguro
 
     static string[] Montar()
     {
-        var l = new Acumulador { lista = new List<string>() };
-        AdicionarPasta(Environment.SpecialFolder.Windows, ref l);
-        AdicionarPasta(Environment.SpecialFolder.System, ref l);
-        AdicionarPasta(Environment.SpecialFolder.SystemX86, ref l);
-        AdicionarPasta(Environment.SpecialFolder.ProgramFiles, ref l);
-        AdicionarPasta(Environment.SpecialFolder.ProgramFilesX86, ref l);
-        AdicionarPasta(Environment.SpecialFolder.CommonApplicationData, ref l);
-        AdicionarPasta(Environment.SpecialFolder.UserProfile, ref l);
-        AdicionarPasta(Environment.SpecialFolder.MyDocuments, ref l);
-        AdicionarPasta(Environment.SpecialFolder.Desktop, ref l);
-        AdicionarPasta(Environment.SpecialFolder.ApplicationData, ref l);
-        AdicionarPasta(Environment.SpecialFolder.LocalApplicationData, ref l);
+        var pastas = new List<string>();
+        AdicionarPasta(Environment.SpecialFolder.Windows, pastas);
+        AdicionarPasta(Environment.SpecialFolder.System, pastas);
+        AdicionarPasta(Environment.SpecialFolder.SystemX86, pastas);
+        AdicionarPasta(Environment.SpecialFolder.ProgramFiles, pastas);
+        AdicionarPasta(Environment.SpecialFolder.ProgramFilesX86, pastas);
+        AdicionarPasta(Environment.SpecialFolder.CommonApplicationData, pastas);
+        AdicionarPasta(Environment.SpecialFolder.UserProfile, pastas);
+        AdicionarPasta(Environment.SpecialFolder.MyDocuments, pastas);
+        AdicionarPasta(Environment.SpecialFolder.Desktop, pastas);
+        AdicionarPasta(Environment.SpecialFolder.ApplicationData, pastas);
+        AdicionarPasta(Environment.SpecialFolder.LocalApplicationData, pastas);
         // pasta-pai do perfil: nunca alvo válido
         try
         {
             // The folder holding all profiles, for example C:\Users.
             var up = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)) ?? "";
-            if (up.Length > 3) l.lista.Add(up.TrimEnd('\\'));
+            if (up.Length > 3) pastas.Add(up.TrimEnd('\\'));
         }
         catch { }
-        return l.lista.ToArray();
+        return pastas.ToArray();
     }
 }

@@ -87,8 +87,8 @@ public static class HardwareService
 
     /// <summary>Consulta WMI com leitura antecipada dos campos (sem Get por campo — ver WmiUtil).</summary>
     private static List<ManagementBaseObject> Wmi(string consulta) => WmiUtil.Consultar(consulta);
-    private static string S(ManagementBaseObject o, string campo) => WmiUtil.Texto(o, campo);
-    private static long L(ManagementBaseObject o, string campo) => WmiUtil.Numero(o, campo);
+    private static string Texto(ManagementBaseObject o, string campo) => WmiUtil.Texto(o, campo);
+    private static long Numero(ManagementBaseObject o, string campo) => WmiUtil.Numero(o, campo);
 
     private static Hardware Ler()
     {
@@ -105,33 +105,33 @@ public static class HardwareService
 
         if (tBuild.IsCompletedSuccessfully && tBuild.Result.FirstOrDefault() is { } os)
         {
-            d.SoNome = S(os, "Caption"); d.SoVersao = S(os, "Version"); d.SoBuild = S(os, "BuildNumber");
-            d.RamVisivelKB = L(os, "TotalVisibleMemorySize");
+            d.SoNome = Texto(os, "Caption"); d.SoVersao = Texto(os, "Version"); d.SoBuild = Texto(os, "BuildNumber");
+            d.RamVisivelKB = Numero(os, "TotalVisibleMemorySize");
         }
         if (tCpu.IsCompletedSuccessfully && tCpu.Result.FirstOrDefault() is { } c)
         {
-            d.CpuNome = S(c, "Name");
+            d.CpuNome = Texto(c, "Name");
             // Example: "Intel(R) Core(TM) i7  CPU" becomes "Intel Core i7 CPU".
             d.CpuNomeLimpo = Regex.Replace(Regex.Replace(d.CpuNome, @"\((R|TM)\)", ""), @"\s+", " ").Trim();
-            d.CpuNucleos = (int)L(c, "NumberOfCores");
-            d.CpuThreads = (int)L(c, "NumberOfLogicalProcessors");
+            d.CpuNucleos = (int)Numero(c, "NumberOfCores");
+            d.CpuThreads = (int)Numero(c, "NumberOfLogicalProcessors");
         }
         // Falls back to the runtime's logical processor count when WMI failed or reported zero.
         // Cores have no fallback and may stay 0.
         if (d.CpuThreads <= 0) d.CpuThreads = Environment.ProcessorCount;
         if (tPlaca.IsCompletedSuccessfully && tPlaca.Result.FirstOrDefault() is { } b)
         {
-            d.PlacaFabricante = S(b, "Manufacturer"); d.PlacaModelo = S(b, "Product");
+            d.PlacaFabricante = Texto(b, "Manufacturer"); d.PlacaModelo = Texto(b, "Product");
         }
         if (tRam.IsCompletedSuccessfully)
             foreach (var m in tRam.Result)
             {
                 var p = new Pente
                 {
-                    CapacidadeBytes = L(m, "Capacity"),
-                    VelocidadeMHz = (int)L(m, "Speed"),
-                    ConfiguradaMHz = (int)L(m, "ConfiguredClockSpeed"),
-                    TipoSmbios = (int)L(m, "SMBIOSMemoryType"),
+                    CapacidadeBytes = Numero(m, "Capacity"),
+                    VelocidadeMHz = (int)Numero(m, "Speed"),
+                    ConfiguradaMHz = (int)Numero(m, "ConfiguredClockSpeed"),
+                    TipoSmbios = (int)Numero(m, "SMBIOSMemoryType"),
                 };
                 d.Pentes.Add(p);
                 // The total is the sum of module capacities, kept separate from RamVisivelKB,
@@ -141,11 +141,11 @@ public static class HardwareService
         if (tGpu.IsCompletedSuccessfully)
             foreach (var g in tGpu.Result)
             {
-                var nome = S(g, "Name");
+                var nome = Texto(g, "Name");
                 // Controllers without a name are skipped, since the name drives both the vendor
                 // and the registry lookup.
                 if (nome.Length == 0) continue;
-                var ram = L(g, "AdapterRAM");
+                var ram = Numero(g, "AdapterRAM");
                 if (ram < 0) ram = 0xFFFFFFFFL;                 // 4GB reportado como negativo
                 // AdapterRAM é 32 bits no WMI — GPUs com VRAM maior estouram. Se o registro do
                 // driver tiver o valor de 64 bits (qwMemorySize), ele prevalece.
@@ -159,7 +159,7 @@ public static class HardwareService
                     Nome = nome,
                     Vendor = HardwareService.FabricanteGpu(nome),
                     Vram = ram <= 0 ? "" : gb >= 1 ? $"{gb:F1} GB" : $"{ram / (1024.0 * 1024):F0} MB",
-                    DriverVersion = S(g, "DriverVersion"),
+                    DriverVersion = Texto(g, "DriverVersion"),
                 });
             }
 

@@ -119,8 +119,7 @@ public static class LimpezaService
             var r = new ScanResultado(cat);
             if (cat.Id == "lixeira")
             {
-                var q = ConsultarLixeira();
-                if (q is (long bytes, long itens)) { r.Bytes = bytes; r.Arquivos = (int)itens; }
+                if (ConsultarLixeira() is (long bytes, long itens)) { r.Bytes = bytes; r.Arquivos = (int)itens; }
                 else r.Acessivel = false;
             }
             foreach (var (a, raiz) in Raizes(alvos, null))

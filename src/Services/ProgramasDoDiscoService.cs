@@ -188,7 +188,7 @@ public static class ProgramasDoDiscoService
             }
             else if (protegido is not null)
             {
-                item.Protegido = true; item.TipoProtecao = protegido.Value.Item1; item.Motivo = protegido.Value.Item2;
+                item.Protegido = true; item.TipoProtecao = protegido.Value.Nome; item.Motivo = protegido.Value.Motivo;
             }
             else if (p.Categoria == "Essencial")
             {

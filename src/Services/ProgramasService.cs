@@ -127,24 +127,24 @@ public static class ProgramasService
 
                         // Missing values become "". Environment names are kept unexpanded here;
                         // paths are expanded later only where needed.
-                        string S(string n) => Convert.ToString(k!.GetValue(n, null,
+                        string LerValor(string n) => Convert.ToString(k!.GetValue(n, null,
                             RegistryValueOptions.DoNotExpandEnvironmentNames))?.Trim() ?? "";
 
-                        // Must come before any call to S, which dereferences k.
+                        // Must come before any call to LerValor, which dereferences k.
                         if (k is null) continue;
-                        var nome = S("DisplayName");
+                        var nome = LerValor("DisplayName");
                         if (nome.Length == 0) continue;                  // sem nome = entrada de controle
-                        var sistemaOculto = S("SystemComponent") == "1"; // do Windows, sem remoção
+                        var sistemaOculto = LerValor("SystemComponent") == "1"; // do Windows, sem remoção
 
                         // Oculta atualizações do sistema e componentes embutidos em outro programa.
-                        if (S("ParentKeyName").Length > 0) continue;
-                        if (ReAtualizacaoTipo.IsMatch(S("ReleaseType"))) continue;
+                        if (LerValor("ParentKeyName").Length > 0) continue;
+                        if (ReAtualizacaoTipo.IsMatch(LerValor("ReleaseType"))) continue;
                         if (ReAtualizacaoNome.IsMatch(nome)) continue;
 
-                        var uninst = S("UninstallString");
-                        var quiet = S("QuietUninstallString");
+                        var uninst = LerValor("UninstallString");
+                        var quiet = LerValor("QuietUninstallString");
                         var semRem = uninst.Length == 0 && quiet.Length == 0;
-                        var versao = S("DisplayVersion");
+                        var versao = LerValor("DisplayVersion");
 
                         // Duplicatas (mesmo nome/versão) contam uma vez só.
                         var dedupe = (nome + "|" + versao).ToLowerInvariant();
@@ -159,14 +159,14 @@ public static class ProgramasService
                         catch { }
 
                         DateTime? instalado = null;
-                        var data = S("InstallDate");
+                        var data = LerValor("InstallDate");
                         // The pattern requires exactly eight digits; eight digits that are not a
                         // real day fail the parse and leave the date null.
                         if (ReData.IsMatch(data) && DateTime.TryParseExact(data, "yyyyMMdd",
                                 System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d8))
                             instalado = d8;
 
-                        var icone = S("DisplayIcon").Trim('"');
+                        var icone = LerValor("DisplayIcon").Trim('"');
                         // Strips a trailing icon index, so "C:\App\app.exe,0" becomes
                         // "C:\App\app.exe".
                         var m = ReIcone.Match(icone);
@@ -175,11 +175,11 @@ public static class ProgramasService
                         // An icon path that does not exist is dropped.
                         if (icone.Length > 0 && !File.Exists(icone)) icone = "";
 
-                        var local = Environment.ExpandEnvironmentVariables(S("InstallLocation").Trim('"'));
+                        var local = Environment.ExpandEnvironmentVariables(LerValor("InstallLocation").Trim('"'));
                         // Same for the install folder; either a folder or a file is accepted.
                         if (local.Length > 0 && !Directory.Exists(local) && !File.Exists(local)) local = "";
 
-                        var msi = S("WindowsInstaller") == "1" || ReMsi.IsMatch(uninst);
+                        var msi = LerValor("WindowsInstaller") == "1" || ReMsi.IsMatch(uninst);
 
                         var categoria = "Normal";
                         var tipoProt = "";
@@ -197,7 +197,7 @@ public static class ProgramasService
                         {
                             Chave = $@"{e.Raiz}\{e.Caminho}\{sub}",
                             Nome = nome,
-                            Editor = S("Publisher"),
+                            Editor = LerValor("Publisher"),
                             Versao = versao,
                             TamanhoMB = tamanho,
                             InstaladoEm = instalado,
@@ -211,7 +211,7 @@ public static class ProgramasService
                             Categoria = categoria,
                             TipoProtecao = tipoProt,
                             Motivo = motivo,
-                            SemRemocao = S("NoRemove") == "1" | semRem | sistemaOculto
+                            SemRemocao = LerValor("NoRemove") == "1" | semRem | sistemaOculto
                         });
                     }
                     catch { }

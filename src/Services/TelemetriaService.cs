@@ -125,18 +125,18 @@ public static class TelemetriaService
     {
         if (!GetSystemTimes(out var idle, out var kernel, out var user)) return 0;
         ulong i = idle.Valor, t = kernel.Valor + user.Valor;
-        int pr = 0;
+        int pct = 0;
         // The first call only stores the baseline and returns 0. Requiring t to grow keeps dt
         // above zero.
         if (_totalAnt > 0 && t > _totalAnt)
         {
             // Example: idle +250 and total +1000 since the last call give 75 %.
             double di = i - _idleAnt, dt = t - _totalAnt;
-            pr = (int)Math.Round(Math.Clamp((1.0 - di / dt) * 100.0, 0, 100));
+            pct = (int)Math.Round(Math.Clamp((1.0 - di / dt) * 100.0, 0, 100));
         }
         _idleAnt = i;
         _totalAnt = t;
-        return pr;
+        return pct;
     }
 
     /// <summary>Leitura dos números que mudam a cada segundo (CPU/RAM/disco/rede).</summary>

@@ -9,7 +9,7 @@ public static partial class UiUtil
 {
     /// <summary>Primeiro ícone grande do arquivo (exe, dll, ico), congelado para servir a qualquer thread;
     /// null se o arquivo não tem ícone ou não abre.</summary>
-    private static ImageSource? Icones_Extrair(string caminho)
+    private static ImageSource? ExtrairIcone(string caminho)
     {
         var grandes = new IntPtr[1];
         try

@@ -1,5 +1,5 @@
 using System.Collections.Concurrent;
-using Brush = System.Windows.Media.SolidColorBrush;
+using System.Windows.Media;
 using System.Runtime.InteropServices;
 
 namespace BelvaTia.Services;
@@ -11,19 +11,19 @@ public static partial class UiUtil
     /// <summary>
     /// Keys ignore case, so "#ffffff" and "#FFFFFF" share one brush.
     /// </summary>
-    private static readonly ConcurrentDictionary<string, Brush> Pinceis = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly ConcurrentDictionary<string, SolidColorBrush> Pinceis = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Cor "#RRGGBB" (ou "#RGB") já como pincel congelado, reutilizado entre todas as vezes em que a tela
     /// pinta. Pode ser chamado de várias threads ao mesmo tempo. Cor inválida vira transparente.</summary>
-    public static Brush Cor(string? hex)
+    public static SolidColorBrush Cor(string? hex)
     {
         // Null maps to the "#00000000" key. Invalid strings are cached too, as transparent, so
         // they are not parsed again.
         return Pinceis.GetOrAdd(hex ?? "#00000000", h =>
         {
-            Brush p;
-            try { p = new Brush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(h)); }
-            catch { p = new Brush(System.Windows.Media.Colors.Transparent); }
+            SolidColorBrush p;
+            try { p = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(h)); }
+            catch { p = new SolidColorBrush(System.Windows.Media.Colors.Transparent); }
             // A frozen brush can be read from any thread and shared by every element.
             p.Freeze();
             return p;
@@ -37,7 +37,7 @@ public static partial class UiUtil
 
     /// <summary>Ícone do arquivo, em cache por caminho; null para caminho vazio.</summary>
     public static System.Windows.Media.ImageSource? Icone(string? caminho)
-        => string.IsNullOrEmpty(caminho) ? null : Icones.GetOrAdd(caminho, Icones_Extrair);
+        => string.IsNullOrEmpty(caminho) ? null : Icones.GetOrAdd(caminho, ExtrairIcone);
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern uint ExtractIconEx(string arquivo, int indice, IntPtr[]? grandes, IntPtr[]? pequenos, uint n);

@@ -50,9 +50,9 @@ public static class VarreduraSync
 
     private static void Quadro()
     {
-        const double Quadro = PassadaSeg + PausaSeg;
+        const double CicloSeg = PassadaSeg + PausaSeg;
         // t cycles over 9 s: 20 s elapsed gives t = 2, partway through a 7 s pass.
-        double t = Relogio.Elapsed.TotalSeconds % Quadro;
+        double t = Relogio.Elapsed.TotalSeconds % CicloSeg;
         bool ocioso = t >= PassadaSeg;    // pausa entre as passadas
         // Walks backwards so RemoveAt does not skip the next entry.
         for (int i = Faixas.Count - 1; i >= 0; i--)
@@ -64,18 +64,18 @@ public static class VarreduraSync
             var janela = Window.GetWindow(faixa);
             if (janela is null) continue;
             if (VisualTreeHelper.GetParent(faixa) is not UIElement pai) continue;    // ainda sem pai visual: tenta no próximo quadro
-            double largura, win, origemX;
+            double largura, larguraFaixa, origemX;
             try
             {
                 largura = janela.ActualWidth;
-                win = faixa.ActualWidth;
+                larguraFaixa = faixa.ActualWidth;
                 origemX = pai.TranslatePoint(new System.Windows.Point(0, 0), janela).X + faixa.Margin.Left;
             }
             catch { continue; }
-            // The stripe moves from −win to largura: largura 1000, win 200 and t 3.5 give 0.5 ×
-            // 1200 − 200 = 400.
-            double xAlvo = ocioso ? largura + win     // na pausa, fica fora da janela, à direita
-                                  : (t / PassadaSeg) * (largura + win) - win;
+            // The stripe moves from −larguraFaixa to largura: largura 1000, larguraFaixa 200 and
+            // t 3.5 give 0.5 × 1200 − 200 = 400.
+            double xAlvo = ocioso ? largura + larguraFaixa     // na pausa, fica fora da janela, à direita
+                                  : (t / PassadaSeg) * (largura + larguraFaixa) - larguraFaixa;
             // Turns the window position into an offset from the stripe's own layout origin.
             double deslocX = xAlvo - origemX;
             // Changes under 0.25 px are not written.
@@ -85,8 +85,8 @@ public static class VarreduraSync
         {
             // During the pause the timer sleeps until the cycle ends, at least 16 ms: t = 8 gives
             // 1 s.
-            var intevalo = ocioso ? TimeSpan.FromSeconds(Math.Max(0.016, Quadro - t)) : IntervaloQuadro;
-            if (_timer.Interval != intevalo) _timer.Interval = intevalo;
+            var intervalo = ocioso ? TimeSpan.FromSeconds(Math.Max(IntervaloQuadro.TotalSeconds, CicloSeg - t)) : IntervaloQuadro;
+            if (_timer.Interval != intervalo) _timer.Interval = intervalo;
         }
     }
 
