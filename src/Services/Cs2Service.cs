@@ -209,8 +209,8 @@ public static class Cs2Service
             {
                 if (valor.Length == 0) continue;
                 var mapa = rotulos.Split('|').Select(x => x.Split('=')).ToDictionary(x => x[0], x => x[1]);
-                string R(string v) => mapa.TryGetValue(v, out var t) ? t : v;
-                ItemVideo(l, titulo, motivo, ganho, R(valor), d.Video.TryGetValue(chave, out var atual) ? R(atual) : "", KeyValuePair.Create(chave, valor));
+                string Rotulo(string v) => mapa.TryGetValue(v, out var t) ? t : v;
+                ItemVideo(l, titulo, motivo, ganho, Rotulo(valor), d.Video.TryGetValue(chave, out var atual) ? Rotulo(atual) : "", KeyValuePair.Create(chave, valor));
             }
         }
 
