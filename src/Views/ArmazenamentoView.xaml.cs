@@ -57,7 +57,7 @@ public partial class ArmazenamentoView : UserControl
     /// </summary>
     public Task LoadDataAsync() => AtualizarAsync();
 
-    private Brush R(string chave) => (Brush)FindResource(chave);
+    private Brush PincelRecurso(string chave) => (Brush)FindResource(chave);
     private static Brush Cor(string hex) => UiUtil.Cor(hex);
 
     private DiscoLinha? Selecionado => lbDiscos.SelectedItem as DiscoLinha;
@@ -65,7 +65,7 @@ public partial class ArmazenamentoView : UserControl
     private void Resultado(string texto, string corRecurso)
     {
         txtDiscoDetResultado.Text = texto;
-        txtDiscoDetResultado.Foreground = R(corRecurso);
+        txtDiscoDetResultado.Foreground = PincelRecurso(corRecurso);
     }
 
     // Verde → amarelo → vermelho conforme o disco enche

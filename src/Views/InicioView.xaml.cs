@@ -114,7 +114,7 @@ public partial class InicioView : UserControl
     /// <summary>
     /// FindResource throws if the key is missing.
     /// </summary>
-    private Brush R(string chave) => (Brush)FindResource(chave);
+    private Brush PincelRecurso(string chave) => (Brush)FindResource(chave);
 
     private static SolidColorBrush Cor(string hex) => UiUtil.Cor(hex);
 
@@ -479,7 +479,7 @@ public partial class InicioView : UserControl
             if (c is null) { bdIniTemp.Visibility = Visibility.Collapsed; return; }
             bdIniTemp.Visibility = Visibility.Visible;
             runIniTemp.Text = $"{Math.Round(c.Value)}°C";
-            runIniTemp.Foreground = c >= 85 ? R("DangerBrush") : c >= 70 ? R("WarningBrush") : Cor("#E6E8EB");
+            runIniTemp.Foreground = c >= 85 ? PincelRecurso("DangerBrush") : c >= 70 ? PincelRecurso("WarningBrush") : Cor("#E6E8EB");
         }
         catch { }
         finally { _tempBusy = false; }

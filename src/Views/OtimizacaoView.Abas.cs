@@ -56,7 +56,7 @@ public partial class OtimizacaoView
         _abas.Add(CriarAbaUi("Sistema", "OTIMIZAR SISTEMA", "Ajustes do Windows para jogos e desempenho. Cada valor original fica guardado para desfazer.",
             btnAbaSistema, bdAbaSistemaIcone, txtAbaSistemaIcone, bdAbaSistemaChip, txtAbaSistemaChip, pbAbaSistema, txtAbaSistemaSub, txtAbaSistemaSeta, pnlAbaSistema));
         _abas.Add(CriarAbaUi("Gpu", "OTIMIZAR GPU", "Ajustes de placa de vídeo do Windows e o perfil global do driver NVIDIA.",
-            btnAbaGpu, bdAbaGpuIcone, txtAbaGpuIcone, bdAbaGpuChip, txtAbaGpuChip, pbAbaGpu, txtAbaGpuSub, txtAbaGpuSeta, svOtimGpu));
+            btnAbaGpu, bdAbaGpuIcone, txtAbaGpuIcone, bdAbaGpuChip, txtAbaGpuChip, pbAbaGpu, txtAbaGpuSub, txtAbaGpuSeta, pnlOtimGpu));
         _abas.Add(CriarAbaUi("Rede", "OTIMIZAR REDE", "Ajustes de rede do Windows para menos atraso nos jogos.",
             btnAbaRede, bdAbaRedeIcone, txtAbaRedeIcone, bdAbaRedeChip, txtAbaRedeChip, pbAbaRede, txtAbaRedeSub, txtAbaRedeSeta, pnlOtimRede));
         _abas.Add(CriarAbaUi("Jogos", "OTIMIZAR JOGOS", "Ajustes do Windows para os jogos instalados neste PC.",
@@ -257,14 +257,14 @@ public partial class OtimizacaoView
                 if (_jogoAtual.Length > 0) await CarregarJogoAjustesAsync();
                 MostrarResultado(res, txtUmCliqueResultado, true);
                 partes.Add(txtUmCliqueResultado.Text);
-                if (txtUmCliqueResultado.Foreground != R("SuccessBrush")) cor = "WarningBrush";
+                if (txtUmCliqueResultado.Foreground != PincelRecurso("SuccessBrush")) cor = "WarningBrush";
             }
             if (nv)
             {
                 MarcarFaltantes(NvGlobal.Linhas);
                 await NvAcaoAsync(NvGlobal, true);
                 partes.Add("NVIDIA: " + txtNvResultado.Text);
-                if (txtNvResultado.Foreground != R("SuccessBrush")) cor = "WarningBrush";
+                if (txtNvResultado.Foreground != PincelRecurso("SuccessBrush")) cor = "WarningBrush";
             }
             Texto(txtUmCliqueResultado, string.Join("  ", partes), cor);
         }

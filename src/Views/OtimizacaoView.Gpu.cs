@@ -28,8 +28,8 @@ namespace BelvaTia.Views
         /// aviso de alvo aparece.</summary>
         private void PintarNvAlvo()
         {
-            btnNvAlvoGlobal.Foreground = R("TextPrimaryBrush");
-            btnNvAlvoGlobal.BorderBrush = R("AccentBrush");
+            btnNvAlvoGlobal.Foreground = PincelRecurso("TextPrimaryBrush");
+            btnNvAlvoGlobal.BorderBrush = PincelRecurso("AccentBrush");
             txtNvAviso.Visibility = Visibility.Visible;
         }
 
@@ -78,7 +78,7 @@ namespace BelvaTia.Views
                         ExtraCor = "#8B929B",
                         Impacto = c.Impacto, ImpactoCor = OtimizacaoService.CorImpacto[c.Impacto],
                         Status = ok ? "OTIMIZADO" : "PADRÃO",
-                        StatusCor = ok ? "#2F9E44" : "#3A414B",
+                        StatusCor = ok ? VerdeOk : "#3A414B",
                         Selecionado = !ok,
                         Codigo = ok ? "Aplicado" : "NaoAplicado",
                     });
@@ -152,8 +152,8 @@ namespace BelvaTia.Views
         {
             try
             {
-                var wins = await StatusAsync(OtimizacaoService.CatalogoGpuWindows());
-                _gpuLinhas = wins.Select(s => LinhaDe(s.Def, s.Status, s.Detalhe)).ToList();
+                var estados = await StatusAsync(OtimizacaoService.CatalogoGpuWindows());
+                _gpuLinhas = estados.Select(s => LinhaDe(s.Def, s.Status, s.Detalhe)).ToList();
                 icTweaksGpu.ItemsSource = _gpuLinhas;
                 _gpuTweaksOk = true;
                 _erroGpu = null;

@@ -300,7 +300,7 @@ public partial class OtimizacaoView
         catch { _recolhidos = new HashSet<string>(); }
         // Cada aba ganha numeração própria.
         foreach (var (chave, painel) in new (string, Panel)[]
-            { ("sis", pnlAbaSistema), ("gpu", svOtimGpu), ("rede", pnlOtimRede), ("jogos", pnlAbaJogos) })
+            { ("sis", pnlAbaSistema), ("gpu", pnlOtimGpu), ("rede", pnlOtimRede), ("jogos", pnlAbaJogos) })
         {
             // Keys are the tab prefix plus the card's position, for example "gpu2" for the third
             // card in the GPU tab. Reordering cards in the XAML moves the saved state to a
@@ -368,13 +368,12 @@ public partial class OtimizacaoView
         gatilho.Setters.Add(new Setter(Control.ForegroundProperty, System.Windows.Media.Brushes.White));
         template.Triggers.Add(gatilho);
 
-        var b = new Button
+        return new Button
         {
             Template = template, Content = seta, Width = 26, Height = 26,
             Foreground = new SolidColorBrush(Color.FromRgb(154, 161, 170)),
             Cursor = System.Windows.Input.Cursors.Hand, Focusable = false, ToolTip = dica, VerticalAlignment = VerticalAlignment.Top,
         };
-        return b;
     }
 
     // Põe o conteúdo do cartão numa grade com o botão de recolher no canto superior direito.

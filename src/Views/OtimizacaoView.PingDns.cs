@@ -62,17 +62,17 @@ public partial class OtimizacaoView : UserControl
                     if (resto > 0) await Task.Delay(resto);
                 }
 
-                double m2 = tempos.Count > 0 ? tempos.Average() : -1;
-                double j2 = Jitter(tempos);
-                double p2 = 100.0 * perdidos / total;
+                double mediaFinal = tempos.Count > 0 ? tempos.Average() : -1;
+                double jitterFinal = Jitter(tempos);
+                double perdaFinal = 100.0 * perdidos / total;
                 // The checks run in priority order: no reply at all, then loss, then high jitter,
                 // then mild jitter.
-                string veredito = m2 < 0 ? "o destino não respondeu a nenhum ping." :
-                    p2 >= 2 ? "há perda de pacotes — no jogo isso vira teleporte e tiro que não registra." :
-                    j2 > 15 ? "o ping oscila bastante (jitter alto) — no jogo isso vira travadas e delay irregular." :
-                    j2 > 5 ? "conexão razoável, com pequenas oscilações." : "conexão estável, ótima para jogar.";
-                Texto(txtRedeStatus, "Resultado: média " + Ms(m2) + ", jitter " + Ms(j2) + ", perda " + p2.ToString("0.#") + "% — " + veredito,
-                    m2 < 0 || p2 >= 2 || j2 > 15 ? "WarningBrush" : "SuccessBrush");
+                string veredito = mediaFinal < 0 ? "o destino não respondeu a nenhum ping." :
+                    perdaFinal >= 2 ? "há perda de pacotes — no jogo isso vira teleporte e tiro que não registra." :
+                    jitterFinal > 15 ? "o ping oscila bastante (jitter alto) — no jogo isso vira travadas e delay irregular." :
+                    jitterFinal > 5 ? "conexão razoável, com pequenas oscilações." : "conexão estável, ótima para jogar.";
+                Texto(txtRedeStatus, "Resultado: média " + Ms(mediaFinal) + ", jitter " + Ms(jitterFinal) + ", perda " + perdaFinal.ToString("0.#") + "% — " + veredito,
+                    mediaFinal < 0 || perdaFinal >= 2 || jitterFinal > 15 ? "WarningBrush" : "SuccessBrush");
             }
             catch (Exception ex) { Texto(txtRedeStatus, "Não foi possível testar: " + ex.Message, "DangerBrush"); }
         }
@@ -323,7 +323,7 @@ public partial class OtimizacaoView : UserControl
         btnOtimUmClique.Content = _umCliqueRodando ? "OTIMIZANDO..."
             : tudo ? "✓ PC OTIMIZADO"
             : carregando ? "VERIFICANDO..." : "⚡ OTIMIZAR TUDO COM UM CLIQUE (" + pendentes + ")";
-        btnOtimUmClique.Background = Cor(tudo ? "#2F9E44" : "#E5484D");
+        btnOtimUmClique.Background = Cor(tudo ? VerdeOk : "#E5484D");
         btnOtimUmClique.IsEnabled = !_umCliqueRodando && !_otimizandoTudo && !carregando && !tudo;
     }
 }

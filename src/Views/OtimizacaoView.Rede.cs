@@ -244,24 +244,24 @@ public partial class OtimizacaoView
         // não uma causa real de alta latência.
         var gargaloIdx = -1;
         double piorDelta = 0;
-        double prev = -1;
+        double maiorMedia = -1;
         for (int i = 0; i < saltos.Count; i++)
         {
             var m = saltos[i].Media;
             if (m < 0) continue;
-            if (prev >= 0)
+            if (maiorMedia >= 0)
             {
-                var delta = m - prev;
+                var delta = m - maiorMedia;
                 // Takes the first later hop that has a valid average, or -1 if none. The jump only
                 // counts if that hop stays within 15 ms of this one, or there is no later reading.
-                // Example: prev 10, m 60, next 20; 20 < 45, so this hop is not the bottleneck.
-                var finalNiveld = saltos.Skip(i + 1).Select(s => s.Media).FirstOrDefault(v => v >= 0, -1);
-                var piorNoDestino = finalNiveld < 0 || finalNiveld >= m - 15;
+                // Example: maiorMedia 10, m 60, next 20; 20 < 45, so this hop is not the bottleneck.
+                var mediaSeguinte = saltos.Skip(i + 1).Select(s => s.Media).FirstOrDefault(v => v >= 0, -1);
+                var piorNoDestino = mediaSeguinte < 0 || mediaSeguinte >= m - 15;
                 if (delta > piorDelta && piorNoDestino) { piorDelta = delta; gargaloIdx = i; }
             }
-            // prev keeps the highest average seen so far, so a dip and then a recovery is not
+            // maiorMedia keeps the highest average seen so far, so a dip and then a recovery is not
             // counted as a jump. Example: 40, 10, 45 gives a delta of 5, not 35.
-            prev = Math.Max(prev, m);
+            maiorMedia = Math.Max(maiorMedia, m);
         }
         // The largest rise must be at least 20 ms before any hop is flagged.
         if (piorDelta < 20) gargaloIdx = -1; // pequenas diferenças são jitter, não um gargalo real
@@ -403,14 +403,13 @@ public partial class OtimizacaoView
         if (saltos.Any(s => s.Ip == ""))
             achados.Add("Saltos com * * * são roteadores que não respondem a ping. Isso é normal e não aumenta o seu ping.");
 
-        var pingParaAvaliar = pingFim;
         // An unreached destination overrides the ping thresholds. Otherwise the cut-offs are 40,
         // 80 and 130 ms.
         string veredito = !rota.Chegou
             ? "O servidor não respondeu ao ping — veja até onde a rota chegou"
-            : pingParaAvaliar <= 40 ? "Conexão excelente para jogar"
-            : pingParaAvaliar <= 80 ? "Conexão boa"
-            : pingParaAvaliar <= 130 ? "Ping alto para jogos competitivos"
+            : pingFim <= 40 ? "Conexão excelente para jogar"
+            : pingFim <= 80 ? "Conexão boa"
+            : pingFim <= 130 ? "Ping alto para jogos competitivos"
             : "Ping muito alto";
         txtRedeAnaliseTitulo.Text = veredito;
         txtRedeAnalise.Text = achados.Count > 0 ? string.Join("\n\n", achados) : "Nenhum problema encontrado na rota.";

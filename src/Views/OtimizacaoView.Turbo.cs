@@ -209,7 +209,7 @@ namespace BelvaTia.Views
             }
         }
 
-        // ---------- A. Liberar recursos para jogar ----------
+        // ---------- Liberar recursos para jogar ----------
 
         private async void BtnTurboLiberar_Click(object sender, RoutedEventArgs e)
         {
@@ -383,7 +383,7 @@ namespace BelvaTia.Views
                 txtGpuTemp.Text = FormatarValor(s.Temp, "0", " °C");
                 // The thresholds are 85 °C or more for Danger and 78 °C or more for Warning. A
                 // missing temperature counts as 0, so it stays at the primary color.
-                txtGpuTemp.Foreground = (s.Temp ?? 0) >= 85 ? R("DangerBrush") : (s.Temp ?? 0) >= 78 ? R("WarningBrush") : R("TextPrimaryBrush");
+                txtGpuTemp.Foreground = (s.Temp ?? 0) >= 85 ? PincelRecurso("DangerBrush") : (s.Temp ?? 0) >= 78 ? PincelRecurso("WarningBrush") : PincelRecurso("TextPrimaryBrush");
                 txtGpuFan.Text = "ventoinha " + FormatarValor(s.Fan, "0", "%");
                 txtGpuClock.Text = FormatarValor(s.Clock, "0", " MHz");
                 txtGpuClockMax.Text = "máx " + FormatarValor(s.ClockMax, "0", " MHz");

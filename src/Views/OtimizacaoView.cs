@@ -121,14 +121,14 @@ public partial class OtimizacaoView : UserControl
         return Task.CompletedTask;
     }
 
-    private Brush R(string chave) => (Brush)FindResource(chave);
+    private Brush PincelRecurso(string chave) => (Brush)FindResource(chave);
 
     private static Brush Cor(string hex) => UiUtil.Cor(hex);
 
     private void Texto(TextBlock t, string texto, string? corRecurso = null)
     {
         t.Text = texto;
-        if (corRecurso != null) t.Foreground = R(corRecurso);
+        if (corRecurso != null) t.Foreground = PincelRecurso(corRecurso);
     }
 
     /// <summary>

@@ -125,7 +125,7 @@ namespace BelvaTia.Views
             // The border gains 1 and the padding loses 1, so the card keeps its size when opened:
             // 2 + 13 = 1 + 14 = 15 on each side.
             a.Botao.Padding = aberta ? new Thickness(13, 11, 13, 11) : new Thickness(14, 12, 14, 12);
-            a.Botao.Background = ok ? Cor(VerdeCartao) : R("HudPanelBrush");
+            a.Botao.Background = ok ? Cor(VerdeCartao) : PincelRecurso("HudPanelBrush");
 
             // halo colorido por tras do cartao (fica invisivel no modo recolhido)
             if (a.Botao.Template?.FindName("glow", a.Botao) is Border gl)
@@ -246,7 +246,7 @@ namespace BelvaTia.Views
             // something this button can resolve.
             btnAbaOtimizarTudo.IsEnabled = !ok && !_otimizandoTudo && !_umCliqueRodando
                                            && !e.Carregando && !e.NaoVerificado && e.PodeResolver > 0;
-            btnAbaOtimizarTudo.Background = Cor(ok ? "#2F9E44" : "#E5484D");
+            btnAbaOtimizarTudo.Background = Cor(ok ? VerdeOk : "#E5484D");
         }
 
         // Marca as linhas de uma aba que precisam ser aplicadas.
@@ -340,7 +340,7 @@ namespace BelvaTia.Views
                             partes.Add("Windows: " + txtAbaResumoResultado.Text);
                             // Any part that didn't finish with the success brush turns the
                             // combined message into a warning.
-                            if (txtAbaResumoResultado.Foreground != R("SuccessBrush")) cor = "WarningBrush";
+                            if (txtAbaResumoResultado.Foreground != PincelRecurso("SuccessBrush")) cor = "WarningBrush";
                         }
                         // The NVIDIA profile is applied only when its card is shown and its
                         // settings were read.
@@ -350,7 +350,7 @@ namespace BelvaTia.Views
                             MarcarFaltantes(NvGlobal.Linhas);
                             await NvAcaoAsync(NvGlobal, true);
                             partes.Add("NVIDIA: " + txtNvResultado.Text);
-                            if (txtNvResultado.Foreground != R("SuccessBrush")) cor = "WarningBrush";
+                            if (txtNvResultado.Foreground != PincelRecurso("SuccessBrush")) cor = "WarningBrush";
                         }
                         MostrarResultadoResumo(string.Join("  ", partes), cor);
                         break;

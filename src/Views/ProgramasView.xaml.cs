@@ -128,7 +128,7 @@ public partial class ProgramasView : UserControl
   }
 
   // ---------------------------------------------------------------- auxiliares
-  private Brush R(string chave) => (Brush)FindResource(chave);
+  private Brush PincelRecurso(string chave) => (Brush)FindResource(chave);
   private static SolidColorBrush Cor(string hex) => UiUtil.Cor(hex);
 
   private ProgramaLinha? Selecionado => lbProgramas.SelectedItem as ProgramaLinha;
@@ -149,14 +149,14 @@ public partial class ProgramasView : UserControl
   private void Resultado(string texto, string corRecurso)
   {
     txtProgDetResultado.Text = texto;
-    txtProgDetResultado.Foreground = R(corRecurso);
+    txtProgDetResultado.Foreground = PincelRecurso(corRecurso);
   }
 
   private void Status(string texto, string? corRecurso = null)
   {
     // Empty text or a missing colour hides the badge instead of showing a blank one.
     if (string.IsNullOrEmpty(texto) || corRecurso == null) { bdProgStatus.Visibility = Visibility.Collapsed; return; }
-    Brush cor = R(corRecurso);
+    Brush cor = PincelRecurso(corRecurso);
     txtProgStatus.Text = texto;
     txtProgStatus.Foreground = cor;
     bdProgStatus.BorderBrush = cor;
@@ -321,7 +321,7 @@ public partial class ProgramasView : UserControl
     txtProgRecentes.Text = recentes.ToString();
     txtProgIndesejados.Text = indesejados.ToString();
     // Contador zerado é notícia boa: mostra verde em vez de ficar amarelo para sempre.
-    Brush corIndes = indesejados > 0 ? R("WarningBrush") : Cor("#5FD37A");
+    Brush corIndes = indesejados > 0 ? PincelRecurso("WarningBrush") : Cor("#5FD37A");
     txtProgIndesejados.Foreground = corIndes;
     txtProgIndesejadosIcone.Foreground = corIndes;
     btnProgFiltroIndesejados.Content = indesejados > 0 ? $"POSSÍVEIS INDESEJADOS  {indesejados}" : "POSSÍVEIS INDESEJADOS";

@@ -150,7 +150,7 @@ public partial class RedeView : UserControl
 
     // ----- pincéis e glifos -----
 
-    private Brush R(string chave) => (Brush)FindResource(chave);
+    private Brush PincelRecurso(string chave) => (Brush)FindResource(chave);
 
     private static Brush Cor(string hex) => UiUtil.Cor(hex);
 
@@ -165,7 +165,7 @@ public partial class RedeView : UserControl
     private void Texto(string texto, string corRecurso)
     {
         txtRedeDetResultado.Text = texto;
-        txtRedeDetResultado.Foreground = R(corRecurso);
+        txtRedeDetResultado.Foreground = PincelRecurso(corRecurso);
     }
 
     /// <summary>Abre URL/caminho com o app padrão do Windows.</summary>
@@ -229,7 +229,7 @@ public partial class RedeView : UserControl
         else
         {
             txtRedeConexao.Text = "sem conexão";
-            txtRedeConexaoIcone.Foreground = R("TextSecondaryBrush");
+            txtRedeConexaoIcone.Foreground = PincelRecurso("TextSecondaryBrush");
         }
     }
 
@@ -384,8 +384,8 @@ public partial class RedeView : UserControl
 
         txtRedeQtd.Text = online.ToString();
         txtRedeQtdDesc.Text = descConhecidos.ToString();
-        txtRedeQtdDesc.Foreground = descConhecidos > 0 ? R("WarningBrush") : Cor("#5FD37A");
-        txtRedeAlertaIcone.Foreground = descConhecidos > 0 ? R("WarningBrush") : Cor("#3FB950");
+        txtRedeQtdDesc.Foreground = descConhecidos > 0 ? PincelRecurso("WarningBrush") : Cor("#5FD37A");
+        txtRedeAlertaIcone.Foreground = descConhecidos > 0 ? PincelRecurso("WarningBrush") : Cor("#3FB950");
         btnRedeFiltroDesc.Content = descConhecidos > 0
             ? $"NÃO IDENTIFICADOS  {descConhecidos}" : "NÃO IDENTIFICADOS";
 
@@ -628,8 +628,8 @@ public partial class RedeView : UserControl
     {
         int desc = _linhas.Count(x => x.NaoIdentificado);
         txtRedeQtdDesc.Text = desc.ToString();
-        txtRedeQtdDesc.Foreground = desc > 0 ? R("WarningBrush") : Cor("#5FD37A");
-        txtRedeAlertaIcone.Foreground = desc > 0 ? R("WarningBrush") : Cor("#3FB950");
+        txtRedeQtdDesc.Foreground = desc > 0 ? PincelRecurso("WarningBrush") : Cor("#5FD37A");
+        txtRedeAlertaIcone.Foreground = desc > 0 ? PincelRecurso("WarningBrush") : Cor("#3FB950");
         btnRedeFiltroDesc.Content = desc > 0
             ? $"NÃO IDENTIFICADOS  {desc}" : "NÃO IDENTIFICADOS";
     }
