@@ -12,7 +12,7 @@ public partial class App : Application
     {
         // Helper modes are checked before the single-instance check, so these copies run even
         // while the main app is open. The helper's return value becomes the process exit code.
-        if (e.Args.Length >= 2 && e.Args[0] == "--zt-elevado")
+        if (e.Args.Length >= 2 && e.Args[0] == ElevacaoService.Argumento)
         {
             Environment.Exit(ElevacaoService.ExecutarArquivo(e.Args[1]));
             return;

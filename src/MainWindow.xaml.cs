@@ -394,7 +394,7 @@ namespace BelvaTia
                 try { HardwareService.Obter(); } catch { }
                 try { LicencaService.GetMachineId(); } catch { }
             });
-            // Diagnostico automatico ao abrir o app (pedido v2.0.1).
+            // Diagnostico automatico ao abrir o app.
             _ = Sistema().Diagnostico.ExecutarAsync();
         }
 
@@ -438,7 +438,7 @@ namespace BelvaTia
                 await s.MostrarDiagnosticoAsync(acao == "Executar");
                 return;
             }
-            // Otimizacao Basica virou a Tela 1 (Limpeza): continua com o nome antigo.
+            // Otimizacao Basica virou a tela Limpeza: continua com o nome antigo.
             if (partes[0] == "Otimizacao" && acao == "Basica") { await AbrirAsync(btnNavLimpeza); return; }
 
             Button? btn = partes[0] switch
@@ -497,7 +497,7 @@ namespace BelvaTia
             catch { return Environment.MachineName; }
         }
 
-        public void AbrirConfiguracoes()
+        public void AbrirConta()
         {
             Navegar("Conta");
         }
@@ -589,7 +589,7 @@ namespace BelvaTia
             {
                 var ov = Otimizacao();
                 // Dropping the open game first makes the recorded key "Otimizacao", not "Jogo:…".
-                ov.FecharJogo(); // pedido 2.0.3: reabrir Otimizacao volta para Ferramentas e secoes (nao deixa so um jogo na arvore)
+                ov.FecharJogo(); // reabrir Otimizacao volta para Ferramentas e secoes (nao deixa so um jogo na arvore)
                 contentMain.Content = ov;
                 AposNavegar();
                 await ov.LoadDataAsync();
@@ -657,7 +657,7 @@ namespace BelvaTia
         private void BtnTopoCadastrar_Click(object sender, RoutedEventArgs e) => Navegar("Conta:cadastrar");
         private void BtnTopoConta_Click(object sender, RoutedEventArgs e) => Navegar("Conta");
 
-        /// <summary>Pedido 2.0.3: todo o conteudo preenche a tela. Mais janela =
+        /// <summary>Todo o conteudo preenche a tela. Mais janela =
         /// mais ar nas laterais (margem escala com a largura, limitada).</summary>
         private void ContentMain_SizeChanged(object sender, SizeChangedEventArgs e)
         {

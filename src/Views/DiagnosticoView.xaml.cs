@@ -103,7 +103,7 @@ public partial class DiagnosticoView : UserControl
 
     void Aplicar(DiagnosticoService.Resultado r)
     {
-        txtDiagVazio.Visibility = Visibility.Collapsed;
+        pnlDiagVazio.Visibility = Visibility.Collapsed;
         cardDiagResumo.Visibility = Visibility.Visible;
 
         txtDiagResumo.Text = r.ResumoTexto;

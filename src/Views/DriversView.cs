@@ -52,7 +52,7 @@ namespace BelvaTia.Views
 
             _view = new ListCollectionView(_linhas)
             {
-                Filter = new Predicate<object>(Filtrar)
+                Filter = Filtrar
             };
             // Default sort: status, then category, then name.
             DefinirOrdem("Status");
@@ -558,10 +558,10 @@ namespace BelvaTia.Views
                 l.NovoSite = null;
                 l.SiteMaisNovo = false;
                 // Placa NVIDIA: guarda a versão do site oficial e se ela é mais nova que a instalada.
-                if (d != null && d.Classe == "DISPLAY" && d.Vendor == "10DE" && _nv.TryGetValue(d.Nome, out var n1) && n1 != null)
+                if (d != null && d.Classe == "DISPLAY" && d.Vendor == "10DE" && _nv.TryGetValue(d.Nome, out var novoSite) && novoSite != null)
                 {
-                    l.NovoSite = n1;
-                    l.SiteMaisNovo = DriversService.NvidiaMaisNova(d.Versao, n1.Versao);
+                    l.NovoSite = novoSite;
+                    l.SiteMaisNovo = DriversService.NvidiaMaisNova(d.Versao, novoSite.Versao);
                 }
                 Preencher(l);
                 // New rows are added to the collection; existing rows only raise change

@@ -360,14 +360,14 @@ public partial class InicioView : UserControl
         // Only 85 °C or more costs points. Lower thresholds only affect the floor below.
         if (_gpu?.Temp is >= 85) score -= 10;
         if (_tempC is >= 85) score -= 10;
-        var ex = DiagnosticoService.Ultimo;
-        if (ex is not null)
+        var diagnostico = DiagnosticoService.Ultimo;
+        if (diagnostico is not null)
         {
             // Example: 2 attention points and 3 warnings cost 12 + 6. With a CPU average of 80
             // (−7) and RAM at 85 (−7), the score is 68, which the floor leaves as is, giving
             // "ATENÇÃO".
-            score -= Math.Min(24, 6 * ex.TotalAtencao);
-            score -= Math.Min(10, 2 * ex.TotalAviso);
+            score -= Math.Min(24, 6 * diagnostico.TotalAtencao);
+            score -= Math.Min(10, 2 * diagnostico.TotalAviso);
         }
 
         // piso: um nível de atenção ou crítico em qualquer leitura trava a nota na faixa certa
@@ -441,9 +441,9 @@ public partial class InicioView : UserControl
             corpo = "Calor em excesso faz o processador reduzir o desempenho sozinho. "
                   + "Verifique a ventilação, a poeira e o cooler.";
         }
-        else if (ex is { TotalAtencao: > 0 })
+        else if (diagnostico is { TotalAtencao: > 0 })
         {
-            titulo = $"O diagnóstico encontrou {ex.TotalAtencao} ponto(s) de atenção";
+            titulo = $"O diagnóstico encontrou {diagnostico.TotalAtencao} ponto(s) de atenção";
             corpo = "Nada urgente no uso de agora, mas há configurações que merecem uma olhada. "
                   + "Abra o DIAGNÓSTICO COMPLETO para ver o que é e como resolver.";
         }
@@ -513,7 +513,7 @@ public partial class InicioView : UserControl
             txtIniNivelGpu.Text = "--";
             Segmentos(ugGpuSeg, 0, "#2FD35A", "#2FD35A", "#12301A", "#12301A");
             Segmentos(spGpuLeds, 0, "#2FD35A", "#2FD35A", "#12301A", "#12301A");
-            foreach (var rot in new[] { rotGpuG0, rotGpuG1, rotGpuG2, rotGpuG3 }) rot.Angle = -135;
+            foreach (var rot in new[] { rotGpuTemp, rotGpuUso, rotGpuVram, rotGpuEnergia }) rot.Angle = -135;
             return;
         }
 
@@ -547,12 +547,12 @@ public partial class InicioView : UserControl
         Brilho(ugGpuSeg, csegGpu);
 
         // Gauges: temperatura, uso, VRAM e energia (ou ventoinha)
-        rotGpuG0.Angle = Angulo(g.Temp ?? 0);
-        rotGpuG1.Angle = Angulo(uso);
-        rotGpuG2.Angle = Angulo(vram);
+        rotGpuTemp.Angle = Angulo(g.Temp ?? 0);
+        rotGpuUso.Angle = Angulo(uso);
+        rotGpuVram.Angle = Angulo(vram);
         // Power as a fraction of its maximum when the maximum is known. Otherwise the fan value is
         // used directly as a percentage.
-        rotGpuG3.Angle = Angulo(g.EnergiaMax is > 0 ? (g.Energia ?? 0) / g.EnergiaMax.Value * 100 : g.Fan ?? 0);
+        rotGpuEnergia.Angle = Angulo(g.EnergiaMax is > 0 ? (g.Energia ?? 0) / g.EnergiaMax.Value * 100 : g.Fan ?? 0);
     }
 
     private void AplicarRedeVivo(TelemetriaService.Rapido d)

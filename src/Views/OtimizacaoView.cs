@@ -63,7 +63,7 @@ public partial class OtimizacaoView : UserControl
         InitializeComponent();
 
         // Vitalício (único plano).
-        btnTurboIrConta.Click += (_, _) => (Window.GetWindow(this) as MainWindow)?.AbrirConfiguracoes();
+        btnTurboIrConta.Click += (_, _) => (Window.GetWindow(this) as MainWindow)?.AbrirConta();
         btnPlanoVitalicio.Click += (_, _) => IniciarAssinatura("vitalicio");
         btnTurboCopiarId.Click += BtnTurboCopiarId_Click;
         btnTurboAbrirLink.Click += (_, _) => AbrirUrl(_pedidoUrl);

@@ -140,11 +140,11 @@ namespace BelvaTia.Views
                         {
                             // Example: 6.2 used of 16 total gives 0.3875, so the bar is 77.5 px
                             // wide.
-                            var pct = usada / total;
+                            var proporcao = usada / total;
                             // Must match the Width of the outer Border in the XAML, or the bar
                             // overshoots or falls short.
                             var maxWidth = 200.0; // largura máxima da barra
-                            barRAM.Width = pct * maxWidth;
+                            barRAM.Width = proporcao * maxWidth;
                         }
                     }
                 }
