@@ -374,12 +374,12 @@ public partial class ArmazenamentoView : UserControl
         if (!otimizar)
         {
             // Dados is a Newtonsoft token, so ToObject maps it to the result type.
-            var a = r.Dados?.ToObject<ArmazenamentoService.ResultadoAnalise>();
-            if (a is null || !a.Ok) { Resultado(a?.Erro ?? "Não foi possível analisar.", "WarningBrush"); return; }
+            var analise = r.Dados?.ToObject<ArmazenamentoService.ResultadoAnalise>();
+            if (analise is null || !analise.Ok) { Resultado(analise?.Erro ?? "Não foi possível analisar.", "WarningBrush"); return; }
 
             bdDiscoFrag.Visibility = Visibility.Visible;
             bool precisa = false;
-            if (a.Ssd)
+            if (analise.Ssd)
             {
                 txtDiscoFrag.Text = "SSD"; txtDiscoFrag.Foreground = Cor("#7DD3F0");
                 txtDiscoFragDica.Text = "SSD não fragmenta como HD. Use OTIMIZAR (TRIM) para manter a velocidade.";
@@ -387,12 +387,12 @@ public partial class ArmazenamentoView : UserControl
                 // measured.
                 precisa = true;
             }
-            else if (a.Percent >= 0)
+            else if (analise.Percent >= 0)
             {
-                txtDiscoFrag.Text = a.Percent + "%";
-                txtDiscoFrag.Foreground = Cor(a.Percent >= 10 ? "#F5C04A" : "#5FD37A");
-                txtDiscoFragDica.Text = a.Recomenda ? "Acima de 10%: vale desfragmentar para ganhar velocidade." : "Baixa: não precisa desfragmentar agora.";
-                precisa = a.Recomenda;
+                txtDiscoFrag.Text = analise.Percent + "%";
+                txtDiscoFrag.Foreground = Cor(analise.Percent >= 10 ? "#F5C04A" : "#5FD37A");
+                txtDiscoFragDica.Text = analise.Recomenda ? "Acima de 10%: vale desfragmentar para ganhar velocidade." : "Baixa: não precisa desfragmentar agora.";
+                precisa = analise.Recomenda;
             }
             else
             {
@@ -409,9 +409,9 @@ public partial class ArmazenamentoView : UserControl
         }
         else
         {
-            var d = r.Dados?.ToObject<ArmazenamentoService.ResultadoOtimizacao>();
-            if (d is null || !d.Ok) { Resultado("Não foi possível: " + (d?.Erro ?? "erro desconhecido."), "DangerBrush"); return; }
-            Resultado(d.Mensagem, "SuccessBrush");
+            var otimizacao = r.Dados?.ToObject<ArmazenamentoService.ResultadoOtimizacao>();
+            if (otimizacao is null || !otimizacao.Ok) { Resultado("Não foi possível: " + (otimizacao?.Erro ?? "erro desconhecido."), "DangerBrush"); return; }
+            Resultado(otimizacao.Mensagem, "SuccessBrush");
             // Not forced. It refreshes usage after the operation through the normal path.
             await AtualizarAsync();
         }
@@ -523,13 +523,13 @@ public partial class ArmazenamentoView : UserControl
             return;
         }
 
-        var deta = it.Silencioso
+        var detalhe = it.Silencioso
             ? "Este programa remove a si mesmo sem abrir janela nenhuma. Pode levar alguns minutos e não dá para cancelar no meio."
             : "Vai abrir o desinstalador oficial do programa — o mesmo que o Windows usa. É só seguir as etapas na janela dele.";
         if (MessageBox.Show(
                 $"Desinstalar \"{it.Nome}\"?\r\n\r\n" +
                 (it.Local.Length > 0 ? $"Pasta: {it.Local}\r\n\r\n" : "") +
-                deta,
+                detalhe,
                 "Desinstalar programa", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
 

@@ -145,15 +145,15 @@ public partial class LimpezaView : UserControl
         try
         {
             // Uses the same profile key "Escritorio" as the keep list in BpEncerrarAsync.
-            var an = await Task.Run(() => OtimizacaoService.GetCandidatos("Escritorio"));
-            _bp = an.Itens;
+            var analise = await Task.Run(() => OtimizacaoService.GetCandidatos("Escritorio"));
+            _bp = analise.Itens;
             dgBpProc.ItemsSource = _bp;
             dgBpProc.Visibility = _bp.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             btnBpEncerrar.IsEnabled = _bp.Count > 0;
             runBpCount.Text = _bp.Count > 0 ? $"({_bp.Count})" : "";
             double total = _bp.Sum(i => i.MemoriaMB);
             txtBpResumo.Text = _bp.Count > 0
-                ? $"{_bp.Count} programa(s) em segundo plano usando {OtimizacaoService.FormatMemoria(total)}. {an.Protegidos} processos protegidos."
+                ? $"{_bp.Count} programa(s) em segundo plano usando {OtimizacaoService.FormatMemoria(total)}. {analise.Protegidos} processos protegidos."
                 : "Nada pesado rodando escondido no momento.";
             txtBpResumo.Foreground = Pincel(_bp.Count > 0 ? "#F2F3F5" : "#9AA1AA");
         }
@@ -185,12 +185,12 @@ public partial class LimpezaView : UserControl
         try
         {
             // Lembrar as escolhas: marcado = encerrar, desmarcado = manter da próxima vez.
-            var nomesMarcados = _bp.Select(b => b.Nome).ToList();
+            var nomesNaLista = _bp.Select(b => b.Nome).ToList();
             var manterNovo = _bp.Where(b => !b.Encerrar).Select(b => b.Nome);
             // Remembered "keep" names for programs in the current list are dropped (ignoring case)
             // and replaced by the ones left unticked now. Names not in this list are kept as they
             // were.
-            var existentes = OtimizacaoService.GetManter("Escritorio").Where(n => !nomesMarcados.Contains(n, StringComparer.OrdinalIgnoreCase));
+            var existentes = OtimizacaoService.GetManter("Escritorio").Where(n => !nomesNaLista.Contains(n, StringComparer.OrdinalIgnoreCase));
             OtimizacaoService.SetManter("Escritorio", existentes.Concat(manterNovo));
 
             var r = await Task.Run(() => OtimizacaoService.Encerrar(marcados));
@@ -271,7 +271,6 @@ public partial class LimpezaView : UserControl
                     EstadoCor = it.Habilitado ? "#F5C04A" : "#5FD37A",
                 };
                 // Cabeado uma vez, sem reanexar a cada marcação.
-                var alvo = it;
                 // This handler fires on every change of Ligado, including the resets this class
                 // makes itself. Those resets set _inicioOcupado first, so InicioAlternarAsync
                 // returns at once instead of recursing or touching the system again.
@@ -279,7 +278,7 @@ public partial class LimpezaView : UserControl
                 {
                     if (e.PropertyName != nameof(InicioLinha.Ligado)) return;
                     var linha = (InicioLinha)s!;
-                    await InicioAlternarAsync(linha, alvo);
+                    await InicioAlternarAsync(linha, it);
                 };
                 linhas.Add(l);
             }
@@ -414,7 +413,7 @@ public partial class LimpezaView : UserControl
         // deep row starts ticked only for PRO users and only when the category is a default.
         if (l == null) l = new LimpezaLinha { Id = c.Id, Selecionado = (!profunda || pro) && c.Padrao };
 
-        double tamanhoAntigo = c.Bytes;
+        double tamanhoAtual = c.Bytes;
         l.Nome = c.Nome;
         l.Descricao = c.Descricao;
         l.Nivel = c.Nivel;
@@ -429,30 +428,30 @@ public partial class LimpezaView : UserControl
         l.Acessivel = c.Acessivel;
         l.AdminVis = c.Admin ? Visibility.Visible : Visibility.Collapsed;
         l.CuidadoVis = c.Nivel == "Cuidado" ? Visibility.Visible : Visibility.Collapsed;
-        l.Bytes = tamanhoAntigo;
+        l.Bytes = tamanhoAtual;
         l.Arquivos = c.Arquivos;
 
         // Escala das barras: maior categoria da coluna
         double maxBytes = 1;
         foreach (var x in col) if (x.Bytes > maxBytes) maxBytes = x.Bytes;
-        if (tamanhoAntigo > maxBytes) maxBytes = tamanhoAntigo; // a atual pode ganhar de todas
-        l.Barra = Math.Round(136 * tamanhoAntigo / maxBytes, 1);
+        if (tamanhoAtual > maxBytes) maxBytes = tamanhoAtual; // a atual pode ganhar de todas
+        l.Barra = Math.Round(136 * tamanhoAtual / maxBytes, 1);
 
         // Zero bytes on an unreadable category means it could not be measured, so it shows "?"
         // rather than "vazio".
-        if (tamanhoAntigo <= 0 && !c.Acessivel)
+        if (tamanhoAtual <= 0 && !c.Acessivel)
         {
             l.TamanhoTexto = "?"; l.TamanhoCor = "#8B929B"; l.ArquivosTexto = "medir pede administrador";
         }
-        else if (tamanhoAntigo <= 0)
+        else if (tamanhoAtual <= 0)
         {
             l.TamanhoTexto = "vazio"; l.TamanhoCor = "#5A616B"; l.ArquivosTexto = "nada para limpar";
         }
         else
         {
-            l.TamanhoTexto = Bytes(tamanhoAntigo);
+            l.TamanhoTexto = Bytes(tamanhoAtual);
             // Sizes of 1 GiB (1,073,741,824 bytes) or more are highlighted.
-            l.TamanhoCor = tamanhoAntigo >= 1024 * 1024 * 1024 ? "#FF6B70" : "#F2F3F5";
+            l.TamanhoCor = tamanhoAtual >= 1024 * 1024 * 1024 ? "#FF6B70" : "#F2F3F5";
             l.ArquivosTexto = N0(c.Arquivos) + " arquivo(s)";
         }
         l.ResultadoTexto = ""; l.ResultadoVis = Visibility.Collapsed;
@@ -576,8 +575,8 @@ public partial class LimpezaView : UserControl
         {
             // The slow date lookup runs only when dumps are selected, and before the confirmation
             // is shown.
-            var antigo = await Task.Run(() => LimpezaService.DespejoMaisRecente());
-            msg += antigo is DateTime d
+            var maisRecente = await Task.Run(() => LimpezaService.DespejoMaisRecente());
+            msg += maisRecente is DateTime d
                 ? $"\r\n\r\nATENÇÃO: o despejo de memória mais recente é de {d:dd/MM/yyyy HH:mm} ({(int)Math.Max(0, (DateTime.Now - d).TotalDays)} dia(s) atrás) e não tem como ser recuperado." +
                   " Se o PC travou ou reiniciou sozinho nos últimos dias, deixe essa categoria de fora: é a única pista da causa."
                 : "\r\n\r\nATENÇÃO: os despejos de memória não poderão ser recuperados.";

@@ -102,7 +102,7 @@ public partial class ProcessosView : UserControl
             _aoVivo = !_aoVivo;
             btnProcAoVivo.Tag = _aoVivo ? "ativo" : "";
             txtProcAoVivo.Text = _aoVivo ? "AO VIVO" : "PAUSADO";
-            elProcAoVivo.Fill = (Brush)Cor(_aoVivo ? "#3FB950" : "#5A616B");
+            elProcAoVivo.Fill = Cor(_aoVivo ? "#3FB950" : "#5A616B");
             if (_aoVivo) { _timer.Start(); _ = AtualizarAsync(); }
             else _timer.Stop();
         };
@@ -336,13 +336,13 @@ public partial class ProcessosView : UserControl
         txtProcDetExe.Text = p.Exe + (n <= 1 ? "  ·  PID " + (p.Pids.Length > 0 ? p.Pids[0] : 0) : $"  ·  {n} processos");
 
         txtProcDetCat.Text = p.CatTexto;
-        txtProcDetCat.Foreground = (Brush)Cor(p.CatCor);
-        bdProcDetCat.Background = (Brush)Cor(p.CatFundo);
+        txtProcDetCat.Foreground = Cor(p.CatCor);
+        bdProcDetCat.Background = Cor(p.CatFundo);
 
         var (sTexto, sCor, sFundo, sAviso) = Seg.TryGetValue(p.Seguranca, out var ss) ? ss : Seg["Seguro"];
         txtProcDetSeg.Text = sTexto;
-        txtProcDetSeg.Foreground = (Brush)Cor(sCor);
-        bdProcDetSeg.Background = (Brush)Cor(sFundo);
+        txtProcDetSeg.Foreground = Cor(sCor);
+        bdProcDetSeg.Background = Cor(sFundo);
 
         txtProcDetDescricao.Text = p.Descricao;
 
@@ -351,7 +351,7 @@ public partial class ProcessosView : UserControl
 
         double cpu = p.CpuPct, mem = p.MemMB;
         txtProcDetCpu.Text = $"{cpu:N1}%";
-        txtProcDetCpu.Foreground = (Brush)Cor(p.CpuCor);
+        txtProcDetCpu.Foreground = Cor(p.CpuCor);
         pbProcDetCpu.Value = Math.Min(100, cpu);
 
         txtProcDetMem.Text = OtimizacaoService.FormatMemoria(mem);
@@ -370,9 +370,9 @@ public partial class ProcessosView : UserControl
         btnProcAbrirLocal.IsEnabled = p.Caminho != "";
 
         txtProcDetAviso.Text = sAviso;
-        txtProcDetAviso.Foreground = (Brush)Cor(sCor);
-        bdProcDetAviso.Background = (Brush)Cor(sFundo);
-        bdProcDetAviso.BorderBrush = (Brush)Cor(sCor);
+        txtProcDetAviso.Foreground = Cor(sCor);
+        bdProcDetAviso.Background = Cor(sFundo);
+        bdProcDetAviso.BorderBrush = Cor(sCor);
         // Same protection rule as AtualizarSelInfo, FinalizarSelecionadosAsync and FinalizarAsync.
         bool bloqueado = p.Seguranca == "Essencial" || p.Seguranca == "Painel";
         btnProcFinalizar.IsEnabled = !bloqueado;
