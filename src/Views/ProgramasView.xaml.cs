@@ -241,7 +241,7 @@ public partial class ProgramasView : UserControl
       if (cat == "Indesejado") indesejados++;
       if (cat == "Essencial") protegidos++;
 
-      (string Texto, string Cor, string Fundo, string Borda)? Selo = cat switch
+      (string Texto, string Cor, string Fundo, string Borda)? selo = cat switch
       {
         "Essencial" => ("NÃO DESINSTALAR", "#FF6B70", "#2B1519", "#99E5484D"),
         "Indesejado" => ("POSSÍVEL INDESEJADO", "#F5C04A", "#2A2210", "#00000000"),
@@ -279,11 +279,11 @@ public partial class ProgramasView : UserControl
       l.Categoria = cat;
       l.Msi = p.Msi;
       l.SemRemocao = p.SemRemocao;
-      l.SeloTexto = Selo?.Texto ?? "";
-      l.SeloCor = Selo?.Cor ?? "#8B929B";
-      l.SeloFundo = Selo?.Fundo ?? "#1A1F25";
-      l.SeloVis = Selo != null ? Visibility.Visible : Visibility.Collapsed;
-      l.SeloBorda = Selo?.Borda ?? "#00000000";
+      l.SeloTexto = selo?.Texto ?? "";
+      l.SeloCor = selo?.Cor ?? "#8B929B";
+      l.SeloFundo = selo?.Fundo ?? "#1A1F25";
+      l.SeloVis = selo != null ? Visibility.Visible : Visibility.Collapsed;
+      l.SeloBorda = selo?.Borda ?? "#00000000";
       l.SeloEscudoVis = cat == "Essencial" ? Visibility.Visible : Visibility.Collapsed;
       l.SeloDica = cat == "Essencial"
         ? p.TipoProtecao + ": " + p.Motivo
@@ -532,21 +532,21 @@ public partial class ProgramasView : UserControl
 
     // O desinstalar fica travado para protegidos, para quem não permite remoção, durante a
     // conferência deste item e durante a desinstalação em lote.
-    bool desTravado = l.SemRemocao;
+    bool semRemocao = l.SemRemocao;
     // Protected items, items that refuse removal, the item under check and any running batch all
     // disable this button.
-    btnProgDesinstalar.IsEnabled = !desTravado && !emConferencia && !protegido && !_desinstalandoLote;
+    btnProgDesinstalar.IsEnabled = !semRemocao && !emConferencia && !protegido && !_desinstalandoLote;
     txtProgDesinstTexto.Text = protegido ? "PROTEGIDO — NÃO DESINSTALAR" : "DESINSTALAR PROGRAMA";
     txtProgDesinstIcone.Text = (protegido ? '\uEA18' : '\uE74D').ToString();
     // The force button is offered only for protected items that do have a removal path and are not
     // already being checked.
-    btnProgForcar.Visibility = protegido && !desTravado && !emConferencia
+    btnProgForcar.Visibility = protegido && !semRemocao && !emConferencia
       ? Visibility.Visible : Visibility.Collapsed;
 
     txtProgDetComo.Text = protegido
       ? "O BelvaTia trava a desinstalação deste item para proteger o Windows, o "
         + "hardware e os seus jogos."
-      : desTravado
+      : semRemocao
         ? "Este programa não permite ser removido por aqui. Use 'Abrir no Windows'."
         : l.Escopo != "Usuario" && !ElevacaoService.EhAdmin()
           ? "Abre o desinstalador oficial do próprio programa — o mesmo que o Windows usa. "
@@ -608,11 +608,11 @@ public partial class ProgramasView : UserControl
     // "Concluir". Então não se declara pronto pelo código de saída: a linha fica como
     // "desinstalando" e o polling tira do ar quando a chave de registro sumir de fato.
     _conferir = (l.Chave, l.Nome, 0);
-    bool permanente = l.Escopo != "Usuario";
+    bool elevado = l.Escopo != "Usuario";
     try
     {
       // The flag is true for anything not installed per user, the same rule the batch uses.
-      await ProgramasService.DesinstalarAsync(cmd, permanente, 1800);
+      await ProgramasService.DesinstalarAsync(cmd, elevado, 1800);
     }
     catch (Exception ex)
     {

@@ -158,7 +158,7 @@ public partial class RedeView : UserControl
     /// Turns a hex code point into one char. For example, "E701" becomes U+E701. Only values up to
     /// FFFF fit.
     /// </summary>
-    private static string G(string hex) => ((char)Convert.ToInt32(hex, 16)).ToString();
+    private static string GlifoDe(string hex) => ((char)Convert.ToInt32(hex, 16)).ToString();
 
     private RedeLinha? Selecionado => lbRedeDisp.SelectedItem as RedeLinha;
 
@@ -210,7 +210,7 @@ public partial class RedeView : UserControl
                 Adaptador = a.Nome,
                 Velocidade = a.Ativo ? a.Velocidade : "--",
                 IPv4 = a.IPv4 != "--" ? a.IPv4 : "",
-                Glifo = G(glifos.TryGetValue(a.Tipo, out var g) ? g : "E968"),
+                Glifo = GlifoDe(glifos.TryGetValue(a.Tipo, out var g) ? g : "E968"),
                 Cor = a.Ativo ? "#4FC3E8" : "#5A616B",
                 StatusTexto = status,
                 StatusCor = statusCor,
@@ -336,7 +336,7 @@ public partial class RedeView : UserControl
 
         // Upsert por chave estável (MAC; fallback IP) preservando UI-state.
         var chavesAtivas = new HashSet<string>();
-        int online = 0, descConhecidos = 0;
+        int online = 0, desconhecidos = 0;
 
         foreach (var d in saida.Dispositivos)
         {
@@ -370,7 +370,7 @@ public partial class RedeView : UserControl
             if (novo) _linhas.Add(linha);
 
             if (d.Online) online++;
-            if (linha.NaoIdentificado) descConhecidos++;
+            if (linha.NaoIdentificado) desconhecidos++;
         }
 
         // Remove os que saíram da rede (de trás pra frente).
@@ -383,11 +383,11 @@ public partial class RedeView : UserControl
         AplicarFiltroMantendoSelecao();
 
         txtRedeQtd.Text = online.ToString();
-        txtRedeQtdDesc.Text = descConhecidos.ToString();
-        txtRedeQtdDesc.Foreground = descConhecidos > 0 ? PincelRecurso("WarningBrush") : Cor("#5FD37A");
-        txtRedeAlertaIcone.Foreground = descConhecidos > 0 ? PincelRecurso("WarningBrush") : Cor("#3FB950");
-        btnRedeFiltroDesc.Content = descConhecidos > 0
-            ? $"NÃO IDENTIFICADOS  {descConhecidos}" : "NÃO IDENTIFICADOS";
+        txtRedeQtdDesc.Text = desconhecidos.ToString();
+        txtRedeQtdDesc.Foreground = desconhecidos > 0 ? PincelRecurso("WarningBrush") : Cor("#5FD37A");
+        txtRedeAlertaIcone.Foreground = desconhecidos > 0 ? PincelRecurso("WarningBrush") : Cor("#3FB950");
+        btnRedeFiltroDesc.Content = desconhecidos > 0
+            ? $"NÃO IDENTIFICADOS  {desconhecidos}" : "NÃO IDENTIFICADOS";
 
         txtRedeInfo.Text = saida.Rede != "--" ? saida.Rede + " // " + saida.Interface : "SEM REDE";
         txtRedeRodape.Text = $"REDE {saida.Rede}  //  ROTEADOR {saida.Gateway}  //  {saida.Dispositivos.Count} APARELHOS  //  {DateTime.Now:HH:mm:ss}";
@@ -602,12 +602,12 @@ public partial class RedeView : UserControl
         {
             // limite == -1 deixa o valor guardado inalterado (editar só o apelido
             // não apaga um corte que já está no roteador). 0 = sem corte.
-            var c = RedeService.SalvarDispositivo(linha.MAC, apelido, marca, limite);
+            var salvo = RedeService.SalvarDispositivo(linha.MAC, apelido, marca, limite);
 
-            linha.Apelido = c.apelido ?? "";
+            linha.Apelido = salvo.apelido ?? "";
             // Próprio PC e roteador nunca ganham marca de confiança.
-            linha.Confianca = (linha.EsteComputador || linha.Roteador) ? "confiavel" : c.confianca ?? "";
-            linha.Limite = c.limite;
+            linha.Confianca = (linha.EsteComputador || linha.Roteador) ? "confiavel" : salvo.confianca ?? "";
+            linha.Limite = salvo.limite;
             linha.AtualizarVisual();
 
             // A new mark can change NaoIdentificado, so the unidentified count is recomputed over

@@ -58,13 +58,13 @@ public partial class ZBot : UserControl
         InitializeComponent();
 
         // olhos: escala (largura fixa / altura piscando) + translação (olhar lateral só no pensando)
-        var olhar = new TransformGroup();
-        olhar.Children.Add(_olhos);
-        olhar.Children.Add(_olhar);
+        var transformOlhos = new TransformGroup();
+        transformOlhos.Children.Add(_olhos);
+        transformOlhos.Children.Add(_olhar);
         // Both eyes share one TransformGroup, so a blink (ScaleY) and the side glance (X) always
         // move them together.
-        rcZOlhoE.RenderTransform = olhar;
-        rcZOlhoD.RenderTransform = olhar;
+        rcZOlhoE.RenderTransform = transformOlhos;
+        rcZOlhoD.RenderTransform = transformOlhos;
         pathZAnel.RenderTransform = _giro;
 
         btnZ.Click += (_, _) => AlternarPainel();
@@ -128,15 +128,15 @@ public partial class ZBot : UserControl
 
     private void AlternarAtalhos(bool? abrir = null)
     {
-        var vai = abrir ?? pnlZChips.Visibility != Visibility.Visible;
-        pnlZChips.Visibility = vai ? Visibility.Visible : Visibility.Collapsed;
-        txtZAtalhosSeta.Text = vai ? "▾" : "▸";
+        var mostrar = abrir ?? pnlZChips.Visibility != Visibility.Visible;
+        pnlZChips.Visibility = mostrar ? Visibility.Visible : Visibility.Collapsed;
+        txtZAtalhosSeta.Text = mostrar ? "▾" : "▸";
     }
 
     // ———————— humor: uma paleta inteira, em vez de troca pontual do rótulo ————————
     private void DefinirHumor(Humor h)
     {
-        var humor = h switch
+        var paleta = h switch
         {
             Humor.Pensando    => (corT: "#5BD1F5", primaria: "#1E7FA8", anel: "#CFF0FF", olho: "#D8F6FF", girarEm: 1.8),
             Humor.Trabalhando => (corT: "#F8CB63", primaria: "#B07C10", anel: "#FFEDC2", olho: "#FFE8A8", girarEm: 0.9),
@@ -147,34 +147,34 @@ public partial class ZBot : UserControl
 
         // cápsula inteira no tom do humor (gradiente + borda + brilho)
         var grad = new LinearGradientBrush { StartPoint = new System.Windows.Point(0, 0), EndPoint = new System.Windows.Point(1, 1) };
-        grad.GradientStops.Add(new GradientStop((System.Windows.Media.Color)ColorConverter.ConvertFromString(humor.corT), 0));
-        grad.GradientStops.Add(new GradientStop((System.Windows.Media.Color)ColorConverter.ConvertFromString(humor.primaria), 1));
+        grad.GradientStops.Add(new GradientStop((System.Windows.Media.Color)ColorConverter.ConvertFromString(paleta.corT), 0));
+        grad.GradientStops.Add(new GradientStop((System.Windows.Media.Color)ColorConverter.ConvertFromString(paleta.primaria), 1));
         // The brush is frozen because it is never modified after being assigned.
         grad.Freeze();
         bdZCapsula.Background = grad;
-        bdZCapsula.BorderBrush = Cor(humor.anel);
-        fxZ.Color = (System.Windows.Media.Color)ColorConverter.ConvertFromString(humor.corT);
+        bdZCapsula.BorderBrush = Cor(paleta.anel);
+        fxZ.Color = (System.Windows.Media.Color)ColorConverter.ConvertFromString(paleta.corT);
 
         // corpo, orelhas, antena e peito → cor de contorno; brilho do peito → cor do anel
-        var contorno = Cor(humor.anel);
+        var contorno = Cor(paleta.anel);
         rcZCabeca.Stroke = rcZTronco.Stroke = rcZBracoE.Stroke = rcZBracoD.Stroke = contorno;
         rcZAntena.Fill = rcZOrelhaE.Fill = rcZOrelhaD.Fill = contorno;
         pathZHex.Stroke = txtZLetra.Foreground = contorno;
-        fxZPeito.Color = (System.Windows.Media.Color)ColorConverter.ConvertFromString(humor.anel);
+        fxZPeito.Color = (System.Windows.Media.Color)ColorConverter.ConvertFromString(paleta.anel);
 
         // olhos e ponta da antena → cor do olho
-        var brilho = Cor(humor.olho);
+        var brilho = Cor(paleta.olho);
         rcZOlhoE.Fill = rcZOlhoD.Fill = elZAntenaPonta.Fill = brilho;
-        fxZAntena.Color = (System.Windows.Media.Color)ColorConverter.ConvertFromString(humor.olho);
+        fxZAntena.Color = (System.Windows.Media.Color)ColorConverter.ConvertFromString(paleta.olho);
 
         // anel spinner (mais veloz = mais ocupado)
-        var girando = humor.girarEm > 0;
+        var girando = paleta.girarEm > 0;
         pathZAnel.BeginAnimation(OpacityProperty, new DoubleAnimation(girando ? 0.85 : 0, TimeSpan.FromMilliseconds(220)));
         // A null animation removes the running one and returns the property to its base value.
         // This is how the ring stops and the eyes re-centre when the mood changes. girarEm is
         // seconds per turn, so Trabalhando (0.9 s) spins twice as fast as Pensando (1.8 s).
         _giro.BeginAnimation(RotateTransform.AngleProperty, girando
-            ? new DoubleAnimation(0, 360, TimeSpan.FromSeconds(humor.girarEm)) { RepeatBehavior = RepeatBehavior.Forever }
+            ? new DoubleAnimation(0, 360, TimeSpan.FromSeconds(paleta.girarEm)) { RepeatBehavior = RepeatBehavior.Forever }
             : null);
 
         // "lendo a tela": os olhos varrem de um lado ao outro só enquanto pensa
@@ -197,7 +197,7 @@ public partial class ZBot : UserControl
             Humor.Erro => "ATENÇÃO",
             _ => "FALE COM O Z",
         };
-        var statusTxt = h switch
+        txtZStatus.Text = h switch
         {
             Humor.Pensando => "ANALISANDO...",
             Humor.Trabalhando => "TRABALHANDO...",
@@ -205,9 +205,8 @@ public partial class ZBot : UserControl
             Humor.Erro => "ATENÇÃO",
             _ => "ONLINE",
         };
-        txtZStatus.Text = statusTxt;
         // Parado shows a fixed green light. Every other mood uses its own main colour.
-        txtZStatus.Foreground = elZStatus.Fill = Cor(h == Humor.Parado ? "#5FD37A" : humor.corT);
+        txtZStatus.Foreground = elZStatus.Fill = Cor(h == Humor.Parado ? "#5FD37A" : paleta.corT);
 
         // humor temporário (sucesso/erro) volta sozinho ao normal em 4s.
         _voltarAoNormal.Stop();
@@ -558,10 +557,10 @@ public partial class ZBot : UserControl
                     break;
                 case ZService.Intencao.Status:
                     DefinirHumor(Humor.Pensando);
-                    var dig0 = MsgDigitando("Lendo o seu computador");
+                    var digStatus = MsgDigitando("Lendo o seu computador");
                     var perfilStatus = await PerfilAsync();
                     var txtStatus = await ZService.StatusAsync(perfilStatus);
-                    Remover(dig0);
+                    Remover(digStatus);
                     MsgZ(txtStatus);
                     DefinirHumor(Humor.Parado);
                     break;
@@ -713,7 +712,7 @@ public partial class ZBot : UserControl
         // this also greys the buttons out. The button row built by MsgZ sits in a WrapPanel inside
         // the bubble's StackPanel. Any other child gives an empty sequence, so nothing is touched.
         foreach (var w in bolha.Child is StackPanel sp ? sp.Children.OfType<WrapPanel>() : [])
-            foreach (var w2 in w.Children.OfType<Button>()) w2.IsEnabled = false;
+            foreach (var botao in w.Children.OfType<Button>()) botao.IsEnabled = false;
 
         // Set busy again before doing any work. The finally block in ProcessarAsync clears it
         // after this method returns, including on the early "Não" return.
@@ -745,9 +744,9 @@ public partial class ZBot : UserControl
 
         MsgZ("Encontrei: " + ZService.DescreverPerfil(perfil) + ".");
 
-        var dig2 = MsgDigitando(intencao == ZService.Intencao.Ping ? "Testando a conexão e montando o plano" : "Montando o plano para a sua máquina");
+        var digPlano = MsgDigitando(intencao == ZService.Intencao.Ping ? "Testando a conexão e montando o plano" : "Montando o plano para a sua máquina");
         var plano = await ZService.MontarPlanoAsync(intencao, perfil);
-        Remover(dig2);
+        Remover(digPlano);
 
         if (plano.Passos.Count == 0)
         {
@@ -923,11 +922,11 @@ public partial class ZBot : UserControl
         DefinirHumor(Humor.Pensando);
         var dig = MsgDigitando("Vendo o que foi alterado");
         var perfilDesfazer = await PerfilAsync();
-        var d = await Task.Run(() => ZService.OQueDesfazer(perfilDesfazer));
+        var alteracoes = await Task.Run(() => ZService.OQueDesfazer(perfilDesfazer));
         Remover(dig);
 
         // All four kinds of change are empty, so there is nothing to confirm.
-        if (d.Ajustes.Count == 0 && !d.Dns && d.Programas == 0 && !d.Nvidia)
+        if (alteracoes.Ajustes.Count == 0 && !alteracoes.Dns && alteracoes.Programas == 0 && !alteracoes.Nvidia)
         {
             MsgZ("Não há nada para desfazer: o seu PC está como era antes do SymeBex. 👍");
             DefinirHumor(Humor.Parado);
@@ -937,10 +936,10 @@ public partial class ZBot : UserControl
         var itens = new List<string>();
         // At most three titles are named. With 5 adjustments the text reads "voltar 5 ajuste(s)
         // ..." followed by three titles and "...".
-        if (d.Ajustes.Count > 0) itens.Add($"voltar {d.Ajustes.Count} ajuste(s) ao valor original ({string.Join(", ", d.Ajustes.Take(3).Select(a => a.Titulo))}{(d.Ajustes.Count > 3 ? "..." : "")})");
-        if (d.Nvidia) itens.Add("restaurar o perfil original do driver NVIDIA (se foi alterado)");
-        if (d.Dns) itens.Add("voltar ao DNS original");
-        if (d.Programas > 0) itens.Add($"reabrir {d.Programas} programa(s) que eu fechei");
+        if (alteracoes.Ajustes.Count > 0) itens.Add($"voltar {alteracoes.Ajustes.Count} ajuste(s) ao valor original ({string.Join(", ", alteracoes.Ajustes.Take(3).Select(a => a.Titulo))}{(alteracoes.Ajustes.Count > 3 ? "..." : "")})");
+        if (alteracoes.Nvidia) itens.Add("restaurar o perfil original do driver NVIDIA (se foi alterado)");
+        if (alteracoes.Dns) itens.Add("voltar ao DNS original");
+        if (alteracoes.Programas > 0) itens.Add($"reabrir {alteracoes.Programas} programa(s) que eu fechei");
 
         DefinirHumor(Humor.Parado);
         var confirmar = new TaskCompletionSource<bool>();
@@ -953,7 +952,7 @@ public partial class ZBot : UserControl
         // Freezes the Sim/Cancelar buttons after the first answer, the same way as in
         // RestauracaoAsync.
         foreach (var w in bolha.Child is StackPanel sp ? sp.Children.OfType<WrapPanel>() : [])
-            foreach (var w2 in w.Children.OfType<Button>()) w2.IsEnabled = false;
+            foreach (var botao in w.Children.OfType<Button>()) botao.IsEnabled = false;
 
         // Back to busy before undoing. ProcessarAsync's finally block releases it on every exit
         // path.
@@ -961,7 +960,7 @@ public partial class ZBot : UserControl
         if (!ok) { MsgZ("Certo, mantive tudo como está."); return; }
 
         DefinirHumor(Humor.Trabalhando);
-        var r = await ZService.DesfazerTudoAsync(d, new Progress<string>(MsgAndamento));
+        var r = await ZService.DesfazerTudoAsync(alteracoes, new Progress<string>(MsgAndamento));
         // An empty result would otherwise show "NÃO CONSEGUI APLICAR" and the error mood. With
         // this placeholder line added, Feitos.Count is 1 and Falhas.Count is 0, so the card reads
         // "PRONTO! ✅".
