@@ -10,7 +10,7 @@ public class RedeLinha : LinhaBase
     /// Turns a hex code such as "E967" into the single character with that code. Convert.ToInt32
     /// throws on text that is not hex.
     /// </summary>
-    private static string G(string hex) => ((char)Convert.ToInt32(hex, 16)).ToString();
+    private static string GlifoDe(string hex) => ((char)Convert.ToInt32(hex, 16)).ToString();
 
     public string Chave { get; set; } = "";
     public string IP { get; set; } = "";
@@ -99,11 +99,11 @@ public class RedeLinha : LinhaBase
             : ("NÃO IDENTIFICADO", "E9CE", "#F5C04A", "#2A2210");
         // "desconhecido" devices are flagged too, so suspect rows also get the yellow icon colour.
         if (!pc && !roteador && confianca != "confiavel") naoIdentificado = true;
-        TrustTexto = texto; TrustGlifo = G(glifo); TrustCor = cor; TrustFundo = fundo;
+        TrustTexto = texto; TrustGlifo = GlifoDe(glifo); TrustCor = cor; TrustFundo = fundo;
         NaoIdentificado = naoIdentificado;
 
         // An empty GlifoHex falls back to E967, the same as the default.
-        Glifo = G(string.IsNullOrEmpty(GlifoHex) ? "E967" : GlifoHex);
+        Glifo = GlifoDe(string.IsNullOrEmpty(GlifoHex) ? "E967" : GlifoHex);
         IconeCor = naoIdentificado ? "#F5C04A" : (roteador || pc) ? "#7DD3F0" : "#8B929B";
         // "#66FF6B70" is ARGB with alpha 0x66, a translucent red border for suspect devices.
         IconeBorda = confianca == "desconhecido" ? "#66FF6B70" : "#252C35";
