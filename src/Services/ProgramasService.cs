@@ -163,8 +163,8 @@ public static class ProgramasService
                         // The pattern requires exactly eight digits; eight digits that are not a
                         // real day fail the parse and leave the date null.
                         if (ReData.IsMatch(data) && DateTime.TryParseExact(data, "yyyyMMdd",
-                                System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d8))
-                            instalado = d8;
+                                System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dataLida))
+                            instalado = dataLida;
 
                         var icone = LerValor("DisplayIcon").Trim('"');
                         // Strips a trailing icon index, so "C:\App\app.exe,0" becomes
