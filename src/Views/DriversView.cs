@@ -763,7 +763,7 @@ namespace BelvaTia.Views
 
             // Quadro da versão nova: primeiro o site da NVIDIA quando ele tem versão mais nova, depois o
             // Windows Update; sem nenhum dos dois, o estado da consulta ao catálogo.
-            var quadro = site != null && l.SiteMaisNovo
+            (string TituloPainel, string TituloNovo, string InfoNovo, string NotaNovo, string Cor) quadro = site != null && l.SiteMaisNovo
                 ? (TituloPainel: "SERVIDOR OFICIAL NVIDIA",
                    TituloNovo: site.Titulo + " " + site.Versao,
                    InfoNovo: Juntar(
@@ -810,14 +810,13 @@ namespace BelvaTia.Views
                             : _wuEstado == "ok" ? "O catálogo do Windows Update não tem versão mais nova para este dispositivo." : "",
                         _wuEstado == "ok" && (d == null || (!d.ComProblema && !d.VideoGenerico)) ? "#2E5E3A" : "#222931");
 
-            // Tuple elements in order: origin, title, info, note and border colour.
-            txtDrvDetNovoOrigem.Text = quadro.Item1;
-            txtDrvDetNovoTitulo.Text = quadro.Item2;
-            txtDrvDetNovoInfo.Text = quadro.Item3;
-            txtDrvDetNovoInfo.Visibility = quadro.Item3.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-            txtDrvDetNovoNota.Text = quadro.Item4;
-            txtDrvDetNovoNota.Visibility = quadro.Item4.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-            bdDrvDetNovo.BorderBrush = Cor(quadro.Item5);
+            txtDrvDetNovoOrigem.Text = quadro.TituloPainel;
+            txtDrvDetNovoTitulo.Text = quadro.TituloNovo;
+            txtDrvDetNovoInfo.Text = quadro.InfoNovo;
+            txtDrvDetNovoInfo.Visibility = quadro.InfoNovo.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            txtDrvDetNovoNota.Text = quadro.NotaNovo;
+            txtDrvDetNovoNota.Visibility = quadro.NotaNovo.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            bdDrvDetNovo.BorderBrush = Cor(quadro.Cor);
 
             // Only a Windows Update entry can be installed from here; the NVIDIA site version has
             // its own button.

@@ -258,7 +258,7 @@ public partial class OtimizacaoView
             if (j is { Instalado: true })
             {
                 var status = await StatusAsync(defs);
-                linhas = status.Select(s => LinhaDe(s.Item1, s.Item2, s.Item3)).ToList();
+                linhas = status.Select(s => LinhaDe(s.Def, s.Status, s.Detalhe)).ToList();
             }
             else
             {

@@ -263,7 +263,7 @@ public partial class OtimizacaoView : UserControl
         try
         {
             var status = await StatusAsync(await Task.Run(() => RedeOtimizacaoService.CatalogoRede()));
-            _redeLinhas = status.Select(s => LinhaDe(s.Item1, s.Item2, s.Item3)).ToList();
+            _redeLinhas = status.Select(s => LinhaDe(s.Def, s.Status, s.Detalhe)).ToList();
             icTweaksRede.ItemsSource = _redeLinhas;
             _redeTweaksOk = true; _erroRede = null;
         }

@@ -24,7 +24,7 @@ namespace BelvaTia.Views
         private static Task<List<(AjusteDef Def, string Status, string Detalhe)>> StatusAsync(List<AjusteDef> defs)
         {
             return Task.Run(() => defs
-                .Select(d => { var s = OtimizacaoService.Status(d); return (Def: d, Status: s.Item1, Detalhe: s.Item2); })
+                .Select(d => { var s = OtimizacaoService.Status(d); return (Def: d, Status: s.Codigo, Detalhe: s.Detalhe); })
                 .ToList());
         }
 
@@ -243,12 +243,12 @@ namespace BelvaTia.Views
                 var res = await Task.Run(() => OtimizacaoService.Encerrar(itens));
                 // Each click adds to the history instead of replacing it, so Reabrir brings back
                 // everything closed since the last reopen.
-                _turboHistorico.AddRange(res.Item4);
+                _turboHistorico.AddRange(res.Parou);
                 btnTurboReabrir.IsEnabled = _turboHistorico.Count > 0;
 
-                var msgFinal = $"Pronto: {res.Item1} processo(s) encerrado(s), ~{OtimizacaoService.FormatMemoria(res.Item2)} liberados. Bom jogo!";
+                var msgFinal = $"Pronto: {res.Encerrado} processo(s) encerrado(s), ~{OtimizacaoService.FormatMemoria(res.Liberado)} liberados. Bom jogo!";
                 // Programs that did not close are listed, but the text stays green.
-                if (res.Item3.Count > 0) msgFinal += " Não fechou: " + string.Join(", ", res.Item3) + ".";
+                if (res.Falharam.Count > 0) msgFinal += " Não fechou: " + string.Join(", ", res.Falharam) + ".";
                 Texto(txtTurboLiberarResultado, msgFinal, "SuccessBrush");
             }
             catch (Exception ex)

@@ -49,7 +49,7 @@ namespace BelvaTia.Views
                     // _jogosPendentes or the counters.
                     if (seq != _jogosCalcSeq) return;
 
-                    var linhas = statuses.Select(s => LinhaDe(s.Item1, s.Item2, s.Item3)).ToList();
+                    var linhas = statuses.Select(s => LinhaDe(s.Def, s.Status, s.Detalhe)).ToList();
                     Contar(linhas, est);
                     // Only the lines that are needed and still not applied are kept.
                     // OtimizarTudoAsync later applies exactly this list for the games tab.
